@@ -1,0 +1,28 @@
+using System.Collections.Generic;
+using System.Threading.Tasks;
+using WelriFen.Extension.ProductConfig.GetConfig.Model;
+using WelriFen.Extension.Conversation.Model;
+using WelriFen.Extension.Languages.CodeSimilarityAlgorithm;
+using WelriFen.Extension.Web.Contracts.CompletionsStreamMessage;
+
+namespace WelriFen.Extension.Conversation.Request.Provider;
+
+/// <summary>
+/// Never supplies snippets, because SupportAsync always returns false.
+/// </summary>
+internal class RelatedSnippetProvider : ISnippetProvider
+{
+    public int Priority => SnippetProviderProiority.RELATED;
+    public async Task<bool> SupportAsync(ChatAgentContext context)
+    {
+        await Task.CompletedTask;
+
+        return false;
+    }
+
+    public async Task<List<CodeSnippet>> GetSnippetsAsync(ChatAgentContext context)
+    {
+        await Task.CompletedTask;
+        return new List<CodeSnippet>();
+    }
+}

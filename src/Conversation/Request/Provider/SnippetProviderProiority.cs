@@ -1,0 +1,9 @@
+namespace WelriFen.Extension.Conversation.Request.Provider;
+
+/// <summary>
+/// Snippet provider priorities. PATH outranks RELATED.
+/// </summary>
+class SnippetProviderProiority {
+    public const int PATH = 1000;
+    public const int RELATED = 100;
+}

@@ -1,0 +1,38 @@
+using Newtonsoft.Json;
+
+namespace WelriFen.Extension.Utilities
+{
+    internal class JsonUtilities
+    {
+
+        public static T DeserializeObject<T>(string json)
+        {
+            try
+            {
+                return JsonConvert.DeserializeObject<T>(json);
+            }
+            catch (JsonException)
+            {
+            }
+            return default(T);
+        }
+        public static string SerializeObject(object json,bool isIgnoreNullValue=false)
+        {
+            
+            try
+            {
+                JsonSerializerSettings jsonSerializerSettings = new JsonSerializerSettings();
+                if (isIgnoreNullValue)
+                {
+                    jsonSerializerSettings.NullValueHandling = NullValueHandling.Ignore;
+                }
+                
+                return JsonConvert.SerializeObject(json, jsonSerializerSettings);
+            }
+            catch (JsonException)
+            {
+            }
+            return "";
+        }
+    }
+}

@@ -1,0 +1,137 @@
+using WelriFen.Extension.Web.Contracts;
+using System.Collections.Generic;
+using System.IO;
+using System.Runtime.InteropServices;
+using WelriFen.Extension.Utilities;
+using WelriFen.Resources;
+using Microsoft.VisualStudio.Shell;
+using Microsoft.VisualStudio.Shell.Interop;
+
+namespace WelriFen.Extension.Web.MessageHandler
+{
+    /// <summary>
+    /// Keeps chat data as JSON files in the .vs folder next to the solution file, or next to the
+    /// project file when no solution service is available. When no folder can be found, every store
+    /// is skipped and every read returns empty.
+    /// </summary>
+    internal class LocalStorageSession
+    {
+        private readonly string CurrentSessionFile = CopilotResource.ChatCurrentSessionJsonFile;
+        private readonly string ChatHistoryFile = CopilotResource.ChatHistorySessionJsonFile;
+
+        /// <summary>
+        /// 通过IVsSolution判断是否在solution中
+        /// </summary>
+        public bool IsSulotion => Package.GetGlobalService(typeof(IVsSolution)) != null;
+        /// <summary>
+        /// 通过IVsProject判断是否在project中
+        /// </summary>
+        public bool IsProject => Package.GetGlobalService(typeof(IVsProject)) != null;
+
+        /// <summary>
+        /// 获取.vs文件夹路径
+        /// </summary>
+        /// <returns>返回.vs文件夹路径</returns>
+        private string fireDirPath()
+        {
+            // An empty path means there is no location. Store then writes nothing and Get returns
+            // an empty string.
+            if (!IsSulotion && !IsProject)
+            {
+                return "";
+            }
+            var tempPath = "";
+
+            // The solution path wins whenever the solution service exists, even if a project
+            // service is also present.
+            if (IsSulotion)
+            {
+                var vsSolution = Package.GetGlobalService(typeof(IVsSolution)) as IVsSolution;
+                // Any HRESULT other than 0 (S_OK) leaves tempPath empty, so nothing is read or
+                // written.
+                int hr = vsSolution.GetSolutionInfo(out var _, out var slnFile, out var _);
+                if (hr == 0)
+                {
+                    tempPath = Path.Combine(System.IO.Path.GetDirectoryName(slnFile), ".vs");
+                }
+            }
+            else
+            {
+                if (IsProject)
+                {
+                    var vsProject = Package.GetGlobalService(typeof(IVsProject)) as IVsProject;
+                    // This is -2 reinterpreted as uint (0xFFFFFFFE), the shell's item id for the
+                    // project root node.
+                    const uint VSITEMID_ROOT = unchecked(((uint)(int)(-2)));
+                    int hr = vsProject.GetMkDocument(VSITEMID_ROOT, out var projectFile);
+                    if (hr == 0)
+                    {
+                        var projectDir = System.IO.Path.GetDirectoryName(projectFile);
+                        tempPath = Path.Combine(projectDir, ".vs");
+                    }
+                }
+            }
+            return tempPath;
+        }
+
+        private void Store(string fileSuffix, object Content)
+        {
+            var path = fireDirPath();
+            if (path == "")
+            {
+                return;
+            }
+            // Creates .vs when it is missing and does nothing when it already exists.
+            System.IO.Directory.CreateDirectory(path);
+            var filetmp = Path.Combine(path, fileSuffix);
+            string  data = JsonUtilities.SerializeObject(Content, false);
+            // Overwrites the whole file on each call, so the last save wins.
+            File.WriteAllText(filetmp, data);
+        }
+
+        private string Get(string fileSuffix)
+        {
+            var path = fireDirPath();
+            if (path == "")
+            {
+                return "";
+            }
+            var filetmp = Path.Combine(path, fileSuffix);
+            if (File.Exists(filetmp))
+            {
+                return File.ReadAllText(filetmp);
+            }
+            return "";
+        }
+        public void StoreCurrentChatSession(CurrentChatSessionMessage.CurrentChatSessionWithVersion s)
+        {
+            Store(CurrentSessionFile, s);
+        }
+
+        public void StoreHistorySession(List<CurrentChatSessionMessage.ChatSession> sl)
+        {
+            Store(ChatHistoryFile, sl);
+        }
+
+        public CurrentChatSessionMessage.CurrentChatSessionWithVersion GetCurrentSession()
+        {
+            var storeString = Get(CurrentSessionFile);
+            if (string.IsNullOrEmpty(storeString))
+            {
+                return null;
+            }
+            return JsonUtilities.DeserializeObject<CurrentChatSessionMessage.CurrentChatSessionWithVersion>(storeString);
+        }
+
+        public List<CurrentChatSessionMessage.ChatSession> GetHistoryChatSessions()
+        {
+            var storeString = Get(ChatHistoryFile);
+            if (string.IsNullOrEmpty(storeString))
+            {
+                return null;
+            }
+            return JsonUtilities.DeserializeObject<List<CurrentChatSessionMessage.ChatSession>>(storeString);
+        }
+    }
+
+}
