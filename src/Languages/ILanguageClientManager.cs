@@ -69,6 +69,15 @@ internal interface ILanguageClientManager
     Task<StreamCompletionsResponse> StreamCompletionsAsync(ITextDocument document, Position position, CompletionSeenario scenario, WelriFen.Extension.Contracts.EditorContext editorContext, string traceId, CompletionExtOptions extOptions = null, CancellationToken cancellationToken = default);
 
     /// <summary>
+    /// The document and editor context are converted here into a position-based request;
+    /// traceId ties the request to telemetry.
+    /// </summary>
+    Task<StreamCompletionsResponse> StreamCompletionsAsync(ITextDocument document,
+        WelriFen.Extension.Languages.Contracts.Position position, Microsoft.VisualStudio.Language.Proposals.ProposalScenario scenario,
+        WelriFen.Extension.Contracts.EditorContext editorContext, string traceId,
+        CancellationToken cancellationToken = default);
+
+    /// <summary>
     /// A void notification: the caller gets no reply or task to await.
     /// </summary>
     void NotifyAcceptCompletion(AcceptCompletionNotification notification);

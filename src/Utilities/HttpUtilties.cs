@@ -9,41 +9,6 @@ using System.Web;
 
 namespace WelriFen.Extension.Utilities
 {
-    /// <summary>
-    /// Envelope for JSON replies. Code and Msg come from the body and are separate from the HTTP
-    /// status.
-    /// </summary>
-    public class JsonResponse<T> where T : class
-    {
-        [Newtonsoft.Json.JsonProperty("code")]
-        public int Code { get; set; }
-
-        [Newtonsoft.Json.JsonProperty("msg")]
-        public string Msg { get; set; }
-
-        [Newtonsoft.Json.JsonProperty("requestId")]
-        public string RequestId { get; set; }
-
-        [Newtonsoft.Json.JsonProperty("data")]
-        public T Data { get; set; }
-    }
-
-    /// <summary>
-    /// Carries the HTTP status and reason phrase of a non-success reply. The exception's Message is
-    /// left at its default.
-    /// </summary>
-    public class CustomHttpException : Exception
-    {
-        public int Code { get; private set; }
-        public string ReasonPhrase { get; private set; }
-
-        public CustomHttpException(int code, string reasonPhrase)
-        {
-            Code = code;
-            ReasonPhrase = reasonPhrase;
-        }
-    }
-
     public class HttpUtilties : IDisposable
     {
         /// <summary>

@@ -109,7 +109,7 @@ namespace WelriFen.Extension.Conversation.Model
 
         public string Command { get; set; }
 
-        public List<FetchChatCompletionVariable> Variables { get; set; }
+        public List<ChatResolvedVariable> Variables { get; set; }
 
         public ChatLocation Location { get; set; }
 
@@ -145,7 +145,7 @@ namespace WelriFen.Extension.Conversation.Model
 
         public string Command { get; set; }
 
-        public List<FetchChatCompletionVariable> Variables { get; set; }
+        public List<ChatResolvedVariable> Variables { get; set; }
 
         public ChatResult Result { get; set; }
     }
