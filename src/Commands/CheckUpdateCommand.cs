@@ -82,7 +82,7 @@ namespace WelriFen.Extension.Commands
                     // ShowMessageBox must run on the UI thread. The switch is a no-op if the task
                     // is already there.
                     await ThreadHelper.JoinableTaskFactory.SwitchToMainThreadAsync();
-                    VsShellUtilities.ShowMessageBox(package: Microsoft.VisualStudio.Shell.ServiceProvider.GlobalProvider, message: "当前已经是最新版本，无需更新。", title: "检查更新", icon: OLEMSGICON.OLEMSGICON_INFO,
+                    VsShellUtilities.ShowMessageBox(serviceProvider: Microsoft.VisualStudio.Shell.ServiceProvider.GlobalProvider, message: "当前已经是最新版本，无需更新。", title: "检查更新", icon: OLEMSGICON.OLEMSGICON_INFO,
                         msgButton: OLEMSGBUTTON.OLEMSGBUTTON_OK, defaultButton: OLEMSGDEFBUTTON.OLEMSGDEFBUTTON_FIRST);
                     return;
                 }
@@ -99,7 +99,7 @@ namespace WelriFen.Extension.Commands
                     if (updateResponse is not null && !updateResponse.Result)
                     {
                         await ThreadHelper.JoinableTaskFactory.SwitchToMainThreadAsync();
-                        VsShellUtilities.ShowMessageBox(package: Microsoft.VisualStudio.Shell.ServiceProvider.GlobalProvider, message: "当前已经是最新版本，无需更新。", title: "检查更新", icon: OLEMSGICON.OLEMSGICON_INFO,
+                        VsShellUtilities.ShowMessageBox(serviceProvider: Microsoft.VisualStudio.Shell.ServiceProvider.GlobalProvider, message: "当前已经是最新版本，无需更新。", title: "检查更新", icon: OLEMSGICON.OLEMSGICON_INFO,
                             msgButton: OLEMSGBUTTON.OLEMSGBUTTON_OK, defaultButton: OLEMSGDEFBUTTON.OLEMSGDEFBUTTON_FIRST);
                     }
                 }

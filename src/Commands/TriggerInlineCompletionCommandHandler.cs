@@ -3,6 +3,7 @@ using WelriFen.Extension.Contracts;
 using WelriFen.Extension.Suggestion;
 using WelriFen.Extension.Suggestion.Model;
 using Microsoft.VisualStudio.Commanding;
+using Microsoft.VisualStudio.Text.Editor;
 using Microsoft.VisualStudio.Utilities;
 
 namespace WelriFen.Extension.Commands

@@ -5,7 +5,6 @@ using WelriFen.Extension.Logging;
 using WelriFen.Extension.Notifications;
 using WelriFen.Extension.Status;
 using WelriFen.Extension.Utilities;
-using WelriFen.Properties;
 using WelriFen.Resources;
 using Microsoft.VisualStudio.LanguageServer.Client;
 using Microsoft.VisualStudio.Shell;

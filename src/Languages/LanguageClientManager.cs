@@ -9,6 +9,7 @@ using WelriFen.Extension.Notifications;
 using WelriFen.Extension.ProductConfig;
 using WelriFen.Resources;
 using WelriFen.Extension.Status;
+using WelriFen.Extension.Suggestion.Model;
 using WelriFen.Extension.Telemetry;
 using WelriFen.Extension.Utilities;
 using Microsoft.VisualStudio.LanguageServer.Client;
@@ -65,7 +66,7 @@ namespace WelriFen.Extension.Languages
         [ImportingConstructor]
         public LanguageClientManager(ITextDocumentFactoryService textDocumentFactoryService, ICopilotOutputWindow outputWindow, IStatusManager statusManager, IProductionConfigurationManager producConfigManager, INotificationManager notificationManager)
         {
-            Client = new LanguageClient(this, outputWindow, statusManager);
+            Client = new LanguageClient(this, outputWindow, statusManager, notificationManager);
             TextDocumentFactoryService = textDocumentFactoryService;
             this.OutputWindow = outputWindow;
             this.StatusManager = statusManager;
@@ -113,7 +114,7 @@ namespace WelriFen.Extension.Languages
             // Swapping in a fresh LanguageClient replaces the one whose server stopped; requests
             // and document syncs issued after this point go to the new instance, while callbacks
             // already queued keep the reference they read earlier.
-            Interlocked.Exchange(ref Client, new LanguageClient(this, OutputWindow, StatusManager));
+            Interlocked.Exchange(ref Client, new LanguageClient(this, OutputWindow, StatusManager, NotificationManager));
             // Not awaited: the new client is loaded in the background and this method returns
             // before the server is running.
             TryEnsureAgentAsync();
@@ -356,7 +357,24 @@ namespace WelriFen.Extension.Languages
         {
             return await Client.m_rpcProxy.SearchKnowledgeBaseRetrievalsAsync(@params);
         }
-        public async Task<StreamCompletionsResponse> StreamCompletionsAsync(ITextDocument document, Position position, Microsoft.VisualStudio.Language.Proposals.ProposalScenario scenario, EditorContext editorContext, string traceId, CancellationToken cancellationToken)
+        public Task<ChatModelConfigResponse> SetCurrentChatModelAsync(ChatModelConfigParams @params)
+        {
+            return Client.m_rpcProxy.SetCurrentChatModelAsync(@params);
+        }
+
+        public Task<StreamCompletionsResponse> StreamCompletionsAsync(ITextDocument document, Position position, Microsoft.VisualStudio.Language.Proposals.ProposalScenario scenario, EditorContext editorContext, string traceId, CancellationToken cancellationToken)
+        {
+            var triggerSource = scenario == Microsoft.VisualStudio.Language.Proposals.ProposalScenario.ExplicitInvocation ? TriggerSource.Shortcut : TriggerSource.Auto;
+            return StreamCompletionsAsync(document, position, triggerSource, editorContext, traceId, null, cancellationToken);
+        }
+
+        public Task<StreamCompletionsResponse> StreamCompletionsAsync(ITextDocument document, Position position, CompletionSeenario scenario, EditorContext editorContext, string traceId, CompletionExtOptions extOptions = null, CancellationToken cancellationToken = default)
+        {
+            var triggerSource = scenario == CompletionSeenario.ExplicitInvocation || scenario == CompletionSeenario.CommentToCode ? TriggerSource.Shortcut : TriggerSource.Auto;
+            return StreamCompletionsAsync(document, position, triggerSource, editorContext, traceId, extOptions, cancellationToken);
+        }
+
+        private async Task<StreamCompletionsResponse> StreamCompletionsAsync(ITextDocument document, Position position, TriggerSource triggerSource, EditorContext editorContext, string traceId, CompletionExtOptions extOptions, CancellationToken cancellationToken)
         {
             try
             {
@@ -374,7 +392,8 @@ namespace WelriFen.Extension.Languages
                         Eol = editorContext.Eol,
                         Prompt = null,
                         Trace = traceId,
-                        TriggerSource = scenario == Microsoft.VisualStudio.Language.Proposals.ProposalScenario.ExplicitInvocation ? TriggerSource.Shortcut.ToString().ToLower() : TriggerSource.Auto.ToString().ToLower(),
+                        TriggerSource = triggerSource.ToString().ToLower(),
+                        ExtOptions = extOptions,
                         VirtualSpaces = editorContext.VirtualSpaces
                     };
                     

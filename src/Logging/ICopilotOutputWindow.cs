@@ -10,9 +10,9 @@ namespace WelriFen.Extension.Logging;
 public interface ICopilotOutputWindow
 {
     /// <summary>
-    /// Both flags are optional. A call with only a message uses withTimestamp true.
+    /// Both flags are optional. A call with only a message uses logTime true.
     /// </summary>
-    Task LogMessageAsync(string message, bool withTimestamp = true, string channel = "");
+    Task LogMessageAsync(string message, bool logTime = true, string channel = "");
 
     void ShowOutputWindow();
 }

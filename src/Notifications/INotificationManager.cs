@@ -12,13 +12,13 @@ internal interface INotificationManager
     Task<int> ShowMessageBoxAsync(string title,
                                   string message,
                                   OLEMSGICON icon = OLEMSGICON.OLEMSGICON_NOICON,
-                                  OLEMSGBUTTON msgButton = OLEMSGBUTTON.OLEMSGBUTTON_OK,
+                                  OLEMSGBUTTON buttonType = OLEMSGBUTTON.OLEMSGBUTTON_OK,
                                   OLEMSGDEFBUTTON defaultButton = OLEMSGDEFBUTTON.OLEMSGDEFBUTTON_FIRST);
 
     /// <summary>
     /// Actions are plain synchronous delegates, so an async lambda here becomes async void.
     /// </summary>
-    Task ShowInfoBarAsync(string message, KeyValuePair<string, System.Action>[] actions);
+    Task ShowInfoBarAsync(string message, params KeyValuePair<string, System.Action>[] actions);
 
     void CloseInfoBar(bool closeView = true);
 }

@@ -33,7 +33,7 @@ namespace WelriFen.Extension.Notifications
         private uint m_infoBarCookie;
         private uint m_shellPropertyEventsCookie;
 
-        public async Task<int> ShowMessageBoxAsync(string title, string message, OLEMSGICON icon = OLEMSGICON.OLEMSGICON_NOICON, OLEMSGBUTTON msgButton = OLEMSGBUTTON.OLEMSGBUTTON_OK, OLEMSGDEFBUTTON defaultButton = OLEMSGDEFBUTTON.OLEMSGDEFBUTTON_FIRST)
+        public async Task<int> ShowMessageBoxAsync(string title, string message, OLEMSGICON icon = OLEMSGICON.OLEMSGICON_NOICON, OLEMSGBUTTON buttonType = OLEMSGBUTTON.OLEMSGBUTTON_OK, OLEMSGDEFBUTTON defaultButton = OLEMSGDEFBUTTON.OLEMSGDEFBUTTON_FIRST)
         {
 
             await ThreadHelper.JoinableTaskFactory.SwitchToMainThreadAsync();
@@ -45,7 +45,7 @@ namespace WelriFen.Extension.Notifications
                 // of the button the user chose.
                 if (uiShell == null) return 0;
                 Guid clsid = Guid.Empty;
-                uiShell.ShowMessageBox(0, ref clsid, title, message, null, 0, msgButton, defaultButton, icon, 0, out int result);
+                uiShell.ShowMessageBox(0, ref clsid, title, message, null, 0, buttonType, defaultButton, icon, 0, out int result);
 
                 return result;
             }
@@ -55,7 +55,7 @@ namespace WelriFen.Extension.Notifications
             }
         }
 
-        public async System.Threading.Tasks.Task ShowInfoBarAsync(string message, KeyValuePair<string, Action>[] actions)
+        public async System.Threading.Tasks.Task ShowInfoBarAsync(string message, params KeyValuePair<string, Action>[] actions)
         {
             // The shutdown token ends the wait if the shell is closing.
             await ThreadHelper.JoinableTaskFactory.SwitchToMainThreadAsync(VsShellUtilities.ShutdownToken);

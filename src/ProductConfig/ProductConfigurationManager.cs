@@ -1,8 +1,5 @@
 using WelriFen.Extension.Auth;
 using WelriFen.Extension.Conversation.Agent;
-using WelriFen.Extension.Conversation.Commands;
-using WelriFen.Extension.Conversation.Variable;
-using WelriFen.Extension.Conversation.Workspace;
 using WelriFen.Extension.Languages;
 using WelriFen.Extension.Languages.Contracts.Extend;
 using WelriFen.Extension.Logging;
@@ -232,6 +229,11 @@ namespace WelriFen.Extension.ProductConfig
         {
             return GetProductConfig()?.ProductFeatures;
         }
+        public bool IsDisableUpDate()
+        {
+            return GetFeaturesConfig()?.IsDisableUpDate ?? false;
+        }
+
         public Contracts.Product.PromptMessagesConfiguration GetPromptMessagesConfig()
         {
             return GetProductConfig()?.PromptMessages;

@@ -9,13 +9,11 @@ using WelriFen.Extension.Languages.Contracts;
 using WelriFen.Extension.Languages.Contracts.Extend;
 using WelriFen.Extension.Logging;
 using WelriFen.Extension.TextView;
-using Microsoft.VisualStudio.ImageCatalog;
 using Microsoft.VisualStudio.Imaging.Interop;
 using Microsoft.VisualStudio.Language.Proposals;
 using Microsoft.VisualStudio.Language.Suggestions;
 using Microsoft.VisualStudio.Text;
 using Microsoft.VisualStudio.Text.Editor;
-using Microsoft.VisualStudio.Text.Editor.OverviewMargin;
 using Microsoft.VisualStudio.Utilities;
 
 namespace WelriFen.Extension.Proposal;

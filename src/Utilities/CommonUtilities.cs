@@ -10,7 +10,7 @@ namespace WelriFen.Extension.Utilities
     /// <summary>
     /// Static helpers shared across the extension; nothing here holds state.
     /// </summary>
-    public class CommonUtilities
+    public static class CommonUtilities
     {
         /// <summary>
         /// Lower-cases the result, so true becomes "true" rather than the "True" that bool.ToString
@@ -68,7 +68,7 @@ namespace WelriFen.Extension.Utilities
         /// When count exceeds the list size, the same list instance is returned, not a copy.
         /// Otherwise a new list is built; five items with count 2 skips 3 and keeps the last 2.
         /// </summary>
-        public static List<T> GetLastNItems<T>(List<T> list, int count)
+        public static List<T> GetLastNItems<T>(this List<T> list, int count)
         {
             if (count > list.Count)
             {

@@ -3,9 +3,9 @@ using static System.Net.Mime.MediaTypeNames;
 
 namespace WelriFen.Extension.Utilities
 {
-    internal class ExceptionUtilities
+    internal static class ExceptionUtilities
     {
-        public static string GetExceptionMessageSimple(Exception ex)
+        public static string GetExceptionMessageSimple(this Exception ex)
         {
             return ex.GetType().FullName + ": " + ex.Message;
         }

@@ -2,10 +2,10 @@ using Newtonsoft.Json;
 
 namespace WelriFen.Extension.Utilities
 {
-    internal class JsonUtilities
+    internal static class JsonUtilities
     {
 
-        public static T DeserializeObject<T>(string json)
+        public static T DeserializeObject<T>(this string json)
         {
             try
             {
@@ -16,7 +16,7 @@ namespace WelriFen.Extension.Utilities
             }
             return default(T);
         }
-        public static string SerializeObject(object json,bool isIgnoreNullValue=false)
+        public static string SerializeObject(this object json,bool isIgnoreNullValue=false)
         {
             
             try

@@ -19,7 +19,6 @@ using Microsoft.VisualStudio.Text;
 using Microsoft.VisualStudio.Text.BraceCompletion;
 using Microsoft.VisualStudio.Text.Editor.OptionsExtensionMethods;
 using Newtonsoft.Json;
-using WelriFen.Extension.Auth.Events;
 using WelriFen.Extension.Contracts;
 using WelriFen.Extension.Languages.Contracts;
 using WelriFen.Resources;
@@ -27,16 +26,13 @@ using Microsoft.VisualStudio.Editor;
 using Microsoft.VisualStudio.Shell;
 using Microsoft.Web.WebView2.Wpf;
 using WelriFen.Extension.Auth;
-using WelriFen.Extension.CodeLens.Provider;
 using WelriFen.Extension.Commands;
 using WelriFen.Extension.Languages;
 using WelriFen.Extension.Logging;
 using WelriFen.Extension.Utilities;
 using WelriFen.Extension.Web.Contracts;
 using WelriFen.Extension.Web.Models;
-using WelriFen.Extension.Web.Webview;
 using ThreadHelper = Microsoft.VisualStudio.Shell.ThreadHelper;
-using WelriFen.Extension.Connected.Contracts;
 using WelriFen.Extension.Contracts.Product;
 using WelriFen.Extension.ProductConfig;
 using WelriFen.Extension.Status;
@@ -589,7 +585,7 @@ namespace WelriFen.Extension.Web
         /// 发送消息给webview
         /// </summary>
         /// <returns>发送是否成功</returns>
-        public async System.Threading.Tasks.Task<bool> SendMessageToWebAsync(object obj, bool isjson, bool ignoreNullValue = true)
+        public async System.Threading.Tasks.Task<bool> SendMessageToWebAsync(object obj, bool isjson = true, bool ignoreNullValue = true)
         {
             try
             {

@@ -23,7 +23,7 @@ internal interface ICopilotChatManager
     /// <summary>
     /// isjson and ignoreNullValue are positional booleans, so name them at call sites.
     /// </summary>
-    Task<bool> SendMessageToWebAsync(object obj, bool isjson, bool ignoreNullValue = true);
+    Task<bool> SendMessageToWebAsync(object obj, bool isjson = true, bool ignoreNullValue = true);
     bool WebviewIsAuth();
     void Navigate();
     bool IsSwitchingEnterprise();

@@ -1,7 +1,7 @@
 using System;
 using System.ComponentModel.Composition;
 using WelriFen.Extension.Utilities;
-using WelriFen.Extension.Web.Contracts.FontSizeMessage;
+using static WelriFen.Extension.Web.Contracts.FontSizeMessage;
 using Microsoft.VisualStudio;
 using Microsoft.VisualStudio.Shell;
 using Microsoft.VisualStudio.Shell.Interop;

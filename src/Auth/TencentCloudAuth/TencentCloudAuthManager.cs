@@ -1,12 +1,8 @@
-using WelriFen.Extension.Anonymous;
 using WelriFen.Extension.Auth.TencentCloudAuth.Model;
 using WelriFen.Extension.Auth.TencentCloudAuth.Service;
 using WelriFen.Extension.Contracts;
-using WelriFen.Extension.Initializeation;
 using WelriFen.Extension.Logging;
 using WelriFen.Extension.ProductConfig;
-using WelriFen.Extension.SkylineTelralioAuth.Model;
-using WelriFen.Extension.SkylineTelralioAuth.Skyline;
 using WelriFen.Extension.Status;
 using WelriFen.Extension.Telemetry;
 using WelriFen.Extension.Utilities;

@@ -9,5 +9,6 @@ namespace WelriFen.Extension.Conversation.Model
         User = 1,
         Assistant = 2,
         Function = 3,
+        Config = 4,
     }
 }

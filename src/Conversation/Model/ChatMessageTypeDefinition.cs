@@ -2,17 +2,15 @@ using System;
 using System.Collections.Generic;
 using WelriFen.Extension.Contracts.Product;
 using WelriFen.Extension.Conversation.Agent;
-using WelriFen.Extension.Json;
 using WelriFen.Extension.Languages.Contracts.Extend;
-using WelriFen.Extension.Web.Contracts.FetchChatCompletionMessage;
-using WelriFen.Extension.Web.Contracts.CurrentChatSessionMessage;
+using static WelriFen.Extension.Web.Contracts.FetchChatCompletionMessage;
+using static WelriFen.Extension.Web.Contracts.CurrentChatSessionMessage;
 using WelriFen.Extension.ProductConfig;
 using WelriFen.Extension.Contracts;
 using WelriFen.Extension.Web.Models;
 using System.Net.Http;
 using Newtonsoft.Json.Linq;
 using WelriFen.Extension.Languages;
-using WelriFen.Extension.UI.ChatMsgProcessor;
 
 namespace WelriFen.Extension.Conversation.Model
 {

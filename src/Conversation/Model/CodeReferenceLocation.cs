@@ -1,4 +1,4 @@
-using WelriFen.Extension.Web.Contracts.FetchChatCompletionMessage;
+using static WelriFen.Extension.Web.Contracts.FetchChatCompletionMessage;
 using WelriFen.Extension.Web.Models;
 using System;
 

@@ -1,4 +1,3 @@
-using WelriFen.Extension.Utils;
 namespace WelriFen.Extension.Conversation.Utils
 {
     /// <summary>

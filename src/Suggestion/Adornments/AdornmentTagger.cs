@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
+using System.ComponentModel.Composition;
 using WelriFen.Extension.Compatibility.InterLine;
 using Microsoft.VisualStudio.Shell;
 using Microsoft.VisualStudio.Text;

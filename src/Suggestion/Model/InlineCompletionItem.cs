@@ -25,8 +25,8 @@ namespace WelriFen.Extension.Suggestion.Model
     /// By default it is not a prediction, shows gray edits and always shows the tip. The edits list
     /// is stored as given.
     /// </summary>
-    public InlineCompletionItem(string id, VirtualSnapshotPoint caret, IReadOnlyList<ProposedEdit> edits, ProposalFlags flags, CompletionState completionState, bool isPrediction = false, EditDisplayStyle editStyle = EditDisplayStyle.Gray,
-     TipStyle tipStyle = TipStyle.ShowAlways)
+    public InlineCompletionItem(string id, VirtualSnapshotPoint caret, IReadOnlyList<ProposedEdit> edits, ProposalFlags flags, CompletionState completionState, bool isPrediction = false, EditDisplayStyle editStyle = EditDisplayStyle.GrayText,
+     TipStyle tipStyle = TipStyle.AlwaysShowTip)
     {
       this.Id = id;
       this.Caret = caret;

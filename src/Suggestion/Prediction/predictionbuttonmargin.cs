@@ -8,7 +8,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using Microsoft.VisualStudio.Text.Formatting;
-using WelriFen.Extension.Logger;
 using WelriFen.Extension.Suggestion.Models;
 using System.Windows.Forms;
 

@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using WelriFen.Extension.Logger;
 using WelriFen.Extension.Options;
 using WelriFen.Extension.Suggestion.Models;
 using System;

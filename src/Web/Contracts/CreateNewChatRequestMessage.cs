@@ -1,4 +1,3 @@
-using WelriFen.Extension.Log;
 using WelriFen.Extension.Utilities;
 using System;
 using Newtonsoft.Json;

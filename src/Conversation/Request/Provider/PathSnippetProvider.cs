@@ -3,10 +3,6 @@ using System.IO;
 using System.Threading.Tasks;
 using WelriFen.Extension.Utilities;
 using WelriFen.Extension.Conversation.Model;
-using WelriFen.Extension.Languages.CodeSimilarityAlgorithm;
-using WelriFen.Extension.Languages.Contracts.Helper;
-using WelriFen.Extension.Web.Contracts.CompletionsStreamMessage;
-using WelriFen.Extension.Text;
 using Microsoft.VisualStudio.Shell;
 
 namespace WelriFen.Extension.Conversation.Request.Provider;

@@ -1,9 +1,6 @@
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using WelriFen.Extension.ProductConfig.GetConfig.Model;
 using WelriFen.Extension.Conversation.Model;
-using WelriFen.Extension.Languages.CodeSimilarityAlgorithm;
-using WelriFen.Extension.Web.Contracts.CompletionsStreamMessage;
 
 namespace WelriFen.Extension.Conversation.Request.Provider;
 

@@ -6,12 +6,11 @@ using System.Threading.Tasks;
 
 using WelriFen.Extension.Conversation.Model;
 using WelriFen.Extension.Conversation.Request.Provider;
-using WelriFen.Extension.Conversation.Response.Contracts;
 using WelriFen.Extension.CustomExceptions;
 using WelriFen.Extension.Languages.Contracts.Extend;
 using WelriFen.Extension.ProductConfig;
-using WelriFen.Extension.Web.Contracts.FetchChatCompletionMessage;
-using WelriFen.Extension.Web.Contracts.FetchChatCompletionPartialMessage;
+using static WelriFen.Extension.Web.Contracts.FetchChatCompletionMessage;
+using static WelriFen.Extension.Web.Contracts.FetchChatCompletionPartialMessage;
 using WelriFen.Extension.Web.Models;
 
 using Microsoft.VisualStudio.Shell;

@@ -1,7 +1,7 @@
 using WelriFen.Extension.Conversation.Model;
 using WelriFen.Extension.Languages.Contracts.Extend;
 using WelriFen.Extension.Utilities;
-using WelriFen.Extension.Web.Contracts.FetchChatCompletionMessage;
+using static WelriFen.Extension.Web.Contracts.FetchChatCompletionMessage;
 using Microsoft.VisualStudio.Shell;
 using System;
 using System.Collections.Generic;

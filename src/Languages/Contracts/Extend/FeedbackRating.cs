@@ -1,16 +1,6 @@
 namespace WelriFen.Extension.Languages.Contracts.Extend;
 
 // ReSharper disable once InconsistentNaming
-internal enum TriggerSource
-{
-    /// <summary>
-    /// Shortcut is 0, the value of an unset TriggerSource.
-    /// </summary>
-    Shortcut,
-
-    Auto,
-}
-
 // ReSharper disable once InconsistentNaming
 internal enum TriggerSceneType
 {

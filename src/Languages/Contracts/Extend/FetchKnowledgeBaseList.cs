@@ -1,4 +1,4 @@
-using WelriFen.Extension.Web.Contracts.CurrentChatSessionMessage;
+using static WelriFen.Extension.Web.Contracts.CurrentChatSessionMessage;
 using Newtonsoft.Json;
 using System.Collections.Generic;
 

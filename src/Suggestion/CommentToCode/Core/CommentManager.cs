@@ -7,7 +7,6 @@ using WelriFen.Extension.Options;
 using WelriFen.Extension.Suggestion.Adornments;
 using WelriFen.Extension.Suggestion.Model;
 using WelriFen.Extension.TextView;
-using WelriFen.Extension.VSPackage;
 using Microsoft.VisualStudio.Shell;
 using Microsoft.VisualStudio.Text;
 using Microsoft.VisualStudio.Text.Editor;

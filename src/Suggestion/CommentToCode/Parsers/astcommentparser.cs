@@ -5,7 +5,6 @@ using Microsoft.VisualStudio.Text.Editor;
 using System.Threading.Tasks;
 using System.Linq;
 using WelriFen.Extension.Suggestion.CommentToCode.Core;
-using WelriFen.Extension.Logger;
 using WelriFen.Extension.Suggestion.CommentToCode.Models;
 
 namespace WelriFen.Extension.Suggestion.CommentToCode.Parsers
