@@ -12,7 +12,7 @@ public interface ICopilotOutputWindow
     /// <summary>
     /// Both flags are optional. A call with only a message uses logTime true.
     /// </summary>
-    Task LogMessageAsync(string message, bool logTime = true, string channel = "");
+    Task LogMessageAsync(string message, bool logTime = true, string prefix = "");
 
     void ShowOutputWindow();
 }

@@ -86,7 +86,7 @@ namespace WelriFen.Extension.Notifications
                 // try to get inforbar host.
                 // If it fails advise for shell property change. Info bar host may be available later.
 
-                if (ErrorHandler.Succeeded(m_vsShell.GetProperty((int)__VSSPROPID7.VSSPROPID_InfoBarHost, out object service)))
+                if (ErrorHandler.Succeeded(m_vsShell.GetProperty((int)__VSSPROPID7.VSSPROPID_MainWindowInfoBarHost, out object service)))
                 {
                     if (service is IVsInfoBarHost host)
                     {

@@ -171,10 +171,10 @@ namespace WelriFen.Extension.Telemetry
         /// </summary>
         public void EndSpan(TelemetrySpan span, TraceSpanStatus status = TraceSpanStatus.OK)
         {
-            var spanStatus = Status.Ok;
+            var spanStatus = OpenTelemetry.Trace.Status.Ok;
             if (status == TraceSpanStatus.ERROR)
             {
-                spanStatus = Status.Error;
+                spanStatus = OpenTelemetry.Trace.Status.Error;
             }
 
             span?.SetStatus(spanStatus);

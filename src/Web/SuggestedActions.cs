@@ -165,4 +165,49 @@ namespace WelriFen.Extension.Web
             return "补全注释";
         }
     }
+
+    class TestAction : BaseSuggestedAction
+    {
+        public TestAction(ICopilotChatManager copilotChatManager) : base(copilotChatManager) { }
+
+        public override ChatWithAction GetChatAction()
+        {
+            return new ChatWithAction { Prompt = "@workspace /tests", Type = "explainCode", Source = "menu-shortcut" };
+        }
+
+        public override string GetTitle()
+        {
+            return "生成测试";
+        }
+    }
+
+    class FixAction : BaseSuggestedAction
+    {
+        public FixAction(ICopilotChatManager copilotChatManager) : base(copilotChatManager) { }
+
+        public override ChatWithAction GetChatAction()
+        {
+            return new ChatWithAction { Prompt = "@workspace /fix", Type = "spotBug", Source = "menu-shortcut" };
+        }
+
+        public override string GetTitle()
+        {
+            return "修复代码";
+        }
+    }
+
+    class NameVariableAction : BaseSuggestedAction
+    {
+        public NameVariableAction(ICopilotChatManager copilotChatManager) : base(copilotChatManager) { }
+
+        public override ChatWithAction GetChatAction()
+        {
+            return new ChatWithAction { Prompt = "@workspace /nameVariable", Type = "nameVariable", Source = "menu-shortcut" };
+        }
+
+        public override string GetTitle()
+        {
+            return "变量命名";
+        }
+    }
 }

@@ -7,6 +7,18 @@ namespace WelriFen.Extension.Contracts.Product
     /// </summary>
     internal class FeatureTogglesConfiguration
     {
+        [JsonProperty("enableCodelensForComments")]
+        public bool? EnableCodelensForComments { get; set; }
+
+        [JsonProperty("localDiffHistoryEnabled")]
+        public bool? LocalDiffHistoryEnabled { get; set; }
+
+        [JsonProperty("chatModelSelectionEnabled")]
+        public bool? ChatModelSelectionEnabled { get; set; }
+
+        [JsonProperty("chatDeepseekV3Enabled")]
+        public bool? ChatDeepseekV3Enabled { get; set; }
+
         /// <summary>
         /// 替代消息
         /// </summary>

@@ -145,9 +145,9 @@ namespace WelriFen.Extension.Views.TextView
         /// Raises change events for every bound property, including HasUpdates, which this handler
         /// never changes.
         /// </summary>
-        private void OnStatusChange(object sender, StatusManager.STATUS status)
+        private void OnStatusChange(object sender, WelriFen.Extension.Status.StatusManager.STATUS status)
         {
-            IsLoading = status == StatusManager.STATUS.LOADING;
+            IsLoading = status == WelriFen.Extension.Status.StatusManager.STATUS.LOADING;
             IsNotLoading = !IsLoading;
 
             RefreshStatusIcon(status);
@@ -165,11 +165,11 @@ namespace WelriFen.Extension.Views.TextView
         /// </summary>
         private void RefreshStatusIcon(StatusManager.STATUS status)
         {
-            if (status == StatusManager.STATUS.ERROR)
+            if (status == WelriFen.Extension.Status.StatusManager.STATUS.ERROR)
             {
                 CurrentIconPath = COPILOT_ICON_ERROR;
             }
-            else if (status == StatusManager.STATUS.NOT_SIGNIN)
+            else if (status == WelriFen.Extension.Status.StatusManager.STATUS.NOT_SIGNED)
             {
                 CurrentIconPath = COPILOT_ICON_NOT_SIGNIN;
             }

@@ -55,6 +55,12 @@ namespace WelriFen.Extension.Web.Contracts
         {
             [Newtonsoft.Json.JsonProperty("size")]
             public int Size { get; set; }
+
+            /// <summary>
+            /// Filled from the shell's FontInfo record, whose field has this name.
+            /// </summary>
+            [Newtonsoft.Json.JsonProperty("wPointSize")]
+            public int PointSize { get; set; }
         }
     }
 }
