@@ -48,5 +48,14 @@ namespace WelriFen.Extension.Commands
 
             return CommandState.Unavailable;
         }
+
+        /// <summary>
+        /// Ghost text is shown while the view's inline completion instance holds a session; the
+        /// session is cleared on accept and dismiss.
+        /// </summary>
+        private static bool IsGhostTextShown(ITextView view)
+        {
+            return InlineCompletionsInstance.Get(view)?.m_session != null;
+        }
     }
 }

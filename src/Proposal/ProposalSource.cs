@@ -74,12 +74,7 @@ internal class ProposalSource : ProposalSourceBase
         m_requestProposalToken?.Cancel();
         m_requestProposalToken = CancellationTokenSource.CreateLinkedTokenSource(cancel);
 
-        if (scenario == ProposalScenario.PartialCompletion)
-        {
-            return null;
-        }
-
-        if (scenario == ProposalScenario.Accelerator || scenario == ProposalScenario.SuggestNow)
+        if (scenario == ProposalScenario.CompletedProposal)
         {
             return null;
         }
@@ -163,7 +158,7 @@ internal class ProposalSource : ProposalSourceBase
                 proposals.Add(proposal);
             }
 
-            _ = TelemetryHelper.Instance?.EndSpan(span, TraceSpanStatus.OK);
+            TelemetryHelper.Instance?.EndSpan(span, TraceSpanStatus.OK);
 
             // The lazy generator returns the same list already computed, so no further server call
             // is made when the editor asks for more.
@@ -176,7 +171,7 @@ internal class ProposalSource : ProposalSourceBase
                 $"Failed to get proposals: {ExceptionUtilities.GetExceptionMessageSimple(ex)}.[TraceID: {span?.Context.TraceId}]",
                 true, "ProposalSource");
             span.AddEvent(ex.Message);
-            _ = TelemetryHelper.Instance?.EndSpan(span, TraceSpanStatus.ERROR);
+            TelemetryHelper.Instance?.EndSpan(span, TraceSpanStatus.ERROR);
             return null;
         }
         finally

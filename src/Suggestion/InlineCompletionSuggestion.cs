@@ -71,9 +71,9 @@ namespace WelriFen.Extension.Suggestion
         {
             this.CancelTokens();
             this.Instance.InlineCompletionProvider.HandleDidAcceptCompletionItem((InlineCompletionItem)originalProposal, reason, cancel);
-            // QueueCascade asks for a follow-up proposal right after acceptance, at the caret's
-            // new position.
-            if ((originalProposal.Flags & ProposalFlags.QueueCascade) != 0)
+            // QueueProposalRequestOnCommit asks for a follow-up proposal right after acceptance, at
+            // the caret's new position.
+            if ((originalProposal.Flags & ProposalFlags.QueueProposalRequestOnCommit) != 0)
             {
                 CaretPosition caret = this.Instance.View.Caret.Position;
                 this.Instance.EnqueueProposal(caret.VirtualBufferPosition, null, CompletionSeenario.CompletedProposal);

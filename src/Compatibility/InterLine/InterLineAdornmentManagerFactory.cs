@@ -15,6 +15,11 @@ namespace WelriFen.Extension.Compatibility.InterLine
     [TextViewRole("INTERACTIVE")]
     internal sealed class InterLineAdornmentManagerFactory : ILineTransformSourceProvider
     {
+        [Export(typeof(AdornmentLayerDefinition))]
+        [Name(InterLineAdornmentManager.LayerName)]
+        [Order(After = PredefinedAdornmentLayers.Text)]
+        internal AdornmentLayerDefinition InterLineAdornmentLayer = null;
+
         [Import]
         internal IViewTagAggregatorFactoryService TagAggregatorFactoryService { get; set; }
         [Import]

@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.Linq;
 using System.ComponentModel.Composition;
 using WelriFen.Extension.Compatibility.InterLine;
+using InterLineAdornmentTag = WelriFen.Extension.Compatibility.InterLine.InterLineAdornmentTag;
 using Microsoft.VisualStudio.Shell;
 using Microsoft.VisualStudio.Text;
 using Microsoft.VisualStudio.Text.Editor;

@@ -36,5 +36,7 @@ internal enum CompletionSeenario
 
     CompletionAccepted,
 
-    CommentToCode
+    CommentToCode,
+
+    UserDismissed
 }

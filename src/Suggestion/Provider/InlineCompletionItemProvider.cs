@@ -39,7 +39,7 @@ internal class InlineCompletionItemProvider : IInlineCompletionItemProvider
         View = view;
         Document = document;
         Factory = factory;
-        _ = factory.ClientManager.RegisterTextDocument(document);
+        factory.ClientManager.RegisterTextDocument(document);
         // GotAggregateFocus does not fire for a view that already has focus when the provider is
         // created, so the handler is invoked directly.
         if (view.HasAggregateFocus) OnAggregateFocus(this, null);
@@ -75,7 +75,7 @@ internal class InlineCompletionItemProvider : IInlineCompletionItemProvider
         var removeCount = originText.TakeWhile(char.IsWhiteSpace).Count();
         if (caret.VirtualSpaces <= 0) return originText;
 
-        return originText[removeCount..];
+        return originText.Substring(removeCount);
     }
 
     private void OnAggregateFocus(object sender, EventArgs args)
@@ -209,7 +209,7 @@ internal class InlineCompletionItemProvider : IInlineCompletionItemProvider
                 }
 
                 // Filter invalid proposal
-                if (!Proposal.ValidateEdits(edits, insertPoint, completionState)) continue;
+                if (!Microsoft.VisualStudio.Language.Proposals.Proposal.ValidateEdits(edits, insertPoint, completionState)) continue;
 
                 // The extra flag is added only when next-edit suggestions are on.
                 var flags = (ProposalFlags)45

@@ -10,4 +10,8 @@ internal enum TriggerSceneType
     Typing,
 
     Tab,
+
+    NewCode,
+
+    Code,
 }

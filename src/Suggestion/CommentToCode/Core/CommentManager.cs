@@ -19,6 +19,9 @@ using System.Windows.Input;
 using WelriFen.Extension.Suggestion.CommentToCode.Models;
 using System.Windows.Media;
 using WelriFen.Extension.Compatibility.InterLine;
+using InterLineAdornmentTag = WelriFen.Extension.Compatibility.InterLine.InterLineAdornmentTag;
+using InterLineAdornmentFactory = WelriFen.Extension.Compatibility.InterLine.InterLineAdornmentFactory;
+using HorizontalPositioningMode = WelriFen.Extension.Compatibility.InterLine.HorizontalPositioningMode;
 
 namespace WelriFen.Extension.Suggestion.CommentToCode.Core
 {

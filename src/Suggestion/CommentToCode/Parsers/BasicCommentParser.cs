@@ -38,7 +38,7 @@ namespace WelriFen.Extension.Suggestion.CommentToCode.Parsers
             VB.SyntaxKind.ClassBlock,
             VB.SyntaxKind.EnumStatement,
             VB.SyntaxKind.EnumBlock,
-            VB.SyntaxKind.EndBlockStatement,
+            VB.SyntaxKind.EndEnumStatement,
             VB.SyntaxKind.InterfaceStatement,
             VB.SyntaxKind.InterfaceBlock,
             VB.SyntaxKind.StructureStatement,

@@ -13,6 +13,8 @@ namespace System.Runtime.CompilerServices
     [Microsoft.CodeAnalysis.Embedded]
     internal sealed partial class NullableAttribute : Attribute
     {
+        public readonly byte[] NullableFlags;
+
         /// <summary>
         /// One byte describes every type position. The array form gives one flag per position.
         /// </summary>

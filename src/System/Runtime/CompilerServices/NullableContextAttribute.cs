@@ -13,6 +13,8 @@ namespace System.Runtime.CompilerServices
     [Microsoft.CodeAnalysis.Embedded]
     internal sealed partial class NullableContextAttribute : Attribute
     {
+        public readonly byte Flag;
+
         /// <summary>
         /// Sets the default nullability flag for members that carry no NullableAttribute of their
         /// own.
