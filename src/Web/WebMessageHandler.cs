@@ -1,10 +1,13 @@
 using System;
+using System.Collections.Generic;
 using System.Threading.Tasks;
 using Microsoft.VisualStudio.ComponentModelHost;
 using Microsoft.VisualStudio.Editor;
 using Microsoft.VisualStudio.Shell;
 using Newtonsoft.Json.Linq;
 using WelriFen.Extension.Auth;
+using WelriFen.Extension.Auth.TencentCloudAuth;
+using WelriFen.Extension.Auth.TencentCloudAuth.Model;
 using WelriFen.Extension.Conversation;
 using WelriFen.Extension.Languages;
 using WelriFen.Extension.Languages.Contracts.Extend;
@@ -116,6 +119,24 @@ namespace WelriFen.Extension.Web
                 {
                     var log = JsonUtilities.DeserializeObject<LogMessage>(message);
                     await OutputWindow.LogMessageAsync(log?.Payload?.Content ?? "", true, "WebView");
+                }
+                else if (command == "telralio/login-to-enterprise")
+                {
+                    var account = JsonUtilities.DeserializeObject<IDEWebMessage<AccountInfo>>(message)?.Payload;
+                    if (account != null)
+                    {
+                        await TencentCloudAuthManager.Instance.LoginToEnterpriseAsync(account);
+                    }
+                }
+                else if (command == "telralio/switch-login-type")
+                {
+                    var loginType = JsonUtilities.DeserializeObject<IDEWebMessage<Dictionary<string, string>>>(message)?.Payload;
+                    if (loginType != null)
+                    {
+                        loginType.TryGetValue("from", out var from);
+                        loginType.TryGetValue("to", out var to);
+                        await TencentCloudAuthManager.Instance.SwitchLoginTypeAsync(from, to);
+                    }
                 }
                 else if (command == CancelSwitchEnterpriseMessage.CMD)
                 {
