@@ -992,6 +992,9 @@ internal class ConversationManager
             Uri = uri,
             Trace = requestParam?.Trace,
             Msgs = msgs,
+            // The passages the knowledge search found; null when none, so the prompt processor
+            // takes its knowledge path only when there is something to cite.
+            KnowledgeReferences = chatAgentContextRequest?.KnowledgeReferences?.Count > 0 ? chatAgentContextRequest.KnowledgeReferences : null,
         };
     }
 

@@ -305,7 +305,7 @@ namespace WelriFen.Extension.Conversation.Request.RequestProcessor
                             Path = editorFileInfo?.Uri?.ToString() ?? "",
                             Query = editorFileInfo?.Uri?.Query ?? "",
                             Fragment = editorFileInfo?.Uri?.Fragment ?? "",
-                            FsPath = editorFileInfo?.Uri.LocalPath ?? "",
+                            FsPath = editorFileInfo?.Uri?.LocalPath ?? "",
                         },
                         Range = requestRange
                     });

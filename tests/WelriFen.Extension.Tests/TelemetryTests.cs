@@ -1,0 +1,125 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Threading;
+using System.Threading.Tasks;
+using Newtonsoft.Json.Linq;
+using WelriFen.Extension.Auth;
+using WelriFen.Extension.Contracts;
+using WelriFen.Extension.Contracts.Product;
+using WelriFen.Extension.Languages.Contracts.Extend;
+using WelriFen.Extension.ProductConfig;
+using WelriFen.Extension.Telemetry;
+using Xunit;
+
+namespace WelriFen.Extension.Tests
+{
+    public class TelemetryTests
+    {
+        private class SignedOut : IAuthenticationManager
+        {
+            public bool IsAuthenticated => false;
+            public event EventHandler<bool> AuthenticationStatusChange;
+            public event EventHandler<bool> AuthenticationFromLocalCompleted { add { } remove { } }
+            public Task<bool> TryRestoreAuthenticationFromLocalAsync() => throw new NotSupportedException();
+            public Task ShowSignInInfoBarAsync() => throw new NotSupportedException();
+            public Task<bool> ConfirmDeviceAuthAsync(OAuthDeviceTokenParams confirmParams, CancellationToken cancellationToken) => throw new NotSupportedException();
+            public Task<AuthenticationContext> GetCurrentSessionAsync() => throw new NotSupportedException();
+            public void DoLogin() => throw new NotSupportedException();
+            public Task<bool> DoLogoutAsync() => throw new NotSupportedException();
+            public Task<bool> DoAuthTencentCloudAsync(string userId, string userName, string nickName, string enterpriseId, string enterpriseName, string accessToken, string refreshToken, string domain) => throw new NotSupportedException();
+            public Task<string> GetAuthDomainAsync() => throw new NotSupportedException();
+            public bool HasListener => AuthenticationStatusChange != null;
+        }
+
+        private static int FreePort()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            return port;
+        }
+
+        private static Process StartCollector(int port, string dir)
+        {
+            var stubDir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "WebServices");
+            var settings = JObject.Parse(File.ReadAllText(Path.Combine(stubDir, "stub-settings.json")));
+            settings["host"] = "127.0.0.1";
+            settings["webServicesPort"] = port;
+            var settingsPath = Path.Combine(dir, "stub-settings.json");
+            File.WriteAllText(settingsPath, settings.ToString());
+
+            var collector = new Process
+            {
+                StartInfo = new ProcessStartInfo(Path.Combine(stubDir, "WebServices.exe"), $"\"{settingsPath}\"")
+                {
+                    UseShellExecute = false,
+                    RedirectStandardOutput = true,
+                    RedirectStandardError = true,
+                },
+            };
+            var listening = new ManualResetEventSlim();
+            collector.OutputDataReceived += (_, line) =>
+            {
+                if (line.Data?.Contains("listening on") == true) listening.Set();
+            };
+            collector.Start();
+            collector.BeginOutputReadLine();
+            collector.BeginErrorReadLine();
+            Assert.True(listening.Wait(TimeSpan.FromSeconds(30)), "the collector stand-in did not start");
+            return collector;
+        }
+
+        [Fact]
+        public void SpansReachTheCollectorConfiguredForOpenTelemetryTraces()
+        {
+            var port = FreePort();
+            var dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "telemetry-" + Guid.NewGuid().ToString("N"))).FullName;
+            var collector = StartCollector(port, dir);
+            var config = new ProductConfigurationManager();
+            typeof(ProductConfigurationManager).GetField("m_configuration", BindingFlags.NonPublic | BindingFlags.Instance)
+                .SetValue(config, new ProductConfiguration
+                {
+                    Telemetry = new List<TelemetryConfiguration>
+                    {
+                        new TelemetryConfiguration { Type = "report", Url = "http://127.0.0.1:9/v1/traces" },
+                        new TelemetryConfiguration
+                        {
+                            Type = TelemetryType.TraceOpenTelemetry,
+                            Url = $"http://127.0.0.1:{port}/v1/traces",
+                            Attributes = new TelemetryAttributes { ServiceName = "{ideType}-{pluginVersion}", TracerName = "welrifen-tracer" },
+                        },
+                    },
+                });
+            var auth = new SignedOut();
+            var telemetry = TelemetryHelper.Instance;
+            try
+            {
+                telemetry.Init(config, auth);
+                var root = telemetry.StartRootSpan("fetch chat completion");
+                var child = telemetry.StartSpan("request processor", parentSpan: root);
+                telemetry.EndSpan(child);
+                telemetry.EndSpan(root, TraceSpanStatus.ERROR);
+                Assert.NotNull(root);
+                Assert.Equal(root.Context.TraceId, child.Context.TraceId);
+                telemetry.Dispose(); // flushes the exporter
+
+                var summary = JObject.Parse(new WebClient().DownloadString($"http://127.0.0.1:{port}/v1/traces/summary"));
+                Assert.Equal(new[] { "request processor", "fetch chat completion" }, summary["names"].ToObject<string[]>());
+                Assert.False(auth.HasListener);
+            }
+            finally
+            {
+                telemetry.Dispose();
+                collector.Kill();
+                collector.WaitForExit(5000);
+                Directory.Delete(dir, true);
+            }
+        }
+    }
+}
