@@ -1,0 +1,32 @@
+// Stands in for what Visual Studio exports to MEF for extensions: its service provider, its
+// JoinableTaskContext, the language-client host and the text document factory.
+using System.ComponentModel.Composition;
+using Microsoft.VisualStudio.ComponentModelHost;
+using Microsoft.VisualStudio.LanguageServer.Client;
+using Microsoft.VisualStudio.Shell;
+using Microsoft.VisualStudio.Shell.Interop;
+using Microsoft.VisualStudio.Text;
+using Microsoft.VisualStudio.Threading;
+
+namespace Stubs.VisualStudio
+{
+    public class HostExports
+    {
+        private static Instance Current => Instance.Current;
+
+        [Export(typeof(SVsServiceProvider))]
+        public SVsServiceProvider ServiceProvider => Current.Host;
+
+        [Export(typeof(SAsyncServiceProvider))]
+        public IAsyncServiceProvider AsyncServiceProvider => Current.Host;
+
+        [Export]
+        public JoinableTaskContext JoinableTaskContext => Current.MainThread.JoinableTaskContext;
+
+        [Export(typeof(ILanguageClientBroker))]
+        public ILanguageClientBroker Broker => Current.Broker;
+
+        [Export(typeof(ITextDocumentFactoryService))]
+        public ITextDocumentFactoryService TextDocumentFactoryService => Current.TextDocumentFactoryService;
+    }
+}
