@@ -23,6 +23,14 @@ namespace Stubs.VisualStudio
             Thread.Start();
             Send(_ =>
             {
+                // Visual Studio's main thread is a COM thread. Off Windows, COM is the stand-in's native
+                // ole32 beside this assembly (loaded by path, so that Mono finds it by its name later).
+                if (Environment.OSVersion.Platform == PlatformID.Unix)
+                {
+                    var folder = System.IO.Path.GetDirectoryName(new Uri(typeof(MainThread).Assembly.CodeBase).LocalPath);
+                    dlopen(System.IO.Path.Combine(folder, "libole32.so"), 0x102);
+                }
+                CoInitializeEx(IntPtr.Zero, 2);
                 // ThreadHelper keeps the context and the UI thread in private members that Visual
                 // Studio sets at its start.
                 JoinableTaskContext = new JoinableTaskContext(Thread, this);
@@ -30,6 +38,12 @@ namespace Stubs.VisualStudio
                 typeof(ThreadHelper).GetMethod("SetUIThread", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
             }, null);
         }
+
+        [System.Runtime.InteropServices.DllImport("libdl.so.2")]
+        private static extern IntPtr dlopen(string path, int flags);
+
+        [System.Runtime.InteropServices.DllImport("ole32")]
+        private static extern int CoInitializeEx(IntPtr reserved, uint flags);
 
         public override void Post(SendOrPostCallback d, object state) => m_queue.Add((d, state));
 

@@ -32,6 +32,7 @@ namespace Stubs.VisualStudio
                 {
                     a[1] = (int)a[0] == (int)__VSSPROPID7.VSSPROPID_MainWindowInfoBarHost ? infoBarHost
                         : (int)a[0] == (int)__VSSPROPID.VSSPROPID_Zombie ? (object)false
+                        : (int)a[0] == (int)__VSSPROPID6.VSSPROPID_ShutdownStarted ? (object)false
                         : null;
                     return a[1] == null ? VSConstants.E_INVALIDARG : VSConstants.S_OK;
                 },
