@@ -34,6 +34,11 @@ namespace Stubs.VisualStudio
         public int MessageBoxAnswer { get; set; } = 1;
 
         /// <summary>
+        /// The solution the user has open; null while none is.
+        /// </summary>
+        public string SolutionFile { get; set; }
+
+        /// <summary>
         /// The packages loaded, for IVsShell.LoadPackage.
         /// </summary>
         public Dictionary<Guid, IVsPackage> LoadedPackages { get; set; }

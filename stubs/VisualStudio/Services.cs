@@ -87,6 +87,20 @@ namespace Stubs.VisualStudio
                 ["GetReadOnlySettingsStore"] = a => { a[1] = store; return VSConstants.S_OK; },
                 ["GetApplicationDataFolder"] = a => { a[1] = dataFolder; return VSConstants.S_OK; },
             }));
+            host.Add(typeof(SVsSolution), StandIn.Create<IVsSolution>(new Members
+            {
+                ["GetSolutionInfo"] = a =>
+                {
+                    if (host.SolutionFile == null)
+                    {
+                        return VSConstants.E_UNEXPECTED;
+                    }
+                    a[0] = Path.GetDirectoryName(host.SolutionFile);
+                    a[1] = host.SolutionFile;
+                    a[2] = Path.ChangeExtension(host.SolutionFile, ".suo");
+                    return VSConstants.S_OK;
+                },
+            }));
             host.Add(typeof(SVsCredentialStorageService), new CredentialStore(Path.Combine(dataFolder, "credentials.json")));
             host.Add(typeof(EnvDTE._DTE), StandIn.Create<EnvDTE80.DTE2>(new Members
             {
