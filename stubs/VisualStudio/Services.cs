@@ -102,6 +102,7 @@ namespace Stubs.VisualStudio
                 },
             }));
             host.Add(typeof(SVsCredentialStorageService), new CredentialStore(Path.Combine(dataFolder, "credentials.json")));
+            host.Add(typeof(Microsoft.Internal.VisualStudio.Shell.Interop.SVsSettingsPersistenceManager), new SettingsPersistence());
             host.Add(typeof(EnvDTE._DTE), StandIn.Create<EnvDTE80.DTE2>(new Members
             {
                 ["get_Version"] = a => "17.14",

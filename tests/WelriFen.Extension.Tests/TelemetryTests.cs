@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
@@ -36,51 +34,12 @@ namespace WelriFen.Extension.Tests
             public bool HasListener => AuthenticationStatusChange != null;
         }
 
-        private static int FreePort()
-        {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            return port;
-        }
-
-        private static Process StartCollector(int port, string dir)
-        {
-            var stubDir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "WebServices");
-            var settings = JObject.Parse(File.ReadAllText(Path.Combine(stubDir, "stub-settings.json")));
-            settings["host"] = "127.0.0.1";
-            settings["webServicesPort"] = port;
-            var settingsPath = Path.Combine(dir, "stub-settings.json");
-            File.WriteAllText(settingsPath, settings.ToString());
-
-            var collector = new Process
-            {
-                StartInfo = new ProcessStartInfo(Path.Combine(stubDir, "WebServices.exe"), $"\"{settingsPath}\"")
-                {
-                    UseShellExecute = false,
-                    RedirectStandardOutput = true,
-                    RedirectStandardError = true,
-                },
-            };
-            var listening = new ManualResetEventSlim();
-            collector.OutputDataReceived += (_, line) =>
-            {
-                if (line.Data?.Contains("listening on") == true) listening.Set();
-            };
-            collector.Start();
-            collector.BeginOutputReadLine();
-            collector.BeginErrorReadLine();
-            Assert.True(listening.Wait(TimeSpan.FromSeconds(30)), "the collector stand-in did not start");
-            return collector;
-        }
-
         [Fact]
         public void SpansReachTheCollectorConfiguredForOpenTelemetryTraces()
         {
-            var port = FreePort();
+            var port = StandIns.FreePort();
             var dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "telemetry-" + Guid.NewGuid().ToString("N"))).FullName;
-            var collector = StartCollector(port, dir);
+            var collector = StandIns.StartWebServices(StandIns.WriteSettings(dir, port));
             var config = new ProductConfigurationManager();
             typeof(ProductConfigurationManager).GetField("m_configuration", BindingFlags.NonPublic | BindingFlags.Instance)
                 .SetValue(config, new ProductConfiguration
@@ -116,8 +75,7 @@ namespace WelriFen.Extension.Tests
             finally
             {
                 telemetry.Dispose();
-                collector.Kill();
-                collector.WaitForExit(5000);
+                StandIns.Stop(collector);
                 Directory.Delete(dir, true);
             }
         }

@@ -1,0 +1,25 @@
+using System.IO;
+using System.Threading.Tasks;
+using Newtonsoft.Json.Linq;
+using WelriFen.Extension.ProductConfig;
+using Xunit;
+
+namespace WelriFen.Extension.Tests
+{
+    public class HelpAndFeedbackTests
+    {
+        /// <summary>
+        /// Help (id 67) and feedback (id 68) open these links with CommonUtilities.OpenUrl.
+        /// </summary>
+        [Fact]
+        public async Task HelpAndFeedbackLinksComeFromTheLoadedConfiguration()
+        {
+            var config = VisualStudioHost.Get<IProductionConfigurationManager>();
+            await VisualStudioHost.StartLanguageClientAsync();
+            var webServices = $"http://127.0.0.1:{JObject.Parse(File.ReadAllText(VisualStudioHost.StubSettings.Value))["webServicesPort"]}";
+
+            Assert.Equal(webServices + "/help", config.GetLinksConfig().HelpDocument);
+            Assert.Equal(webServices + "/feedback", config.GetLinksConfig().IssueFeedback);
+        }
+    }
+}
