@@ -47,6 +47,7 @@ namespace Stubs.VisualStudio
             host.Add(typeof(SVsUIShell), StandIn.Create<IVsUIShell>(new Members
             {
                 ["ShowMessageBox"] = a => { host.Log($"[message box] {a[2]}: {a[3]}"); a[10] = host.MessageBoxAnswer; return VSConstants.S_OK; },
+                ["GetErrorInfo"] = a => { a[0] = null; return VSConstants.S_OK; },
             }));
             host.Add(typeof(SVsInfoBarUIFactory), StandIn.Create<IVsInfoBarUIFactory>(new Members
             {
@@ -107,6 +108,7 @@ namespace Stubs.VisualStudio
             {
                 ["get_Version"] = a => "17.14",
             }, typeof(EnvDTE._DTE)));
+            host.AddBrowser();
         }
 
         /// <summary>

@@ -15,8 +15,8 @@ namespace WelriFen.Extension.Tests
         public async Task HelpAndFeedbackLinksComeFromTheLoadedConfiguration()
         {
             var config = VisualStudioHost.Get<IProductionConfigurationManager>();
-            await VisualStudioHost.StartLanguageClientAsync();
-            var webServices = $"http://127.0.0.1:{JObject.Parse(File.ReadAllText(VisualStudioHost.StubSettings.Value))["webServicesPort"]}";
+            await RunningClient.StartedAsync();
+            var webServices = RunningClient.BaseUrl;
 
             Assert.Equal(webServices + "/help", config.GetLinksConfig().HelpDocument);
             Assert.Equal(webServices + "/feedback", config.GetLinksConfig().IssueFeedback);

@@ -58,20 +58,20 @@ namespace WelriFen.Extension.Tests
         public async Task TheConfigurationsFeatureTogglesDecideWhetherCodelensForCommentsAndNextEditSuggestionsAreOn()
         {
             var config = VisualStudioHost.Get<IProductionConfigurationManager>();
-            await VisualStudioHost.StartLanguageClientAsync();
+            await RunningClient.StartedAsync();
             var options = Options;
             await options.EnsureInitializedAsync();
-            var original = VisualStudioHost.EditServerSettings(_ => { });
+            var original = RunningClient.EditServerSettings(_ => { });
             try
             {
-                VisualStudioHost.EditServerSettings(s => s["productConfiguration"]["featureToggles"]["localDiffHistoryEnabled"] = true);
+                RunningClient.EditServerSettings(s => s["productConfiguration"]["featureToggles"]["localDiffHistoryEnabled"] = true);
                 await config.LoadProductConfigAsync();
                 await Store.SetValueAsync("WelriFen.Copilot.NextEditSuggestions", 1, isMachineLocal: true);
                 await VisualStudioHost.WaitUntilAsync(() => options.NextEditSuggestions, "next edit suggestions on");
                 // The configuration says nothing of codelens for comments: on, as by default.
                 Assert.True(options.CodelensForComments);
 
-                VisualStudioHost.EditServerSettings(s =>
+                RunningClient.EditServerSettings(s =>
                 {
                     var toggles = (JObject)s["productConfiguration"]["featureToggles"];
                     toggles.Remove("localDiffHistoryEnabled");
@@ -84,7 +84,7 @@ namespace WelriFen.Extension.Tests
             }
             finally
             {
-                VisualStudioHost.EditServerSettings(s => s.Replace(original));
+                RunningClient.EditServerSettings(s => s.Replace(original));
                 await config.LoadProductConfigAsync();
                 options.SetUserValue("NextEditSuggestions", false, false);
             }

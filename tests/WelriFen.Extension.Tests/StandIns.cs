@@ -37,7 +37,7 @@ namespace WelriFen.Extension.Tests
             return path;
         }
 
-        public static Process StartWebServices(string settingsPath)
+        public static Process StartWebServices(string settingsPath, Action<string> onLine = null)
         {
             var stubDir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "WebServices");
             var webServices = new Process
@@ -52,6 +52,7 @@ namespace WelriFen.Extension.Tests
             var listening = new ManualResetEventSlim();
             webServices.OutputDataReceived += (_, line) =>
             {
+                if (line.Data != null) onLine?.Invoke(line.Data);
                 if (line.Data?.Contains("listening on") == true) listening.Set();
             };
             webServices.Start();

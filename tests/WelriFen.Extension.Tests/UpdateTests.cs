@@ -25,13 +25,12 @@ namespace WelriFen.Extension.Tests
             var vs = VisualStudioHost.Instance;
             var status = VisualStudioHost.Get<IStatusManager>();
             var manager = VisualStudioHost.Get<ILanguageClientManager>();
-            await VisualStudioHost.StartLanguageClientAsync();
+            await RunningClient.StartedAsync();
             var installer = Path.Combine(Path.GetTempPath(), CopilotResource.InstallerTempFolder, CopilotResource.InstallerFileName);
             if (File.Exists(installer))
             {
                 File.Delete(installer);
             }
-            var webServices = StandIns.StartWebServices(VisualStudioHost.StubSettings.Value);
             try
             {
                 // The server announces a newer version after initialized and with each check; the
@@ -49,7 +48,6 @@ namespace WelriFen.Extension.Tests
             }
             finally
             {
-                StandIns.Stop(webServices);
                 File.Delete(installer);
             }
         }
@@ -62,7 +60,7 @@ namespace WelriFen.Extension.Tests
             var vs = VisualStudioHost.Instance;
             var manager = VisualStudioHost.Get<ILanguageClientManager>();
             var config = VisualStudioHost.Get<IProductionConfigurationManager>();
-            await VisualStudioHost.StartLanguageClientAsync();
+            await RunningClient.StartedAsync();
             // The command as CommandManager registers it; its click never reads the chat manager,
             // which holds a WebView2 and does not load under Mono.
             var commands = new OleMenuCommandService(vs.Host);
@@ -74,16 +72,16 @@ namespace WelriFen.Extension.Tests
                 vs.MainThread.Send(_ => commands.FindCommand(new CommandID(CommandManager.CommandSet, 65)).Invoke(), null);
                 await VisualStudioHost.WaitUntilAsync(() => VisualStudioHost.Lines.Count(line => line == AlreadyLatest) > shown, what);
             }
-            var original = VisualStudioHost.EditServerSettings(_ => { });
+            var original = RunningClient.EditServerSettings(_ => { });
             try
             {
                 // Disabled: no request goes out (the server would answer that 1.1.0 is newer).
-                VisualStudioHost.EditServerSettings(s => s["productConfiguration"]["productFeatures"]["isDisableUpDate"] = true);
+                RunningClient.EditServerSettings(s => s["productConfiguration"]["productFeatures"]["isDisableUpDate"] = true);
                 await config.LoadProductConfigAsync();
                 Assert.True(config.IsDisableUpDate());
                 await ClickAsync("the message box with updates disabled");
 
-                VisualStudioHost.EditServerSettings(s =>
+                RunningClient.EditServerSettings(s =>
                 {
                     s["productConfiguration"]["productFeatures"]["isDisableUpDate"] = false;
                     s["latestVersion"]["version"] = ThisAssembly.PackageVersion;
@@ -95,7 +93,7 @@ namespace WelriFen.Extension.Tests
             }
             finally
             {
-                VisualStudioHost.EditServerSettings(s => s.Replace(original));
+                RunningClient.EditServerSettings(s => s.Replace(original));
                 await config.LoadProductConfigAsync();
             }
         }
