@@ -264,7 +264,6 @@ namespace WelriFen.Extension.Languages
 
             ThreadHelper.JoinableTaskFactory.RunAsync(async () =>
             {
-                await TaskScheduler.Default;
                 // The document comes from the record captured under the lock, so edits to buffers
                 // that were never registered or were already disposed are not sent.
                 await Client.OnDidChangeTextDocumentAsync(item.Document, args);

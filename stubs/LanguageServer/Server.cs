@@ -170,6 +170,7 @@ internal sealed class Server
                 doc.Text = TextLines.Apply(doc.Text, change);
             doc.Version = (long?)p["textDocument"]?["version"] ?? doc.Version + 1;
         }
+        Rpc.Log("INFO", $"changed {uri} to version {(long?)p["textDocument"]?["version"]}");
     }
 
     private void DidClose(JToken @params)

@@ -1,5 +1,6 @@
 // Stands in for what Visual Studio exports to MEF for extensions: its service provider, its
-// JoinableTaskContext, the language-client host and the text document factory.
+// JoinableTaskContext, the language-client host, the text document factory, the inline-suggestion
+// service and the brace-completion factory.
 using System.ComponentModel.Composition;
 using Microsoft.VisualStudio.ComponentModelHost;
 using Microsoft.VisualStudio.LanguageServer.Client;
@@ -28,5 +29,11 @@ namespace Stubs.VisualStudio
 
         [Export(typeof(ITextDocumentFactoryService))]
         public ITextDocumentFactoryService TextDocumentFactoryService => Current.TextDocumentFactoryService;
+
+        [Export(typeof(Microsoft.VisualStudio.Language.Suggestions.SuggestionServiceBase))]
+        public Microsoft.VisualStudio.Language.Suggestions.SuggestionServiceBase SuggestionService => Current.SuggestionService;
+
+        [Export(typeof(Microsoft.VisualStudio.Text.BraceCompletion.IBraceCompletionManagerFactory))]
+        public Microsoft.VisualStudio.Text.BraceCompletion.IBraceCompletionManagerFactory BraceCompletionManagerFactory => BraceCompletion.Factory;
     }
 }

@@ -1,5 +1,6 @@
 // Stands in for a running Visual Studio: its main thread, its services and its MEF host, set up as
-// Visual Studio sets them up before it loads an extension. The start program and the tests use it.
+// Visual Studio sets them up before it loads an extension, and its editor (Editor.cs, EditorView.cs,
+// Suggestions.cs). The start program and the tests use it.
 using System;
 using System.ComponentModel.Composition;
 using System.IO;
@@ -7,9 +8,7 @@ using System.Linq;
 using Microsoft.VisualStudio.ComponentModelHost;
 using Microsoft.VisualStudio.Shell;
 using Microsoft.VisualStudio.Shell.Interop;
-using Microsoft.VisualStudio.Text;
 using WelriFen.Extension;
-using Members = System.Collections.Generic.Dictionary<string, System.Func<object[], object>>;
 
 namespace Stubs.VisualStudio
 {
@@ -19,7 +18,9 @@ namespace Stubs.VisualStudio
 
         public static Instance Current => s_current;
 
-        public ITextDocumentFactoryService TextDocumentFactoryService { get; }
+        public TextDocumentFactoryService TextDocumentFactoryService { get; } = new TextDocumentFactoryService();
+
+        public SuggestionService SuggestionService { get; } = new SuggestionService();
 
         public MainThread MainThread { get; }
 
@@ -47,13 +48,6 @@ namespace Stubs.VisualStudio
             log("[host] main thread, JoinableTaskContext and services ready");
             MainThread.Send(_ => ServiceProvider.CreateFromSetSite(Host), null);
             s_current = this;
-            TextDocumentFactoryService = StandIn.Create<ITextDocumentFactoryService>(new Members
-            {
-                ["add_TextDocumentCreated"] = a => null,
-                ["remove_TextDocumentCreated"] = a => null,
-                ["add_TextDocumentDisposed"] = a => null,
-                ["remove_TextDocumentDisposed"] = a => null,
-            });
             ComponentModel = new ComponentModel(typeof(CopilotPackage).Assembly, typeof(HostExports));
             Host.Add(typeof(SComponentModel), ComponentModel);
             foreach (var type in ComponentModel.Unloadable.Where(t => !t.IsNested))

@@ -162,6 +162,23 @@ namespace WelriFen.Extension.Tests
             Assert.Null(await Auth.GetCurrentSessionAsync());
         }
 
+        /// <summary>
+        /// The language client started and a user signed in, as the device-code window signs in:
+        /// the confirmation waits in the server while the user approves the code in the browser.
+        /// </summary>
+        public static async Task<LanguageClientManager> SignedInAsync()
+        {
+            await StartedAsync();
+            if (!Auth.IsAuthenticated)
+            {
+                var code = await Manager.OAuthDeviceCodeAsync();
+                var confirming = Task.Run(() => Auth.ConfirmDeviceAuthAsync(new Languages.Contracts.Extend.OAuthDeviceTokenParams { DeviceCode = code.DeviceCode, UserCode = code.UserCode }, CancellationToken.None));
+                ConfirmAs(code.VerificationUri, "u1001");
+                Assert.True(await confirming);
+            }
+            return Manager;
+        }
+
         /// <summary>The last line the stand-in printed that contains this text.</summary>
         public static string LastLine(string containing) => VisualStudioHost.Lines.Reverse().FirstOrDefault(line => line.Contains(containing));
     }

@@ -26,6 +26,11 @@ namespace WelriFen.Extension.Tests
 
         public static T Get<T>() where T : class => Instance.ComponentModel.GetService<T>();
 
+        /// <summary>
+        /// Waits for a line the stand-in printed (the language server's log reaches the output window).
+        /// </summary>
+        public static Task WaitForLineAsync(string text) => WaitUntilAsync(() => Lines.Any(line => line.Contains(text)), $"a line with \"{text}\"");
+
         public static async Task WaitUntilAsync(Func<bool> condition, string what, int seconds = 30)
         {
             for (var waited = 0; waited < seconds * 10; waited++)
