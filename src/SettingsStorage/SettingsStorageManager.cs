@@ -27,6 +27,7 @@ namespace WelriFen.Extension.SettingsStorage
     public class SettingsStorageManager
     {
         private ShellSettingsManager m_settingsManager;
+        private AsyncPackage m_package;
         private ICopilotOutputWindow m_outputWindow;
 
         private static readonly Lazy<SettingsStorageManager> LazyInstance = new Lazy<SettingsStorageManager>(() =>
@@ -48,7 +49,7 @@ namespace WelriFen.Extension.SettingsStorage
 
         public void Init(AsyncPackage package, ICopilotOutputWindow outputWindow)
         {
-            m_settingsManager = new ShellSettingsManager(package);
+            m_package = package;
             m_outputWindow = outputWindow;
         }
 
@@ -158,14 +159,20 @@ namespace WelriFen.Extension.SettingsStorage
             }
         }
 
+        /// <summary>
+        /// Made on first use: the package reaches the settings manager only once Visual Studio has
+        /// sited it, after InitializeAsync.
+        /// </summary>
+        private ShellSettingsManager SettingsManager => m_settingsManager ??= new ShellSettingsManager(m_package);
+
         private WritableSettingsStore GetWritableSettingsStore()
         {
-            return m_settingsManager.GetWritableSettingsStore(SettingsScope.UserSettings);
+            return SettingsManager.GetWritableSettingsStore(SettingsScope.UserSettings);
         }
 
         private SettingsStore GetReadOnlySettingsStore()
         {
-            return m_settingsManager.GetReadOnlySettingsStore(SettingsScope.UserSettings);
+            return SettingsManager.GetReadOnlySettingsStore(SettingsScope.UserSettings);
         }
     }
 }

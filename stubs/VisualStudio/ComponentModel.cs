@@ -116,7 +116,7 @@ namespace Stubs.VisualStudio
             {
                 var implementers = Unloadable.Where(t => Implements(t, typeof(T))).Select(t => t.FullName).ToList();
                 LastFailure = implementers.Count == 0 ? $"{typeof(T).FullName} could not be composed: {ex.GetBaseException().Message.Split('\n')[0]}"
-                    : $"{typeof(T).FullName} is implemented by {string.Join(", ", implementers)}, which holds WPF types and does not load under Mono";
+                    : $"{typeof(T).FullName} is implemented by {string.Join(", ", implementers)}, which holds WPF types and does not load under Mono (asked on {(System.Threading.Thread.CurrentThread.Name is string name ? "the " + name : "a background thread")})";
                 throw;
             }
         }

@@ -61,8 +61,9 @@ namespace Stubs.VisualStudio
         }
 
         /// <summary>
-        /// Loads the package as Visual Studio does: IAsyncLoadablePackageInitialize.Initialize, then
-        /// IVsPackage.SetSite.
+        /// Loads the package as Visual Studio does: IAsyncLoadablePackageInitialize.Initialize from a
+        /// background thread, then, once its task is done, IVsPackage.SetSite on the main thread. The
+        /// framework queues OnAfterPackageLoadedAsync itself when InitializeAsync returns.
         /// </summary>
         public CopilotPackage LoadPackage()
         {
@@ -83,17 +84,17 @@ namespace Stubs.VisualStudio
 
         private void LoadPackage(CopilotPackage package)
         {
-            MainThread.Run(async () =>
+            var initialize = System.Threading.Tasks.Task.Run(() =>
             {
-                Host.Log("[host] IAsyncLoadablePackageInitialize.Initialize");
-                var initialize = ((IAsyncLoadablePackageInitialize)package).Initialize(Host, Host, Host);
-                await ((VsTask)initialize).Task;
-                Host.Log("[host] IVsPackage.SetSite");
+                Host.Log("[host] IAsyncLoadablePackageInitialize.Initialize, from a thread-pool thread");
+                return ((IAsyncLoadablePackageInitialize)package).Initialize(Host, Host, Host);
+            }).GetAwaiter().GetResult();
+            ((VsTask)initialize).Task.GetAwaiter().GetResult();
+            MainThread.Send(_ =>
+            {
+                Host.Log("[host] IVsPackage.SetSite, on the main thread");
                 ((IVsPackage)package).SetSite(Host);
-                Host.Log("[host] OnAfterPackageLoadedAsync");
-                await (System.Threading.Tasks.Task)typeof(AsyncPackage).GetMethod("OnAfterPackageLoadedAsync", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
-                    .Invoke(package, new object[] { package.DisposalToken });
-            });
+            }, null);
         }
     }
 }

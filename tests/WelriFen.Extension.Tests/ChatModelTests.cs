@@ -1,5 +1,9 @@
 using System.Linq;
 using System.Threading.Tasks;
+using Microsoft.VisualStudio.Shell;
+using Microsoft.VisualStudio.Shell.Interop;
+using WelriFen.Extension.Logging;
+using WelriFen.Extension.SettingsStorage;
 using WelriFen.Extension.Web.MessageHandler;
 using Xunit;
 
@@ -23,6 +27,23 @@ namespace WelriFen.Extension.Tests
             Assert.True(models.Single(model => model.Name == "ollama").Configured);
             Assert.DoesNotContain(models, model => model.Name == "deepseek" && model.Configured == true);
             await VisualStudioHost.WaitForLineAsync("chat model ollama (ollama): model id qwen2.5-coder at http://127.0.0.1:11434, api key not set");
+        }
+
+        /// <summary>A package that Visual Studio has not sited yet, as CopilotPackage is during InitializeAsync.</summary>
+        private sealed class UnsitedPackage : AsyncPackage
+        {
+        }
+
+        [Fact]
+        public async Task TheSettingsStoreSetUpBeforeThePackageIsSitedKeepsTheChatModelOnceItIs()
+        {
+            var vs = VisualStudioHost.Instance;
+            var package = new UnsitedPackage();
+            SettingsStorageManager.Instance.Init(package, VisualStudioHost.Get<ICopilotOutputWindow>());
+            vs.MainThread.Send(_ => ((IVsPackage)package).SetSite(vs.Host), null);
+
+            await SettingsStorageManager.Instance.SetStringValueAsync(StorageKeys.ChatModel, "ollama");
+            Assert.Equal("ollama", await SettingsStorageManager.Instance.GetStringValueAsync(StorageKeys.ChatModel));
         }
     }
 }
