@@ -74,11 +74,6 @@ internal class ProposalSource : ProposalSourceBase
         m_requestProposalToken?.Cancel();
         m_requestProposalToken = CancellationTokenSource.CreateLinkedTokenSource(cancel);
 
-        if (scenario == ProposalScenario.CompletedProposal)
-        {
-            return null;
-        }
-
         // When not activated, only scenario value 6 may still go ahead; every other scenario
         // returns no proposals.
         if (!StatusManager.IsActivated() && scenario != (ProposalScenario)6)

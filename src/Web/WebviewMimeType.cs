@@ -4,28 +4,15 @@ using System.IO;
 namespace WelriFen.Extension.Web
 {
     /// <summary>
-    /// The Content-Type of a page resource, by its file extension.
+    /// The Content-Type of a page resource, by its file extension: the file types that
+    /// Resources/webview and Resources/webview-static ship.
     /// </summary>
     internal static class WebviewMimeType
     {
         private static readonly Dictionary<string, string> MimeTypes = new Dictionary<string, string>
         {
             { ".html", "text/html; charset=utf-8" },
-            { ".htm", "text/html; charset=utf-8" },
-            { ".js", "text/javascript; charset=utf-8" },
-            { ".mjs", "text/javascript; charset=utf-8" },
             { ".css", "text/css; charset=utf-8" },
-            { ".json", "application/json; charset=utf-8" },
-            { ".svg", "image/svg+xml" },
-            { ".png", "image/png" },
-            { ".jpg", "image/jpeg" },
-            { ".jpeg", "image/jpeg" },
-            { ".gif", "image/gif" },
-            { ".ico", "image/x-icon" },
-            { ".woff", "font/woff" },
-            { ".woff2", "font/woff2" },
-            { ".ttf", "font/ttf" },
-            { ".wasm", "application/wasm" },
         };
 
         public static string GetMimeType(string path)

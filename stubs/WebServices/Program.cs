@@ -127,7 +127,7 @@ namespace Stubs.WebServices
             string q(string k) => req.QueryString[k];
             switch (path)
             {
-                case "": return Text(200, "text/plain", "Sign-in / download / telemetry stand-in. Endpoints: /auth/device /auth/qrcode /auth/token /auth/pending "
+                case "": return Text(200, "text/plain", "Sign-in / download / telemetry stand-in. Endpoints: /auth/device /auth/qrcode /auth/token "
                     + "/auth/token/refresh /auth/state /accounts /login/enterprise/{id} /login/account /device /download/{file} /v1/traces /v1/traces/summary\n");
                 case "/auth/device": return NewDevice();
                 case "/auth/state": return NewState(q("platform"));
@@ -136,7 +136,6 @@ namespace Stubs.WebServices
                 case "/auth/token/refresh": return RefreshToken(req.Headers["X-Refresh-Token"] ?? q("refreshToken"));
                 case "/accounts": return WithToken(req, rec => Ok(AccountsOf(rec.UserId)));
                 case "/login/account": return WithToken(req, rec => LoginAccount(rec, q("state")));
-                case "/auth/pending": return Pending();
                 case "/device": return DevicePage(q("user_code"), q("state"), q("user"), q("enterprise"));
                 case "/v1/traces":
                     if (m != "POST") break;
@@ -212,13 +211,6 @@ namespace Stubs.WebServices
         }
 
         /// <summary>For tests (a person would see the QR code or the opened browser): unconfirmed, unexpired flows, newest first.</summary>
-        static Reply Pending()
-        {
-            lock (gate)
-                return Ok(new JArray(flows.Values.Where(f => f.Token == null && f.Expires > DateTime.UtcNow).OrderByDescending(f => f.Expires)
-                    .Select(f => new JObject { ["kind"] = f.Kind, ["userCode"] = f.UserCode, ["status"] = f.Status, ["url"] = f.Url })));
-        }
-
         static Flow FindFlow(string idOrUserCode)
         {
             if (string.IsNullOrEmpty(idOrUserCode)) return null;

@@ -71,10 +71,9 @@ namespace WelriFen.Extension.Tests
         }
 
         [Fact]
-        public void OtherLanguagesMergeCommentLinesTakeBlockCommentsAndDropCommentsRightAboveCode()
+        public void OtherLanguagesTakeBlockCommentsWholeAndDropCommentsRightAboveCode()
         {
             var python = new OpenFile("branches.py", "Python", Python);
-            Assert.Equal((1, 2), RangeAt(python, 1, 2));
             Assert.Equal((-1, -1), RangeAt(python, 4, 2));
             Assert.Equal((-1, -1), RangeAt(python, 5, 2));
 

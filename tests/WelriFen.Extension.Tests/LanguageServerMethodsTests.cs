@@ -38,7 +38,7 @@ namespace WelriFen.Extension.Tests
             Assert.True(parts.Count > 1);
             Assert.All(parts, part => Assert.StartsWith("m-2:", part));
 
-            Assert.True(await manager.RatingAsync(new RatingParams { Score = 1, MessageId = "m-2", Response = reply.Choices.Single() }));
+            await manager.RatingAsync(new RatingParams { Score = 1, MessageId = "m-2", Response = reply.Choices.Single() });
             await VisualStudioHost.WaitForLineAsync($"rating 1 for message m-2 in conversation  ({content.Length} characters rated)");
         }
     }

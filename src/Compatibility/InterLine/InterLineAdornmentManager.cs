@@ -10,8 +10,8 @@ using Microsoft.VisualStudio.Text.Tagging;
 namespace WelriFen.Extension.Compatibility.InterLine
 {
     /// <summary>
-    /// One per view. Reserves space above or below each line that carries InterLineAdornmentTags
-    /// and draws the tags' elements in that space.
+    /// One per view. Reserves space above each line that carries InterLineAdornmentTags and draws
+    /// the tags' elements in that space, placed relative to the text (what CommentManager asks for).
     /// </summary>
     internal sealed class InterLineAdornmentManager : ILineTransformSource
     {
@@ -41,21 +41,7 @@ namespace WelriFen.Extension.Compatibility.InterLine
 
         public LineTransform GetLineTransform(ITextViewLine line, double yPosition, ViewRelativePosition placement)
         {
-            double top = 0.0;
-            double bottom = 0.0;
-            foreach (var tag in GetTags(line).Select(t => t.Tag))
-            {
-                if (tag.IsAboveText)
-                {
-                    top += tag.Height;
-                }
-                else
-                {
-                    bottom += tag.Height;
-                }
-            }
-
-            return new LineTransform(top, bottom, 1.0);
+            return new LineTransform(GetTags(line).Sum(t => t.Tag.Height), 0.0, 1.0);
         }
 
         /// <summary>
@@ -96,7 +82,6 @@ namespace WelriFen.Extension.Compatibility.InterLine
             foreach (var line in e.NewOrReformattedLines)
             {
                 var above = line.TextTop;
-                var below = line.TextBottom;
                 foreach (var (tag, start) in GetTags(line))
                 {
                     UIElement element = Factory.GuardedOperations.CallExtensionPoint(() => tag.AdornmentFactory?.Invoke(tag, View, start), null);
@@ -105,34 +90,9 @@ namespace WelriFen.Extension.Compatibility.InterLine
                         continue;
                     }
 
-                    double top;
-                    if (tag.IsAboveText)
-                    {
-                        above -= tag.Height;
-                        top = above;
-                    }
-                    else
-                    {
-                        top = below;
-                        below += tag.Height;
-                    }
-
-                    double left;
-                    switch (tag.HorizontalPositioningMode)
-                    {
-                        case HorizontalPositioningMode.ViewRelative:
-                            left = View.ViewportLeft + tag.HorizontalOffset;
-                            break;
-                        case HorizontalPositioningMode.Absolute:
-                            left = tag.HorizontalOffset;
-                            break;
-                        default:
-                            left = line.GetCharacterBounds(start).Left + tag.HorizontalOffset;
-                            break;
-                    }
-
-                    Canvas.SetLeft(element, left);
-                    Canvas.SetTop(element, top);
+                    above -= tag.Height;
+                    Canvas.SetLeft(element, line.GetCharacterBounds(start).Left + tag.HorizontalOffset);
+                    Canvas.SetTop(element, above);
                     Layer.AddAdornment(AdornmentPositioningBehavior.TextRelative, line.Extent, tag, element, tag.RemovalCallback);
                 }
             }
