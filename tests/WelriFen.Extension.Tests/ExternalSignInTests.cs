@@ -54,6 +54,16 @@ namespace WelriFen.Extension.Tests
         private static string LoginToEnterprise(AccountInfo account) =>
             JsonConvert.SerializeObject(new { command = "telralio/login-to-enterprise", payload = account });
 
+        /// <summary>The login page's QR sign-in, confirmed as u1002, up to the token that the polling gets.</summary>
+        private static async Task<TokenInfo> ScannedAsync(WeChatService service)
+        {
+            var device = await Field<AuthHandler>(service, "AuthHandler").GetAuthDeviceAsync(new Dictionary<string, string>());
+            service.CheckLoginStatus(device.DeviceCode, null);
+            RunningClient.ConfirmAs(device.VerificationUriComplete, "u1002");
+            await VisualStudioHost.WaitUntilAsync(() => Field<TokenInfo>(service, "m_authToken") != null, "the token by polling");
+            return Field<TokenInfo>(service, "m_authToken");
+        }
+
         [Fact]
         public async Task ExternalLinkV2SignsInByBrowserAndPollingSwitchesEnterpriseAndIsRestoredAndRefreshed()
         {
@@ -86,6 +96,7 @@ namespace WelriFen.Extension.Tests
                 Assert.Equal(new[] { "e2002", "e2003" }, accounts.Select(a => a.EnterpriseId));
                 await PageMessages().HandleWebMessageAsync(LoginToEnterprise(accounts.Single(a => a.EnterpriseId == "e2003")));
                 Assert.Equal("Initech", ThisAssembly.Authentication.EnterpriseName);
+                Assert.Equal("e2003", TencentCloudAuthManager.Instance.GetEnterpriseId());
                 var beforeRestart = (await auth.GetCurrentSessionAsync()).GetRefreshTokenString();
                 Assert.Equal(ThisAssembly.Authentication.RefreshToken, beforeRestart);
 
@@ -156,5 +167,49 @@ namespace WelriFen.Extension.Tests
                 await RunningClient.RestartWithAuthTypeAsync("telralio");
             }
         }
+
+        [Fact]
+        public async Task MultipleSwitchOfARestoredUserSearchesTheKnowledgeBaseOfTheNewEnterpriseAndKeepsItOnRefresh()
+        {
+            await RunningClient.EnsureStartedAsync();
+            await RunningClient.SignedOutAsync();
+            await RunningClient.RestartWithAuthTypeAsync("multiple");
+            try
+            {
+                var auth = RunningClient.Auth;
+                var service = Field<WeChatService>(TencentCloudAuthManager.Instance, "m_authService");
+                var accounts = await service.GetAccountListAsync((await ScannedAsync(service)).AccessToken, null);
+                await PageMessages().HandleWebMessageAsync(LoginToEnterprise(accounts.Single(a => a.EnterpriseId == "e2002")));
+                var beforeRestart = (await auth.GetCurrentSessionAsync()).GetRefreshTokenString();
+
+                // Restored at the next start, by a new service, as Globex Labs, the account marked last used, and
+                // refreshed at once.
+                await RunningClient.RestartServerAsync();
+                service = Field<WeChatService>(TencentCloudAuthManager.Instance, "m_authService");
+                Assert.Equal("e2002", ThisAssembly.Authentication.EnterpriseId);
+                await VisualStudioHost.WaitUntilAsync(() => ThisAssembly.Authentication.RefreshToken != beforeRestart
+                    && StoredRefreshToken() == ThisAssembly.Authentication.RefreshToken, "the token refresh");
+
+                // SwitchUserCommand shows the login page (the chat manager's part); the page lists the accounts and
+                // posts the other enterprise.
+                accounts = await TencentCloudAuthManager.Instance.GetAccountListAsync();
+                await PageMessages().HandleWebMessageAsync(LoginToEnterprise(accounts.Single(a => a.EnterpriseId == "e2003")));
+                Assert.Equal("e2003", ThisAssembly.Authentication.EnterpriseId);
+
+                // ConversationManager sends this id with the knowledge-base search; the refresh that the timer runs
+                // keeps the session in the chosen enterprise.
+                Assert.Equal("e2003", TencentCloudAuthManager.Instance.GetEnterpriseId());
+                await service.RefreshTokenAsync(null);
+                Assert.Equal("e2003", ThisAssembly.Authentication.EnterpriseId);
+                Assert.Equal("Initech", ThisAssembly.Authentication.EnterpriseName);
+            }
+            finally
+            {
+                TencentCloudAuthManager.Instance.Cancel();
+                await RunningClient.SignedOutAsync();
+                await RunningClient.RestartWithAuthTypeAsync("telralio");
+            }
+        }
+
     }
 }

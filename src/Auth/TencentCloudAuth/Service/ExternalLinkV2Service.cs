@@ -346,6 +346,7 @@ namespace WelriFen.Extension.Auth.TencentCloudAuth.Service
                 string name = string.IsNullOrWhiteSpace(account.EnterpriseUserName) ? (string.IsNullOrWhiteSpace(account.Nickname) ? "" : account.Nickname) : account.EnterpriseUserName;
                 if (await AuthManager.DoAuthTencentCloudAsync(account.Uid, name, name, account.EnterpriseId, account.EnterpriseName, tokenInfo.AccessToken, tokenInfo.RefreshToken, tokenInfo.Domain))
                 {
+                    m_currentAccount = account;
                     await CopilotChatManager.SendMessageToWebAsync(new LoginUpdateStatusMessage() { Payload = new() { Status = "successful" } }, true, true);
                     CopilotChatManager.Navigate();
                 }

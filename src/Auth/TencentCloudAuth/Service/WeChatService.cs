@@ -428,6 +428,7 @@ namespace WelriFen.Extension.Auth.TencentCloudAuth.Service
                     tokenInfo.RefreshToken,
                     tokenInfo.Domain))
                 {
+                    m_currentAccount = account;
                     await CopilotChatManager.SendMessageToWebAsync(new LoginUpdateStatusMessage()
                     {
                         Payload = new LoginUpdateStatusMessage.LoginUpdateStatusParams()
@@ -519,7 +520,7 @@ namespace WelriFen.Extension.Auth.TencentCloudAuth.Service
 
         /// <summary>
         /// Does nothing unless there is a stored session with a refresh token and a current
-        /// account, which only DoAuthFromLocalAsync sets.
+        /// account, which DoAuthFromLocalAsync and LoginToEnterpriseAsync set.
         /// </summary>
         public async Task RefreshTokenAsync(TelemetrySpan traceSpan)
         {
