@@ -211,5 +211,37 @@ namespace WelriFen.Extension.Tests
             }
         }
 
+        [Fact]
+        public async Task MultipleChoiceWithAnExpiredTokenRefreshesItAndSignsInToTheEnterprise()
+        {
+            await RunningClient.EnsureStartedAsync();
+            await RunningClient.SignedOutAsync();
+            await RunningClient.RestartWithAuthTypeAsync("multiple");
+            // The token that the polling gets has expired by the time the user picks an enterprise; the refresh
+            // issues one for the usual hour.
+            RunningClient.EditSettings(s => s["webServices"]["tokenExpiresIn"] = -1);
+            try
+            {
+                var auth = RunningClient.Auth;
+                await ScannedAsync(Field<WeChatService>(TencentCloudAuthManager.Instance, "m_authService"));
+                RunningClient.EditSettings(s => s["webServices"]["tokenExpiresIn"] = 3600);
+                var requests = RunningClient.WebServicesLines.Count;
+
+                // The account the page listed while the token was good.
+                var initech = new AccountInfo { Uid = "u1002", EnterpriseId = "e2003", EnterpriseName = "Initech", EnterpriseUserName = "Bob Li" };
+                await PageMessages().HandleWebMessageAsync(LoginToEnterprise(initech));
+
+                Assert.True(auth.IsAuthenticated);
+                Assert.Equal("e2003", ThisAssembly.Authentication.EnterpriseId);
+                Assert.Contains("POST /auth/token/refresh", ExtensionRequestsSince(requests));
+            }
+            finally
+            {
+                RunningClient.EditSettings(s => s["webServices"]["tokenExpiresIn"] = 3600);
+                TencentCloudAuthManager.Instance.Cancel();
+                await RunningClient.SignedOutAsync();
+                await RunningClient.RestartWithAuthTypeAsync("telralio");
+            }
+        }
     }
 }

@@ -167,6 +167,7 @@ namespace WelriFen.Extension.Auth.TencentCloudAuth
                 throw new Exception("LoginToEnterpriseAsync response error, url: " + url + ", response: " + JsonUtilities.SerializeObject(response));
 
             }
+            catch (CustomHttpException) { throw; }
             catch (Exception ex) { throw new Exception("LoginToEnterpriseAsync error: " + ex.Message); }
         }
 
