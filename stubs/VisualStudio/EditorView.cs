@@ -217,6 +217,7 @@ namespace Stubs.VisualStudio
     {
         public TextView(ITextDocument document, params string[] roles)
         {
+            Document = document;
             Wpf = StandIn.Create<IWpfTextView>(Forward(this), typeof(ITextView));
             TextBuffer = document.TextBuffer;
             TextDataModel = new TextDataModel(TextBuffer);
@@ -230,6 +231,13 @@ namespace Stubs.VisualStudio
         /// The view as the editor parts take it.
         /// </summary>
         public IWpfTextView Wpf { get; }
+
+        public ITextDocument Document { get; }
+
+        /// <summary>
+        /// The view that got the focus last and is still open: the active document's (Dte.cs).
+        /// </summary>
+        public static TextView Focused { get; private set; }
 
         /// <summary>
         /// ITextView's members (with those of the interfaces it extends), answered by the view; the
@@ -290,12 +298,14 @@ namespace Stubs.VisualStudio
         public void Focus()
         {
             HasAggregateFocus = true;
+            Focused = this;
             GotAggregateFocus?.Invoke(this, EventArgs.Empty);
         }
 
         public void Close()
         {
             IsClosed = true;
+            Focused = Focused == this ? null : Focused;
             Closed?.Invoke(this, EventArgs.Empty);
         }
 

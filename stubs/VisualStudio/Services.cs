@@ -107,7 +107,9 @@ namespace Stubs.VisualStudio
             host.Add(typeof(EnvDTE._DTE), StandIn.Create<EnvDTE80.DTE2>(new Members
             {
                 ["get_Version"] = a => "17.14",
-            }, typeof(EnvDTE._DTE)));
+                ["get_LocaleID"] = a => 1033,
+                ["get_ActiveDocument"] = a => Dte.ActiveDocument(),
+            }, typeof(EnvDTE._DTE), typeof(EnvDTE.DTE)));
             host.AddBrowser();
         }
 
