@@ -112,7 +112,7 @@ namespace WelriFen.Extension.ProductConfig
             "comments",
             "explain",
             "fix",
-            "nameVariable",
+            "name-var",
             "tests"
         };
 

@@ -202,7 +202,7 @@ namespace WelriFen.Extension.Web
 
         public override ChatWithAction GetChatAction()
         {
-            return new ChatWithAction { Prompt = "@workspace /nameVariable", Type = "nameVariable", Source = "menu-shortcut" };
+            return new ChatWithAction { Prompt = "@workspace /name-var", Type = "name-var", Source = "menu-shortcut" };
         }
 
         public override string GetTitle()
