@@ -115,6 +115,9 @@ internal sealed class Assist
             return none;
         var position = new { line = lineNo, character = caret };
         var filePath = Uri.TryCreate(uri, UriKind.Absolute, out var parsed) && parsed.IsFile ? parsed.LocalPath : uri;
+        // An answer for typed text named in completionDelayMs is sent that many milliseconds after it is made,
+        // even when cancelled meanwhile (an answer already on its way): answers can come back out of order.
+        Thread.Sleep((int?)Settings.Section["completionDelayMs"]?[typed] ?? 0);
         return new
         {
             prompt = typed,
