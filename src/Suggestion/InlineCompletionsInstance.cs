@@ -171,6 +171,8 @@ namespace WelriFen.Extension.Suggestion
             // Throws OperationCanceledException if a newer request has already cancelled this one.
             await this.Factory.JoinableTaskFactory.SwitchToMainThreadAsync(cancellationToken);
             IReadOnlyList<InlineCompletionItem> generateResult = await this.InlineCompletionProvider.ProvideInlineCompletionItemsAsync(caret, completionState, scenario, triggerCharacter, cancellationToken);
+            // An answer that comes after a newer request cancelled this one is for older text: it is not shown.
+            cancellationToken.ThrowIfCancellationRequested();
 
             // Read after the await: an accept or dismiss during generation has already cleared it.
             SuggestionSessionBase session = this.m_session;

@@ -7,6 +7,7 @@ using Microsoft.VisualStudio.Language.Suggestions;
 using Microsoft.VisualStudio.Text;
 using Microsoft.VisualStudio.Text.Editor;
 using Microsoft.VisualStudio.Text.Editor.Commanding.Commands;
+using Newtonsoft.Json.Linq;
 using Stubs.VisualStudio;
 using WelriFen.Extension.Languages;
 using WelriFen.Extension.Logging;
@@ -49,6 +50,12 @@ namespace WelriFen.Extension.Tests
         /// </summary>
         public void Type(string text) => VisualStudioHost.Instance.MainThread.Send(_ =>
             View.TextBuffer.Insert(View.Caret.Position.BufferPosition, text), null);
+
+        /// <summary>
+        /// A character typed through InlineTypeCharHandler, as the editor's typing command runs it.
+        /// </summary>
+        public void TypeChar(char c) => VisualStudioHost.Instance.MainThread.Send(_ =>
+            new InlineTypeCharHandler().ExecuteCommand(new TypeCharCommandArgs(View.Wpf, View.TextBuffer, c), () => Type(c.ToString()), null), null);
 
         /// <summary>
         /// A new line under "var total = x + x;", typed up to "var t".
@@ -100,7 +107,7 @@ namespace WelriFen.Extension.Tests
             // The editor types the character (the handler's next step), then InlineTypeCharHandler asks
             // for a proposal at the caret.
             file.StartSecondTotal();
-            VS.MainThread.Send(_ => new InlineTypeCharHandler().ExecuteCommand(new TypeCharCommandArgs(file.View.Wpf, file.View.TextBuffer, 'o'), () => file.Type("o"), null), null);
+            file.TypeChar('o');
             var manager = VS.SuggestionService.ManagerOf(file.View.Wpf);
             await VisualStudioHost.WaitUntilAsync(() => manager.Session != null, "the suggestion's display");
 
@@ -109,6 +116,41 @@ namespace WelriFen.Extension.Tests
             Assert.Equal(file.View.Caret.Position.BufferPosition.Position, item.Edits.Single().Span.Start.Position);
             Assert.Contains(VisualStudioHost.Lines, line => line.Contains($"completion at 5:14 in {file.Uri} (auto): continued from line 4"));
             Assert.Contains(VisualStudioHost.Lines, line => line.Contains($"changed {file.Uri} to version 2"));
+        }
+
+        /// <summary>
+        /// Only the suggestion handed to the manager is seen: showing a proposal in a session passes
+        /// through PredictionButtonMargin, which holds a WPF control. So the newer text here gets no
+        /// suggestion, and the late answer for the older text would start a session of its own.
+        /// </summary>
+        [Fact]
+        public async Task AnAnswerThatArrivesAfterANewerRequestIsNotShown()
+        {
+            await RunningClient.SignedInAsync();
+            var file = new OpenFile("Late.cs");
+            var listener = Listener();
+            VS.MainThread.Send(_ => InlineCompletionsInstance.Create(file.View.Wpf, file.Document, listener), null);
+            await VisualStudioHost.WaitForLineAsync($"opened {file.Uri} (CSharp, version 0, 9 lines)");
+            await VisualStudioHost.WaitUntilAsync(() => VS.SuggestionService.ManagerOf(file.View.Wpf) != null, "the provider's registration");
+
+            // The answer for "var t" comes back after the one for "var tx", typed before it came.
+            var original = RunningClient.EditServerSettings(s => s["completionDelayMs"] = new JObject { ["var t"] = 1500 });
+            try
+            {
+                file.MoveCaret(4, "        var total = x + x;".Length);
+                file.Type("\r\n        var ");
+                file.TypeChar('t');
+                await VisualStudioHost.WaitForLineAsync($"completion at 5:13 in {file.Uri} (auto): continued from line 4");
+                file.TypeChar('x');
+                // The listener's Dispose waits for both generations to end.
+                VS.MainThread.Send(_ => listener.Dispose(), null);
+            }
+            finally
+            {
+                RunningClient.EditServerSettings(s => s.Replace(original));
+            }
+
+            Assert.Null(VS.SuggestionService.ManagerOf(file.View.Wpf).Session);
         }
 
         [Fact]
