@@ -57,6 +57,14 @@ namespace WelriFen.Extension.Tests
         }
 
         [Fact]
+        public void VisualBasicTakesTheWholeRunOfCommentLinesAboveTheCaret()
+        {
+            Assert.IsType<BasicCommentParser>(ParserFor("Basic"));
+            var file = new OpenFile("Comments.vb", "Basic", "Module Demo\r\n    ' adds two numbers\r\n    ' and returns the sum\r\n\r\nEnd Module\r\n");
+            Assert.Equal((1, 2), RangeAt(file, 2));
+        }
+
+        [Fact]
         public void CSharpTakesABlockCommentWholeAndNothingWithoutACommentBeforeABlankLineOrWithASelection()
         {
             var file = new OpenFile("Branches.cs", "CSharp", CSharp);

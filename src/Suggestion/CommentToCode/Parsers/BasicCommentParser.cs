@@ -78,9 +78,8 @@ namespace WelriFen.Extension.Suggestion.CommentToCode.Parsers
         }
 
         /// <summary>
-        /// Returns the span of the topmost comment in the unbroken run of single-line comments on
-        /// the lines directly above the trivia. Only that comment's span is returned, not the whole
-        /// run.
+        /// Returns the span from the topmost comment in the unbroken run of single-line comments on
+        /// the lines directly above the trivia to the trivia's end: the whole run.
         /// </summary>
         protected override TextSpan GetMultiCommentTextSpan(SyntaxTrivia trivia, IEnumerable<SyntaxTrivia> trivias, TextLineCollection textLines)
         {
@@ -105,7 +104,7 @@ namespace WelriFen.Extension.Suggestion.CommentToCode.Parsers
                     }
                 }
             }
-            return s.FullSpan;
+            return TextSpan.FromBounds(s.FullSpan.Start, trivia.FullSpan.End);
         }
     }
 }
