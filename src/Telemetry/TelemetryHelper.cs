@@ -52,6 +52,9 @@ namespace WelriFen.Extension.Telemetry
 
         public void Init(IProductionConfigurationManager productConfigManager, IAuthenticationManager authenticationManager)
         {
+            // A second Init (the language server restarted) replaces the first: its provider ends and its
+            // subscription goes.
+            Dispose();
             m_productConfigManager = productConfigManager;
             m_authenticationManager = authenticationManager;
             // Subscribe before building so an authentication change during setup still rebuilds

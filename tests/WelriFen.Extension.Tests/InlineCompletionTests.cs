@@ -88,7 +88,7 @@ namespace WelriFen.Extension.Tests
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         private static void SetAutoCodeCompletion(bool? value) => CopilotOptions.Instance.SetUserValue("AutoCodeCompletion", value.HasValue, value ?? false);
 
-        private static ProposalSource Source(OpenFile file)
+        internal static ProposalSource Source(OpenFile file)
         {
             var provider = VS.ComponentModel.GetExtensions<ProposalSourceProviderBase>().OfType<ProposalSourceProvider>().Single();
             return (ProposalSource)VS.MainThread.Run(() => provider.GetProposalSourceAsync(file.View.Wpf, CancellationToken.None));

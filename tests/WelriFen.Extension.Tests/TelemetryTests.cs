@@ -1,10 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
+using Microsoft.VisualStudio.Language.Proposals;
 using Newtonsoft.Json.Linq;
 using WelriFen.Extension.Auth;
 using WelriFen.Extension.Contracts;
@@ -75,6 +77,40 @@ namespace WelriFen.Extension.Tests
             finally
             {
                 telemetry.Dispose();
+                StandIns.Stop(collector);
+                Directory.Delete(dir, true);
+            }
+        }
+
+        [Fact]
+        public async Task AfterARestartOfTheServerEachSpanReachesTheCollectorOnce()
+        {
+            await RunningClient.SignedInAsync();
+            // A collector of its own: what earlier tests left behind sends to the shared one.
+            var port = StandIns.FreePort();
+            var dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "telemetry-" + Guid.NewGuid().ToString("N"))).FullName;
+            var collector = StandIns.StartWebServices(StandIns.WriteSettings(dir, port));
+            var before = RunningClient.EditServerSettings(s => s["productConfiguration"]["telemetry"][0]["url"] = $"http://127.0.0.1:{port}/v1/traces");
+            try
+            {
+                await RunningClient.RestartServerAsync();
+                await RunningClient.RestartServerAsync();
+                var file = new OpenFile("Telemetry.cs");
+                var source = InlineCompletionTests.Source(file);
+                file.StartSecondTotal();
+                file.Type("o");
+                var caret = file.View.Caret.Position.VirtualBufferPosition;
+                Assert.NotNull(VisualStudioHost.Instance.MainThread.Run(() => source.RequestProposalsAsync(caret, null, ProposalScenario.TypeChar, 'o', CancellationToken.None)));
+
+                string[] Names() => JObject.Parse(new WebClient().DownloadString($"http://127.0.0.1:{port}/v1/traces/summary"))["names"].ToObject<string[]>();
+                await VisualStudioHost.WaitUntilAsync(() => Names().Contains("stream completion"), "the span's export");
+                await Task.Delay(6000); // every tracer provider's exporter sends within 5 s
+                Assert.Equal(new[] { "stream completion" }, Names());
+            }
+            finally
+            {
+                RunningClient.EditServerSettings(s => s["productConfiguration"]["telemetry"] = before["productConfiguration"]["telemetry"]);
+                await RunningClient.RestartServerAsync();
                 StandIns.Stop(collector);
                 Directory.Delete(dir, true);
             }
