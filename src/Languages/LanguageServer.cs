@@ -55,6 +55,8 @@ namespace WelriFen.Extension.Languages
             this.m_connection = new Connection(process.StandardOutput.BaseStream, process.StandardInput.BaseStream);
             this.StatusManager = statusManager;
             OutputWindow = outputWindow;
+            // OnStdErr writes to the output window, so the error lines are read only once it is set.
+            process.BeginErrorReadLine();
         }
 
         public static LanguageServer TryCreate(LanguageClient client, IStatusManager statusManager, ICopilotOutputWindow outputWindow)

@@ -51,21 +51,12 @@ internal sealed class RpcConnection
     private readonly Dictionary<string, Func<JToken, CancellationToken, Task<object>>> m_requests = new Dictionary<string, Func<JToken, CancellationToken, Task<object>>>();
     private readonly Dictionary<string, Action<JToken>> m_notifications = new Dictionary<string, Action<JToken>>();
     private readonly ConcurrentDictionary<string, CancellationTokenSource> m_pending = new ConcurrentDictionary<string, CancellationTokenSource>();
-    // The extension never reads this process's stderr (it handles ErrorDataReceived but never calls
-    // BeginErrorReadLine), so a full pipe must not stall the server: lines go through a bounded queue that
-    // a background thread writes out, and are dropped when it is full.
-    private readonly BlockingCollection<string> m_stderr = new BlockingCollection<string>(1000);
     private int? m_exitCode;
 
     public RpcConnection(Stream input, Stream output)
     {
         m_input = new BufferedStream(input);
         m_output = output;
-        new Thread(() =>
-        {
-            foreach (var line in m_stderr.GetConsumingEnumerable())
-                try { Console.Error.WriteLine(line); } catch (IOException) { }
-        }) { IsBackground = true }.Start();
     }
 
     // Until initialize sets this, other requests are refused and notifications dropped.
@@ -85,7 +76,7 @@ internal sealed class RpcConnection
     public void Log(string level, string message)
     {
         var line = $"[{level}] {message}";
-        m_stderr.TryAdd($"{DateTime.Now:HH:mm:ss.fff} {line}");
+        Console.Error.WriteLine($"{DateTime.Now:HH:mm:ss.fff} {line}");
         if (Ready)
             Notify("telralio/server-log", new JArray(line));
     }
@@ -113,8 +104,6 @@ internal sealed class RpcConnection
             if (message != null)
                 Dispatch((string)message["method"], message["id"], message["params"]);
         }
-        m_stderr.CompleteAdding();
-        Thread.Sleep(100);
         return m_exitCode ?? 0;
     }
 

@@ -24,5 +24,14 @@ namespace WelriFen.Extension.Tests
             Assert.Equal(restarts + 1, VisualStudioHost.Lines.Count(line => line.Contains("Restarting language server...")));
             Assert.Equal("telralio", config.GetAuthType());
         }
+
+        [Fact]
+        public async Task TheServersErrorOutputReachesTheOutputWindow()
+        {
+            await RunningClient.StartedAsync();
+            // The stand-in logs its start to stderr alone (before initialize, nothing goes through server-log).
+            await VisualStudioHost.WaitUntilAsync(() => VisualStudioHost.Lines.Any(line => line.Contains("[LanguageServer] ")
+                && line.Contains("[INFO] language server stand-in started, pid")), "the server's stderr line");
+        }
     }
 }
