@@ -29,7 +29,7 @@ class CheckBoxControl : SettingControl
     {
         this.BoolSetting = setting;
         // Starts from the setting's current flag, not from the defaults.
-        this.hasUserValue = setting.HasUserValue;
+        this.hasUserValue = CopilotOptions.Instance.GetSetting<bool>(setting.Name).HasUserValue;
         this.CheckBox = new System.Windows.Controls.CheckBox
         {
             Margin = new Thickness(5.0),
