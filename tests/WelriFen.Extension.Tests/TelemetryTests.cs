@@ -93,6 +93,7 @@ namespace WelriFen.Extension.Tests
             var before = RunningClient.EditServerSettings(s => s["productConfiguration"]["telemetry"][0]["url"] = $"http://127.0.0.1:{port}/v1/traces");
             try
             {
+                // The first restart's Init reads this collector's address; the second's would add a second exporter to it.
                 await RunningClient.RestartServerAsync();
                 await RunningClient.RestartServerAsync();
                 var file = new OpenFile("Telemetry.cs");
