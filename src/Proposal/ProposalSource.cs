@@ -85,8 +85,7 @@ internal class ProposalSource : ProposalSourceBase
 
         try
         {
-            // If no telemetry helper exists, span stays null and the TraceId access below throws,
-            // which lands in the catch.
+            // With telemetry off the span is null: a fresh UUID is sent as the trace id.
             span = TelemetryHelper.Instance?.StartRootSpan("stream completion");
             StatusManager.Loading(true);
 
@@ -113,12 +112,12 @@ internal class ProposalSource : ProposalSourceBase
                     (uint)(span1.Start.Position - line.Start.Position));
 
             var result = await Factory.ClientManager.StreamCompletionsAsync(Document, languageServerPosition,
-                scenario, context, span.Context.TraceId.ToString(),
+                scenario, context, span?.Context.TraceId.ToString() ?? CommonUtilities.GenerateUuid(),
                 m_requestProposalToken.Token);
 
             if (result?.Completions == null || result.Completions.Count == 0)
             {
-                span.AddEvent("have no completions");
+                span?.AddEvent("have no completions");
                 return null;
             }
 
@@ -165,7 +164,7 @@ internal class ProposalSource : ProposalSourceBase
             await Factory.OutputWindow.LogMessageAsync(
                 $"Failed to get proposals: {ExceptionUtilities.GetExceptionMessageSimple(ex)}.[TraceID: {span?.Context.TraceId}]",
                 true, "ProposalSource");
-            span.AddEvent(ex.Message);
+            span?.AddEvent(ex.Message);
             TelemetryHelper.Instance?.EndSpan(span, TraceSpanStatus.ERROR);
             return null;
         }

@@ -154,6 +154,33 @@ namespace WelriFen.Extension.Tests
         }
 
         [Fact]
+        public async Task WithNoTraceUrlBothCompletionPathsStillAnswer()
+        {
+            await RunningClient.SignedInAsync();
+            var before = RunningClient.EditServerSettings(s => s["productConfiguration"]["telemetry"][0]["url"] = "  ");
+            try
+            {
+                await RunningClient.RestartServerAsync(); // telemetry is set up again, with no tracer: spans are null
+                var file = new OpenFile("NoTrace.cs");
+                VS.MainThread.Send(_ => InlineCompletionsInstance.Create(file.View.Wpf, file.Document, Listener()), null);
+                await VisualStudioHost.WaitUntilAsync(() => VS.SuggestionService.ManagerOf(file.View.Wpf) != null, "the provider's registration");
+                file.StartSecondTotal();
+                file.TypeChar('o');
+                await VisualStudioHost.WaitUntilAsync(() => VS.SuggestionService.ManagerOf(file.View.Wpf).Session != null, "the suggestion's display");
+
+                var source = Source(file);
+                var caret = file.View.Caret.Position.VirtualBufferPosition;
+                var explicitly = VS.MainThread.Run(() => source.RequestProposalsAsync(caret, null, ProposalScenario.ExplicitInvocation, '\0', CancellationToken.None));
+                Assert.Equal("tal = x + x;", explicitly.Proposals.Single().Edits.Single().ReplacementText);
+            }
+            finally
+            {
+                RunningClient.EditServerSettings(s => s["productConfiguration"]["telemetry"] = before["productConfiguration"]["telemetry"]);
+                await RunningClient.RestartServerAsync();
+            }
+        }
+
+        [Fact]
         public async Task EditsReachTheServerInTheOrderTheyWereMade()
         {
             await RunningClient.SignedInAsync();

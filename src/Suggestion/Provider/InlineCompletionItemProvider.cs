@@ -160,7 +160,7 @@ internal class InlineCompletionItemProvider : IInlineCompletionItemProvider
             };
 
             // The span's trace id is sent so that server and client traces match. When it is the
-            // default value, a fresh UUID is sent instead.
+            // default value, or there is no span (telemetry off), a fresh UUID is sent instead.
             var response = await Factory.ClientManager.StreamCompletionsAsync(
                 Document,
                 cursorPosition,
@@ -174,7 +174,7 @@ internal class InlineCompletionItemProvider : IInlineCompletionItemProvider
                     IndentSize = (uint)View.Options.GetOptionValue<int>(DefaultOptions.TabSizeOptionId),
                     VirtualSpaces = (uint)virtualPoint.VirtualSpaces
                 },
-                span.Context.TraceId.Equals(default)
+                span == null || span.Context.TraceId.Equals(default)
                     ? CommonUtilities.GenerateUuid()
                     : span.Context.TraceId.ToString(),
                 extOptions,
@@ -182,7 +182,7 @@ internal class InlineCompletionItemProvider : IInlineCompletionItemProvider
             );
             if (response?.Completions == null || response.Completions.Count == 0)
             {
-                span.AddEvent("have no completions");
+                span?.AddEvent("have no completions");
                 return null;
             }
 
@@ -232,7 +232,7 @@ internal class InlineCompletionItemProvider : IInlineCompletionItemProvider
             await Factory.OutputWindow.LogMessageAsync(
                 $"Failed to get proposals: {e.GetExceptionMessageSimple()}.[TraceID: {span?.Context.TraceId}",
                 true, "InlineCompletionItemProvider");
-            span.AddEvent(e.Message);
+            span?.AddEvent(e.Message);
             TelemetryHelper.Instance?.EndSpan(span, TraceSpanStatus.ERROR);
         }
         finally
