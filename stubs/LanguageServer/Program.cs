@@ -71,14 +71,15 @@ internal sealed class RpcConnection
 
     public void Notify(string method, object @params) => Write(new JObject { ["jsonrpc"] = "2.0", ["method"] = method, ["params"] = ToToken(@params) });
 
-    // Logs to stderr and, once initialized, to the client's output window through telralio/server-log,
-    // whose one positional argument is the line (the client's event takes a string).
+    // Logs to the client's output window through telralio/server-log once initialized, whose one
+    // positional argument is the line (the client's event takes a string); before that, to stderr.
     public void Log(string level, string message)
     {
         var line = $"[{level}] {message}";
-        Console.Error.WriteLine($"{DateTime.Now:HH:mm:ss.fff} {line}");
         if (Ready)
             Notify("telralio/server-log", new JArray(line));
+        else
+            Console.Error.WriteLine($"{DateTime.Now:HH:mm:ss.fff} {line}");
     }
 
     // Methods take one argument, sent alone (named parameters) or as the first positional one, which is

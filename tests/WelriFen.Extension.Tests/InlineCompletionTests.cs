@@ -196,8 +196,7 @@ namespace WelriFen.Extension.Tests
         }
 
         /// <summary>
-        /// The versions of the document's changes, in the order the server got them (its server-log lines; its
-        /// stderr lines say the same under [LanguageServer]).
+        /// The versions of the document's changes, in the order the server got them (its server-log lines).
         /// </summary>
         private static System.Collections.Generic.List<int> Changes(OpenFile file) =>
             VisualStudioHost.Lines.Where(line => line.Contains($"[SERVER] [INFO] changed {file.Uri} to version ")).Select(line => int.Parse(line.Substring(line.LastIndexOf(' ') + 1))).ToList();

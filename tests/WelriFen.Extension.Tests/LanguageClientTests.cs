@@ -32,6 +32,9 @@ namespace WelriFen.Extension.Tests
             // The stand-in logs its start to stderr alone (before initialize, nothing goes through server-log).
             await VisualStudioHost.WaitUntilAsync(() => VisualStudioHost.Lines.Any(line => line.Contains("[LanguageServer] ")
                 && line.Contains("[INFO] language server stand-in started, pid")), "the server's stderr line");
+            // Once initialized it logs through server-log alone, so each line shows once.
+            await VisualStudioHost.WaitUntilAsync(() => VisualStudioHost.Lines.Any(line => line.Contains("[SERVER] [INFO] initialize: client version")), "the server-log line");
+            Assert.DoesNotContain(VisualStudioHost.Lines, line => line.Contains("[LanguageServer] ") && line.Contains("initialize: client version"));
         }
     }
 }
