@@ -29,7 +29,7 @@ class CheckBoxControl : SettingControl
     {
         this.BoolSetting = setting;
         // Starts from the setting's current flag, not from the defaults.
-        this.hasUserValue = CopilotOptions.Instance.GetSetting<bool>(setting.Name).HasUserValue;
+        this.hasUserValue = setting.HasUserValue;
         this.CheckBox = new System.Windows.Controls.CheckBox
         {
             Margin = new Thickness(5.0),
@@ -99,6 +99,8 @@ class CheckBoxControl : SettingControl
         // The effective value is false for a disabled setting, so a hidden box is unchecked unless
         // the defaults are being shown.
         CheckBox.IsChecked = new bool?(ignoreUserValue ? BoolSetting.defaultValue : CopilotOptions.Instance.GetValue<bool>(BoolSetting.Name));
+        // Each opening starts from the stored flag, so OK with nothing touched keeps the user's value.
+        if (!ignoreUserValue) hasUserValue = CopilotOptions.Instance.GetSetting<bool>(BoolSetting.Name).HasUserValue;
         ChangeFontWeight();
     }
 }
