@@ -236,7 +236,7 @@ namespace WelriFen.Extension.Suggestion.CommentToCode.Core
             // Count the leading whitespace so the hint starts above the comment text, not at
             // column 0. For "    // x", v is 4.
             int v = empty.Length - empty.TrimStart().Length; //当前行空格数
-            SnapshotSpan snapshotSpan = new SnapshotSpan(span.Start + v, span.Length);
+            SnapshotSpan snapshotSpan = new SnapshotSpan(span.Start + v, span.End);
 
             var factory = new InterLineAdornmentFactory((tag, view, position) => CreateElement(textView));
             // Drawn above the line in its own row, one line high, and placed relative to the text.
