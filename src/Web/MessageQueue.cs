@@ -46,16 +46,20 @@ namespace WelriFen.Extension.Web
                 {
                     try
                     {
-                        // Only cancellation is caught; a cancelled wait ends the loop.
+                        // A cancelled wait ends the loop; an action that fails is dropped and the
+                        // next one runs.
                         await Signal.WaitAsync(CancelToken.Token);
                         
                         TaskQueue.TryDequeue(out Action task);
                         
                         task();    
                     }
-                    catch (OperationCanceledException)
+                    catch (OperationCanceledException) when (CancelToken.IsCancellationRequested)
                     {
                         break; 
+                    }
+                    catch (Exception)
+                    {
                     }
                 }
             });

@@ -67,5 +67,15 @@ namespace WelriFen.Extension.Tests
             Assert.Contains("WebView: page loaded", m_output.Lines);
             Assert.Contains(m_output.Lines, line => line.Contains("No handler for web message telralio/no-such-thing"));
         }
+
+        [Fact]
+        public async Task TheChatMessageQueueGoesOnAfterAnActionThatFails()
+        {
+            var queue = VisualStudioHost.Get<IMessageQueue>();
+            var ran = new TaskCompletionSource<bool>();
+            queue.Enqueue(() => throw new System.InvalidOperationException("a chunk the page can't take"));
+            queue.Enqueue(() => ran.SetResult(true));
+            await VisualStudioHost.WaitUntilAsync(() => ran.Task.IsCompleted, "the action after the failed one", 5);
+        }
     }
 }
