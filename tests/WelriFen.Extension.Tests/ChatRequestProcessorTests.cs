@@ -118,6 +118,36 @@ namespace WelriFen.Extension.Tests
         }
 
         [Fact]
+        public async Task WithAppendToMessageOffASelectionWithoutARangeSendsTheFileAsAReference()
+        {
+            var context = Context("fix", "why?", Editor("/src/Foo.cs", "int x = 1;", "class Foo { int x = 1; }"));
+            context.Request.SlashCommand.ContentReference.AppendToMessage = false;
+            var request = Request();
+
+            await RunAsync(request, context);
+
+            var reference = Assert.Single(request.References);
+            Assert.Equal(("class Foo { int x = 1; }", 0, 0), (reference.Content, reference.StartLine, reference.EndLine));
+        }
+
+        [Fact]
+        public void TheVulnerabilityCheckCommandIsOfferedOnlyWhenItsFeatureIsOn()
+        {
+            var agent = new AgentConfig
+            {
+                Name = "workspace",
+                SlashCommands = new List<ChatSlashCommand> { new ChatSlashCommand { Name = "check-vulnerabilities" }, new ChatSlashCommand { Name = "fix" } },
+            };
+            string[] Commands() => new ChatAgentFactory().CreateChatAgent(agent, m_config).SlashCommands.Select(c => c.Name).ToArray();
+
+            Assert.Equal(new[] { "fix" }, Commands());
+            m_config.Features = new ProductFeaturesConfiguration { ChatCheckVulnCommandEnabled = true };
+            Assert.Equal(new[] { "check-vulnerabilities", "fix" }, Commands());
+            // Before the agents are loaded there is no agent to fall back to.
+            Assert.Null(new ChatAgentManager().GetAgent("workspace"));
+        }
+
+        [Fact]
         public async Task TheAlternateMessageToggleJoinsNeighboursOfOneRoleLast()
         {
             m_config.Toggles.AlternateMessage = true;

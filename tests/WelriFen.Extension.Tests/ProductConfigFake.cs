@@ -14,6 +14,7 @@ namespace WelriFen.Extension.Tests
     {
         public FeatureTogglesConfiguration Toggles = new FeatureTogglesConfiguration();
         public PromptMessagesConfiguration Prompts = new PromptMessagesConfiguration();
+        public ProductFeaturesConfiguration Features;
 
         public event EventHandler<bool> ProductConfigLoadCompleted { add { } remove { } }
         public void Init(ILanguageClientManager clientManager, IAuthenticationManager authManager, ICopilotOutputWindow outputWindow) { }
@@ -23,7 +24,7 @@ namespace WelriFen.Extension.Tests
         public ChatConfiguration GetChatConfig() => null;
         public FeatureTogglesConfiguration GetFeatureTogglesConfig() => Toggles;
         public LinksConfiguration GetLinksConfig() => null;
-        public ProductFeaturesConfiguration GetFeaturesConfig() => null;
+        public ProductFeaturesConfiguration GetFeaturesConfig() => Features;
         public PromptMessagesConfiguration GetPromptMessagesConfig() => Prompts;
         public List<TelemetryConfiguration> GetTelemetrysConfig() => null;
         public TelemetryConfiguration GetTelemetry(string type) => null;

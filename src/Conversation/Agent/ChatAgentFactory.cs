@@ -55,7 +55,7 @@ namespace WelriFen.Extension.Conversation.Agent
                 }
                 if (slashCommand.Name == "check-vulnerabilities")
                 {
-                    if (productConfigManager.GetFeaturesConfig()?.ChatCheckVulnCommandEnabled == true)
+                    if (productConfigManager.GetFeaturesConfig()?.ChatCheckVulnCommandEnabled != true)
                     {
                         continue;
                     }

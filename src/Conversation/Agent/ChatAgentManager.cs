@@ -65,7 +65,7 @@ namespace WelriFen.Extension.Conversation.Agent
         public ChatAgent GetAgent(string name)
         {
             // An unknown name falls back to the default agent instead of returning null.
-            return this.m_agents.Find(agent => agent.Name == name) ?? this.GetDefaultAgent();
+            return this.m_agents?.Find(agent => agent.Name == name) ?? this.GetDefaultAgent();
         }
     }
 }

@@ -285,8 +285,8 @@ namespace WelriFen.Extension.Conversation.Request.RequestProcessor
                     references.Add(new CodeReferences
                     {
                         FileName = editorFileInfo?.FileName ?? "",
-                        StartLine = requestRange.Start.Line ?? 0,
-                        EndLine = requestRange.End.Line ?? 0,
+                        StartLine = requestRange?.Start?.Line ?? 0,
+                        EndLine = requestRange?.End?.Line ?? 0,
                         Content = editorFileInfo?.Content ?? "",
                         Language = editorFileInfo?.Language ?? ""
                     });
