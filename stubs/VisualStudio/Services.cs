@@ -94,7 +94,9 @@ namespace Stubs.VisualStudio
                 {
                     if (host.SolutionFile == null)
                     {
-                        return VSConstants.E_UNEXPECTED;
+                        // As Visual Studio answers with no solution open: success, with no names.
+                        a[0] = a[1] = a[2] = null;
+                        return VSConstants.S_OK;
                     }
                     a[0] = Path.GetDirectoryName(host.SolutionFile);
                     a[1] = host.SolutionFile;

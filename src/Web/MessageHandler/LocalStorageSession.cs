@@ -47,10 +47,10 @@ namespace WelriFen.Extension.Web.MessageHandler
             if (IsSulotion)
             {
                 var vsSolution = Package.GetGlobalService(typeof(IVsSolution)) as IVsSolution;
-                // Any HRESULT other than 0 (S_OK) leaves tempPath empty, so nothing is read or
-                // written.
+                // Any HRESULT other than 0 (S_OK), or no solution file, leaves tempPath empty, so
+                // nothing is read or written.
                 int hr = vsSolution.GetSolutionInfo(out var _, out var slnFile, out var _);
-                if (hr == 0)
+                if (hr == 0 && !string.IsNullOrEmpty(slnFile))
                 {
                     tempPath = Path.Combine(System.IO.Path.GetDirectoryName(slnFile), ".vs");
                 }
