@@ -431,7 +431,7 @@ internal class ConversationManager
             // it.
             OutputWindow.LogMessageAsync($"FetchChatAsync error: {ExceptionUtilities.GetExceptionMessageSimple(e)}.[TraceID: {chatSpan?.Context.TraceId}", true,
                 nameof(ConversationManager));
-            chatSpan.AddEvent(e.Message);
+            chatSpan?.AddEvent(e.Message);
             TelemetryHelper.Instance?.EndSpan(chatSpan, TraceSpanStatus.ERROR);
         }
     }

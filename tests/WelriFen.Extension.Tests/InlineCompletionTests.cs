@@ -154,7 +154,7 @@ namespace WelriFen.Extension.Tests
         }
 
         [Fact]
-        public async Task WithNoTraceUrlBothCompletionPathsStillAnswer()
+        public async Task WithNoTraceUrlBothCompletionPathsStillAnswerAndAFailedAccountListIsNone()
         {
             await RunningClient.SignedInAsync();
             var before = RunningClient.EditServerSettings(s => s["productConfiguration"]["telemetry"][0]["url"] = "  ");
@@ -172,6 +172,9 @@ namespace WelriFen.Extension.Tests
                 var caret = file.View.Caret.Position.VirtualBufferPosition;
                 var explicitly = VS.MainThread.Run(() => source.RequestProposalsAsync(caret, null, ProposalScenario.ExplicitInvocation, '\0', CancellationToken.None));
                 Assert.Equal("tal = x + x;", explicitly.Proposals.Single().Edits.Single().ReplacementText);
+
+                // Signed in through the language server: the account list fails, and is none.
+                Assert.Null(await Auth.TencentCloudAuth.TencentCloudAuthManager.Instance.GetAccountListAsync());
             }
             finally
             {

@@ -113,7 +113,7 @@ namespace WelriFen.Extension.Auth.TencentCloudAuth
                 var accessToken = ThisAssembly.Authentication?.AccessToken;
                 if (string.IsNullOrEmpty(accessToken))
                 {
-                    rootSpan.AddEvent("accessToken is null");
+                    rootSpan?.AddEvent("accessToken is null");
                     return null;
                 }
                 // The root span is ended as OK before the service call, so the service receives an
@@ -125,7 +125,7 @@ namespace WelriFen.Extension.Auth.TencentCloudAuth
             catch (Exception ex)
             {
                 m_outputWindow.LogMessageAsync($"GetAccountListAsync error: {ExceptionUtilities.GetExceptionMessageSimple(ex)}.[TraceID: {rootSpan?.Context.TraceId}]", true, nameof(TencentCloudAuthManager));
-                rootSpan.AddEvent(ex.Message);
+                rootSpan?.AddEvent(ex.Message);
                 TelemetryHelper.Instance?.EndSpan(rootSpan, TraceSpanStatus.ERROR);
             }
             return null;
@@ -168,7 +168,7 @@ namespace WelriFen.Extension.Auth.TencentCloudAuth
                             }
                             catch (Exception ex)
                             {
-                                refreshTokenSpan.AddEvent(ex.Message);
+                                refreshTokenSpan?.AddEvent(ex.Message);
                             }
                             finally {
                                 // The refresh span is always ended with OK, even when the refresh
@@ -189,7 +189,7 @@ namespace WelriFen.Extension.Auth.TencentCloudAuth
             catch (Exception ex)
             {
                 m_outputWindow.LogMessageAsync($"DoAuthFromLocalAsync error: {ExceptionUtilities.GetExceptionMessageSimple(ex)}.[TraceID: {rootSpan?.Context.TraceId}]", true, nameof(TencentCloudAuthManager));
-                rootSpan.AddEvent(ex.Message);
+                rootSpan?.AddEvent(ex.Message);
                 TelemetryHelper.Instance?.EndSpan(rootSpan, TraceSpanStatus.ERROR);
                 return false;
             }
@@ -215,7 +215,7 @@ namespace WelriFen.Extension.Auth.TencentCloudAuth
             catch (Exception ex)
             {
                 m_outputWindow.LogMessageAsync($"LoginToEnterpriseAsync error: {ExceptionUtilities.GetExceptionMessageSimple(ex)}.[TraceID: {rootSpan?.Context.TraceId}]", true, nameof(TencentCloudAuthManager));
-                rootSpan.AddEvent(ex.Message);
+                rootSpan?.AddEvent(ex.Message);
                 TelemetryHelper.Instance?.EndSpan(rootSpan, TraceSpanStatus.ERROR);
             }
         }
@@ -255,7 +255,7 @@ namespace WelriFen.Extension.Auth.TencentCloudAuth
             catch (Exception ex)
             {
                 m_outputWindow.LogMessageAsync($"LoginToEnterpriseAsync error: {ExceptionUtilities.GetExceptionMessageSimple(ex)}.[TraceID: {rootSpan?.Context.TraceId}]", true, nameof(TencentCloudAuthManager));
-                rootSpan.AddEvent(ex.Message);
+                rootSpan?.AddEvent(ex.Message);
                 TelemetryHelper.Instance?.EndSpan(rootSpan, TraceSpanStatus.ERROR);
             }
         }

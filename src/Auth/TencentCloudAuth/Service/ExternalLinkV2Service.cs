@@ -98,7 +98,7 @@ namespace WelriFen.Extension.Auth.TencentCloudAuth.Service
                 AccountsData accountsData = await AuthHandler.GetAccountsAsync(token, TelemetryHelper.GetTraceHeaders(traceSpan));
                 if (accountsData == null || accountsData.Accounts == null || accountsData.Accounts.Count == 0)
                 {
-                    accountsSapn.AddEvent("have no accounts");
+                    accountsSapn?.AddEvent("have no accounts");
                     return null;
                 }
                 TelemetryHelper.Instance?.EndSpan(accountsSapn, TraceSpanStatus.OK);
@@ -159,7 +159,7 @@ namespace WelriFen.Extension.Auth.TencentCloudAuth.Service
                 // The loading indicator is cleared only on error here. On success it stays on
                 // until the account poll stops.
                 StatusManager.Loading(false);
-                authStateDataSpan.AddEvent(e.Message);
+                authStateDataSpan?.AddEvent(e.Message);
                 TelemetryHelper.Instance?.EndSpan(authStateDataSpan, TraceSpanStatus.ERROR);
                 throw e;
             }
@@ -239,7 +239,7 @@ namespace WelriFen.Extension.Auth.TencentCloudAuth.Service
             }
             catch (Exception e)
             {
-                authPostTokenSpan.AddEvent(e.Message);
+                authPostTokenSpan?.AddEvent(e.Message);
                 // Errors are recorded and swallowed so the next tick retries.
                 TelemetryHelper.Instance?.EndSpan(authPostTokenSpan, TraceSpanStatus.ERROR);
             }
@@ -315,7 +315,7 @@ namespace WelriFen.Extension.Auth.TencentCloudAuth.Service
                 }
                 catch (Exception e)
                 {
-                    span.AddEvent(e.Message);
+                    span?.AddEvent(e.Message);
                     TelemetryHelper.Instance?.EndSpan(span, TraceSpanStatus.ERROR);
                 }
             }

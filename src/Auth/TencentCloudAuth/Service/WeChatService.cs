@@ -198,7 +198,7 @@ namespace WelriFen.Extension.Auth.TencentCloudAuth.Service
                 });
 
                 // rootSpan is dereferenced without a null check here, unlike elsewhere.
-                rootSpan.AddEvent("login expired");
+                rootSpan?.AddEvent("login expired");
                 TelemetryHelper.Instance?.EndSpan(rootSpan, TraceSpanStatus.ERROR);
 
                 return;
