@@ -141,11 +141,6 @@ namespace WelriFen.Extension.Languages
         public async Task<Connection> ActivateAsync(CancellationToken token)
         {
 
-            // Initialization is cleared on every activation and set again only by
-            // OnServerInitializedAsync.
-            IsInitialized = false;
-
-
             //ActivateAsync 执行集中多线程竞争阶段，需保证此方法幂等
             if (!m_isStarting)
             {
@@ -155,6 +150,9 @@ namespace WelriFen.Extension.Languages
                 return await Task.FromResult<Connection>(null);
             }
 
+            // Initialization is cleared on every activation that starts a server and set again
+            // only by OnServerInitializedAsync.
+            IsInitialized = false;
 
             var newInstance = LanguageServer.TryCreate(this, StatusManager, OutputWindow);
             // m_server is only stored when no server is held yet. The returned connection and the

@@ -19,6 +19,7 @@ using Microsoft.VisualStudio.Text;
 using Microsoft.VisualStudio.Threading;
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.ComponentModel.Composition;
 using System.Threading;
 using System.Threading.Tasks;
@@ -30,8 +31,8 @@ namespace WelriFen.Extension.Languages
     internal class LanguageClientManager : ILanguageClientManager, IDisposable
     {
         /// <summary>
-        /// Keyed by text buffer, not path, so a rename keeps the same entry; every access outside
-        /// RefreshServerTextDocumentsAsync is guarded by locking this dictionary.
+        /// Keyed by text buffer, not path, so a rename keeps the same entry; every access is guarded
+        /// by locking this dictionary.
         /// </summary>
         internal readonly Dictionary<ITextBuffer, TextDocumentRecord> TextDocuments = new Dictionary<ITextBuffer, TextDocumentRecord>();
         /// <summary>
@@ -97,9 +98,8 @@ namespace WelriFen.Extension.Languages
             // OnProductConfigLoadCompleted.
             this.IsInitialized = false;
             // Raised before the retry check, so subscribers hear about every restart attempt,
-            // including the one that gives up. It throws if nobody subscribed, since the event is
-            // invoked without a null check.
-            this.BeforeAgentRestart(this, EventArgs.Empty);
+            // including the one that gives up.
+            this.BeforeAgentRestart?.Invoke(this, EventArgs.Empty);
 
             OutputWindow.LogMessageAsync("Restarting language server...");
 
@@ -299,12 +299,17 @@ namespace WelriFen.Extension.Languages
 
         /// <summary>
         /// Each tracked document is closed and reopened so a restarted server receives its full
-        /// current content. The dictionary is enumerated without the lock, so a concurrent register
-        /// or dispose during this loop would invalidate the enumeration.
+        /// current content. The records are copied under the lock, so a concurrent register or
+        /// dispose does not disturb the loop.
         /// </summary>
         public async Task RefreshServerTextDocumentsAsync()
         {
-            foreach (var record in TextDocuments)
+            KeyValuePair<ITextBuffer, TextDocumentRecord>[] records;
+            lock (TextDocuments)
+            {
+                records = TextDocuments.ToArray();
+            }
+            foreach (var record in records)
             {
                 await Client.OnDidCloseTextDocumentAsync(record.Value.Document);
                 await Client.OnDidOpenTextDocumentAsync(record.Value.Document);

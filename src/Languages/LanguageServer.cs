@@ -107,7 +107,7 @@ namespace WelriFen.Extension.Languages
                     // Handlers are told whether the flag was already set. The flag is written only
                     // after they return, so HasExited still reads its old value inside them.
                     var changed = this.m_hasExited == 1;
-                    this.DidProcessExited(this, changed);
+                    this.DidProcessExited?.Invoke(this, changed);
                 }
 
                 this.m_hasExited = value ? 1 : 0;

@@ -1,6 +1,12 @@
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
+using Microsoft.VisualStudio.Text;
+using WelriFen.Extension.Languages;
 using WelriFen.Extension.Languages.Contracts.Extend;
+using WelriFen.Extension.Logging;
+using WelriFen.Extension.Notifications;
+using WelriFen.Extension.Status;
 using Xunit;
 
 namespace WelriFen.Extension.Tests
@@ -13,6 +19,9 @@ namespace WelriFen.Extension.Tests
             await RunningClient.StartedAsync();
             var manager = RunningClient.Manager;
             var config = RunningClient.Config;
+            // An activation the host asks for outside the client's start starts nothing, and the running server stays initialized.
+            Assert.Null(await manager.Client.ActivateAsync(CancellationToken.None));
+            Assert.True(manager.Client.IsInitialized);
 
             Assert.Equal("telralio", config.GetAuthType());
             var update = await manager.CheckUpdateAsync(new CheckUpdateParams());
@@ -23,6 +32,18 @@ namespace WelriFen.Extension.Tests
 
             Assert.Equal(restarts + 1, VisualStudioHost.Lines.Count(line => line.Contains("Restarting language server...")));
             Assert.Equal("telralio", config.GetAuthType());
+        }
+
+        [Fact]
+        public void ARestartWithNoOneListeningStillSwapsInANewClient()
+        {
+            var manager = new LanguageClientManager(VisualStudioHost.Get<ITextDocumentFactoryService>(), VisualStudioHost.Get<ICopilotOutputWindow>(),
+                VisualStudioHost.Get<IStatusManager>(), new ProductConfigFake(), VisualStudioHost.Get<INotificationManager>());
+            var first = manager.Client;
+
+            manager.TryRestartAgent();
+
+            Assert.NotSame(first, manager.Client);
         }
 
         [Fact]
