@@ -166,6 +166,8 @@ namespace WelriFen.Extension.Telemetry
                 InitClient();
             }
 
+            // A root span has no parent: the span active on this thread is set aside first.
+            System.Diagnostics.Activity.Current = null;
             return m_tracer?.StartActiveSpan(spanName, SpanKind.Internal);
         }
 
@@ -203,8 +205,8 @@ namespace WelriFen.Extension.Telemetry
         }
 
         /// <summary>
-        /// Example b3 value: "{traceId}-{spanId}-Recorded-{parentSpanId}", because TraceFlags
-        /// prints its enum name. A null span gives an empty dictionary, and an exception returns
+        /// Example b3 value: "{traceId}-{spanId}-1-{parentSpanId}": the trace flags go as 1 when
+        /// sampled and 0 when not. A null span gives an empty dictionary, and an exception returns
         /// whatever headers were added so far.
         /// </summary>
         public static Dictionary<string, string> GetTraceHeaders(TelemetrySpan traceSpan)
@@ -220,11 +222,11 @@ namespace WelriFen.Extension.Telemetry
                     string pSpanId = traceSpan.ParentSpanId.ToString();
 
                     traceHeaders.Add("X-Request-Id", $"{spanContext.TraceId}");
-                    traceHeaders.Add("b3", $"{spanContext.TraceId}-{spanContext.SpanId}-{spanContext.TraceFlags}-{pSpanId}");
+                    traceHeaders.Add("b3", $"{spanContext.TraceId}-{spanContext.SpanId}-{(int)spanContext.TraceFlags}-{pSpanId}");
                     traceHeaders.Add("X-B3-TraceId", $"{spanContext.TraceId}");
                     traceHeaders.Add("X-B3-ParentSpanId", $"{pSpanId}");
                     traceHeaders.Add("X-B3-SpanId", $"{spanContext.SpanId}");
-                    traceHeaders.Add("X-B3-Sampled", $"{spanContext.TraceFlags}");
+                    traceHeaders.Add("X-B3-Sampled", $"{(int)spanContext.TraceFlags}");
                 }
 
                 return traceHeaders;

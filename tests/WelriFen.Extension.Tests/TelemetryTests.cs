@@ -64,14 +64,20 @@ namespace WelriFen.Extension.Tests
                 telemetry.Init(config, auth);
                 var root = telemetry.StartRootSpan("fetch chat completion");
                 var child = telemetry.StartSpan("request processor", parentSpan: root);
+                // A root span started while another is active begins a trace of its own.
+                var next = telemetry.StartRootSpan("stream completion");
+                Assert.NotEqual(root.Context.TraceId, next.Context.TraceId);
+                telemetry.EndSpan(next);
                 telemetry.EndSpan(child);
                 telemetry.EndSpan(root, TraceSpanStatus.ERROR);
                 Assert.NotNull(root);
                 Assert.Equal(root.Context.TraceId, child.Context.TraceId);
+                var headers = TelemetryHelper.GetTraceHeaders(child);
+                Assert.Equal(($"{child.Context.TraceId}-{child.Context.SpanId}-1-{root.Context.SpanId}", "1"), (headers["b3"], headers["X-B3-Sampled"]));
                 telemetry.Dispose(); // flushes the exporter
 
                 var summary = JObject.Parse(new WebClient().DownloadString($"http://127.0.0.1:{port}/v1/traces/summary"));
-                Assert.Equal(new[] { "request processor", "fetch chat completion" }, summary["names"].ToObject<string[]>());
+                Assert.Equal(new[] { "stream completion", "request processor", "fetch chat completion" }, summary["names"].ToObject<string[]>());
                 Assert.False(auth.HasListener);
             }
             finally
