@@ -16,6 +16,7 @@ namespace WelriFen.Extension.Tests
         {
             await RunningClient.StartedAsync();
             var configured = RunningClient.Config.GetModelsConfig();
+            Assert.Equal(0.95m, configured.Single(model => model.Name == "stand-in-chat").RequestBody.TopP);
 
             // Nothing stored (the settings store answers ""): the configuration's models, and nothing is sent.
             Assert.Same(configured, await LspModelsWithModelSettingsHelper.GetLspModelsWithModelSettingsAsync(RunningClient.Config, RunningClient.Manager, ""));

@@ -11,11 +11,11 @@ namespace WelriFen.Extension.Contracts.Product
     {
         /// <summary> frequency_penalty </summary>
         [JsonProperty("frequency_penalty")]
-        public int? FrequencyPenalty { get; set; }
+        public decimal? FrequencyPenalty { get; set; }
 
         /// <summary> presence_penalty </summary>
         [JsonProperty("presence_penalty")]
-        public int? PresencePenalty { get; set; }
+        public decimal? PresencePenalty { get; set; }
 
         /// <summary> max_tokens </summary>
         [JsonProperty("max_tokens")]
@@ -31,7 +31,7 @@ namespace WelriFen.Extension.Contracts.Product
 
         /// <summary> top_p </summary>
         [JsonProperty("top_p")]
-        public int? TopP { get; set; }
+        public decimal? TopP { get; set; }
 
         /// <summary> model </summary>
         [JsonProperty("model")]
