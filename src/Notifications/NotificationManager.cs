@@ -14,10 +14,10 @@ namespace WelriFen.Extension.Notifications
 
     /// <summary>
     /// MEF export that keeps at most one info bar at a time and receives its events through
-    /// IVsInfoBarUIEvents.
+    /// IVsInfoBarUIEvents, and the shell's through IVsShellPropertyEvents.
     /// </summary>
     [Export(typeof(INotificationManager))]
-    internal class NotificationManager : INotificationManager, IVsInfoBarUIEvents
+    internal class NotificationManager : INotificationManager, IVsInfoBarUIEvents, IVsShellPropertyEvents
     {
         private IVsInfoBarUIElement m_infoBar;
 
@@ -96,9 +96,9 @@ namespace WelriFen.Extension.Notifications
                 }
                 else
                 {
-                    // With no host yet, the bar stays created and advised but is not added; only a
-                    // shell property subscription is made.
-                    m_vsShell.AdviseShellPropertyChanges((IVsShellPropertyEvents)(object)this, out m_shellPropertyEventsCookie);
+                    // With no host yet, the bar stays created and advised, and OnShellPropertyChange
+                    // adds it once the host can be had.
+                    m_vsShell.AdviseShellPropertyChanges(this, out m_shellPropertyEventsCookie);
                 }
             }
             catch
@@ -136,6 +136,23 @@ namespace WelriFen.Extension.Notifications
             }
 
             m_infoBar = null;
+        }
+
+        public int OnShellPropertyChange(int propid, object var)
+        {
+            ThreadHelper.ThrowIfNotOnUIThread();
+
+            if (ErrorHandler.Succeeded(m_vsShell.GetProperty((int)__VSSPROPID7.VSSPROPID_MainWindowInfoBarHost, out object service)) && service is IVsInfoBarHost host)
+            {
+                m_vsShell.UnadviseShellPropertyChanges(m_shellPropertyEventsCookie);
+                m_shellPropertyEventsCookie = 0;
+                m_infoBarHost = host;
+                if (m_infoBar != null)
+                {
+                    m_infoBarHost.AddInfoBar(m_infoBar);
+                }
+            }
+            return VSConstants.S_OK;
         }
 
         public void OnClosed(IVsInfoBarUIElement infoBarUIElement)

@@ -53,6 +53,22 @@ namespace Stubs.VisualStudio
         public IVsInfoBarUIEvents InfoBarEvents { get; set; }
 
         /// <summary>
+        /// False while Visual Studio starts: the shell has no info bar host yet (ShowMainWindow ends that).
+        /// </summary>
+        public bool MainWindowShown { get; set; } = true;
+
+        public IVsShellPropertyEvents ShellPropertyEvents { get; set; }
+
+        /// <summary>
+        /// The shell leaves its start-up state and tells the listener to shell property changes, on the main thread.
+        /// </summary>
+        public void ShowMainWindow()
+        {
+            MainWindowShown = true;
+            MainThread.Send(_ => ShellPropertyEvents?.OnShellPropertyChange((int)__VSSPROPID.VSSPROPID_Zombie, false), null);
+        }
+
+        /// <summary>
         /// Clicks the action of the last info bar that has this text.
         /// </summary>
         public void ClickInfoBarAction(string text)

@@ -30,16 +30,16 @@ namespace Stubs.VisualStudio
             {
                 ["GetProperty"] = a =>
                 {
-                    a[1] = (int)a[0] == (int)__VSSPROPID7.VSSPROPID_MainWindowInfoBarHost ? infoBarHost
-                        : (int)a[0] == (int)__VSSPROPID.VSSPROPID_Zombie ? (object)false
+                    a[1] = (int)a[0] == (int)__VSSPROPID7.VSSPROPID_MainWindowInfoBarHost ? (host.MainWindowShown ? infoBarHost : null)
+                        : (int)a[0] == (int)__VSSPROPID.VSSPROPID_Zombie ? (object)!host.MainWindowShown
                         : (int)a[0] == (int)__VSSPROPID6.VSSPROPID_ShutdownStarted ? (object)false
                         : null;
                     return a[1] == null ? VSConstants.E_INVALIDARG : VSConstants.S_OK;
                 },
                 ["AdviseBroadcastMessages"] = a => { a[1] = 1u; return VSConstants.S_OK; },
                 ["UnadviseBroadcastMessages"] = a => VSConstants.S_OK,
-                ["AdviseShellPropertyChanges"] = a => { a[1] = 1u; return VSConstants.S_OK; },
-                ["UnadviseShellPropertyChanges"] = a => VSConstants.S_OK,
+                ["AdviseShellPropertyChanges"] = a => { host.ShellPropertyEvents = (IVsShellPropertyEvents)a[0]; a[1] = 1u; return VSConstants.S_OK; },
+                ["UnadviseShellPropertyChanges"] = a => { host.ShellPropertyEvents = null; return VSConstants.S_OK; },
                 ["IsPackageLoaded"] = a => { loadedPackages.TryGetValue((Guid)a[0], out var package); a[1] = package; return VSConstants.S_OK; },
                 ["LoadPackage"] = a => { loadedPackages.TryGetValue((Guid)a[0], out var package); a[1] = package; return package == null ? VSConstants.E_FAIL : VSConstants.S_OK; },
             }));

@@ -99,6 +99,24 @@ namespace WelriFen.Extension.Tests
         }
 
         [Fact]
+        public async Task AnInfoBarAskedForWhileVisualStudioStartsIsShownOnceItsMainWindowIs()
+        {
+            var host = VisualStudioHost.Instance.Host;
+            var mark = Mark();
+            host.MainWindowShown = false;
+            try
+            {
+                await VisualStudioHost.Get<Notifications.INotificationManager>().ShowInfoBarAsync("starting up");
+                Assert.False(PrintedSince(mark, "[info bar] starting up"));
+            }
+            finally
+            {
+                host.ShowMainWindow();
+            }
+            Assert.True(PrintedSince(mark, "[info bar] starting up"));
+        }
+
+        [Fact]
         public async Task SignOutEndsTheServersSessionClearsTheStoredOneAndOffersSignInAgain()
         {
             await RunningClient.EnsureStartedAsync();
