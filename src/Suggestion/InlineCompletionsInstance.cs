@@ -236,7 +236,7 @@ namespace WelriFen.Extension.Suggestion
 
             // Otherwise, we only want to show the completions at end of line
             if (caret == View.Caret.Position.VirtualBufferPosition
-                && AreCaretAndCompletionStatesCompatible(caret, completionState, View.Caret.Position.VirtualBufferPosition, m_suggestionManager.CompletionState))
+                && AreCaretAndCompletionStatesCompatible(caret, completionState, View.Caret.Position.VirtualBufferPosition, m_suggestionManager?.CompletionState))
             {
                 // With a completion list open, the check starts at the end of its applicable span
                 // rather than at the caret.

@@ -56,12 +56,12 @@ namespace WelriFen.Extension.Utilities
         {
             ThreadHelper.ThrowIfNotOnUIThread(nameof(IsCodeSelected));
             EnvDTE.TextSelection selection = GetTextSelection();
-            return !selection.IsEmpty;
+            return selection != null && !selection.IsEmpty;
         }
         public static string GetCodeSelect()
         {
             ThreadHelper.ThrowIfNotOnUIThread(nameof(GetCodeSelect));
-            return GetTextSelection().Text;
+            return GetTextSelection()?.Text;
         }
         public static EnvDTE.DTE GetDTE()
         {
@@ -71,13 +71,13 @@ namespace WelriFen.Extension.Utilities
         public static EnvDTE.TextSelection GetTextSelection()
         {
             ThreadHelper.ThrowIfNotOnUIThread(nameof(GetTextSelection));
-            EnvDTE.TextSelection textSelection = (EnvDTE.TextSelection)GetDTE().ActiveDocument.Selection;
+            EnvDTE.TextSelection textSelection = (EnvDTE.TextSelection)GetDTE().ActiveDocument?.Selection;
             return textSelection;
         }
         public static string GetLanguageId()
         {
             ThreadHelper.ThrowIfNotOnUIThread(nameof(GetLanguageId));
-            return GetDTE().ActiveDocument.Language;
+            return GetDTE().ActiveDocument?.Language;
         }
         public static EnvDTE.Document GetActiveDocument()
         {
@@ -249,7 +249,7 @@ namespace WelriFen.Extension.Utilities
             string solutionFolderPath = GetSolutionFolderPath();
             if(!string.IsNullOrWhiteSpace(solutionFolderPath))
             {
-                return System.IO.Path.GetFileNameWithoutExtension(solutionFolderPath);
+                return System.IO.Path.GetFileName(solutionFolderPath);
             }       
             return "";
         }

@@ -186,7 +186,7 @@ namespace WelriFen.Extension.Suggestion.CommentToCode.Core
                 return;
             }
 
-            ThreadHelper.JoinableTaskFactory.Run(async () =>
+            ThreadHelper.JoinableTaskFactory.RunAsync(async () =>
             {
                 try
                 {
