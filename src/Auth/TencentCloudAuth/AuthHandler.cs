@@ -241,7 +241,7 @@ namespace WelriFen.Extension.Auth.TencentCloudAuth
             catch (Exception ex) { throw new Exception("PostTokenWithStateAsync error: " + ex.Message); }
         }
 
-        public async Task<AccountInfo> GetLoginAccounAsync(string state, string token, string domain, Dictionary<string, string> headers,CancellationToken cancellationToken= default(CancellationToken))
+        public async Task<AccountInfo> GetLoginAccountAsync(string state, string token, string domain, Dictionary<string, string> headers,CancellationToken cancellationToken= default(CancellationToken))
         {
             try {
                 var url = GetLoginAccountUrl();

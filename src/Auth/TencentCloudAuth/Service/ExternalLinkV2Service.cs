@@ -296,7 +296,7 @@ namespace WelriFen.Extension.Auth.TencentCloudAuth.Service
                 TelemetrySpan span = TelemetryHelper.Instance?.StartSpan("get account with state、token and domain", rootSpan);
                 try
                 {
-                    AccountInfo acount = await AuthHandler.GetLoginAccounAsync(state, m_authToken.AccessToken, m_authToken.Domain, TelemetryHelper.GetTraceHeaders(span));
+                    AccountInfo acount = await AuthHandler.GetLoginAccountAsync(state, m_authToken.AccessToken, m_authToken.Domain, TelemetryHelper.GetTraceHeaders(span));
                     m_currentAccount = acount;
                     if (m_currentAccount != null)
                     {
