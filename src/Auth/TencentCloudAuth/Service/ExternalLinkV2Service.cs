@@ -92,22 +92,22 @@ namespace WelriFen.Extension.Auth.TencentCloudAuth.Service
 
         private async Task<List<AccountInfo>> GetAccountsAsync(string token, TelemetrySpan traceSpan)
         {
-            TelemetrySpan accountsSapn = TelemetryHelper.Instance?.StartSpan("get accounts", null);
+            TelemetrySpan accountsSpan = TelemetryHelper.Instance?.StartSpan("get accounts", null);
             try
             {
                 AccountsData accountsData = await AuthHandler.GetAccountsAsync(token, TelemetryHelper.GetTraceHeaders(traceSpan));
                 if (accountsData == null || accountsData.Accounts == null || accountsData.Accounts.Count == 0)
                 {
-                    accountsSapn?.AddEvent("have no accounts");
+                    accountsSpan?.AddEvent("have no accounts");
                     return null;
                 }
-                TelemetryHelper.Instance?.EndSpan(accountsSapn, TraceSpanStatus.OK);
+                TelemetryHelper.Instance?.EndSpan(accountsSpan, TraceSpanStatus.OK);
                 return accountsData.Accounts;
             }
             catch (Exception e)
             {
-                accountsSapn.AddEvent(e.Message);
-                TelemetryHelper.Instance?.EndSpan(accountsSapn, TraceSpanStatus.ERROR);
+                accountsSpan.AddEvent(e.Message);
+                TelemetryHelper.Instance?.EndSpan(accountsSpan, TraceSpanStatus.ERROR);
                 // A failure while listing accounts is also reported to the chat web view as a
                 // failed QR scan, before the exception is rethrown.
                 await CopilotChatManager.SendMessageToWebAsync(new WechatScanQrCodeStatusMessage() { Payload = new() { Status = "failed" } }, true, true);
