@@ -205,13 +205,13 @@ namespace WelriFen.Extension.Auth.TencentCloudAuth.Service
             // between LoginAsync's reset and this line is lost.
             m_loginAborted = false;
 
-            int delta = 2 * 1000;
+            int interval = 2 * 1000;
             // Each poll gets its own deadline, taken when that timer starts. The two deadlines
             // differ only by the time between the two calls.
             DateTime deadTime = DateTime.Now.AddMinutes(5);
             rootSpan?.AddEvent("start loop get login status");
 
-            m_checkLoginStatusTimer = new System.Timers.Timer(delta);
+            m_checkLoginStatusTimer = new System.Timers.Timer(interval);
             m_checkLoginStatusTimer.Elapsed += (object sender, System.Timers.ElapsedEventArgs e) =>
             {
                 StatusTimerTask(state, deadTime, rootSpan);
@@ -275,11 +275,11 @@ namespace WelriFen.Extension.Auth.TencentCloudAuth.Service
 
             m_loginAborted = false;
 
-            int delta = 2 * 1000;
+            int interval = 2 * 1000;
             DateTime deadTime = DateTime.Now.AddMinutes(5);
             rootSpan?.AddEvent("get login account");
 
-            m_getLoginAccountTimer = new System.Timers.Timer(delta);
+            m_getLoginAccountTimer = new System.Timers.Timer(interval);
             m_getLoginAccountTimer.Elapsed += (object sender, System.Timers.ElapsedEventArgs e) =>
             {
                 AccountTimerTask(state, deadTime, rootSpan);
