@@ -170,7 +170,7 @@ namespace WelriFen.Extension.Auth.TencentCloudAuth.Service
         /// this timer, but a request already started by an earlier tick still finishes and may
         /// still store a token.
         /// </summary>
-        private void StatusTimerTask(string state, DateTime deadTime, TelemetrySpan rootSpan)
+        private void StatusTimerTask(string state, DateTime deadline, TelemetrySpan rootSpan)
         {
             if (m_loginAborted)
             {
@@ -178,7 +178,7 @@ namespace WelriFen.Extension.Auth.TencentCloudAuth.Service
                 return;
             }
 
-            if (DateTime.Now >= deadTime)
+            if (DateTime.Now >= deadline)
             {
                 StopCheckLoginStatusTimer();
                 rootSpan?.AddEvent("login expired");
@@ -208,13 +208,13 @@ namespace WelriFen.Extension.Auth.TencentCloudAuth.Service
             int interval = 2 * 1000;
             // Each poll gets its own deadline, taken when that timer starts. The two deadlines
             // differ only by the time between the two calls.
-            DateTime deadTime = DateTime.Now.AddMinutes(5);
+            DateTime deadline = DateTime.Now.AddMinutes(5);
             rootSpan?.AddEvent("start loop get login status");
 
             m_checkLoginStatusTimer = new System.Timers.Timer(interval);
             m_checkLoginStatusTimer.Elapsed += (object sender, System.Timers.ElapsedEventArgs e) =>
             {
-                StatusTimerTask(state, deadTime, rootSpan);
+                StatusTimerTask(state, deadline, rootSpan);
             };
             m_checkLoginStatusTimer.Start();
         }
@@ -245,7 +245,7 @@ namespace WelriFen.Extension.Auth.TencentCloudAuth.Service
             }
         }
 
-        private void AccountTimerTask(string state, DateTime deadTime, TelemetrySpan rootSpan)
+        private void AccountTimerTask(string state, DateTime deadline, TelemetrySpan rootSpan)
         {
             if (m_loginAborted)
             {
@@ -253,7 +253,7 @@ namespace WelriFen.Extension.Auth.TencentCloudAuth.Service
                 return;
             }
 
-            if (DateTime.Now >= deadTime)
+            if (DateTime.Now >= deadline)
             {
                 StopGetLoginAccountTimer();
                 rootSpan?.AddEvent("login expired");
@@ -276,13 +276,13 @@ namespace WelriFen.Extension.Auth.TencentCloudAuth.Service
             m_loginAborted = false;
 
             int interval = 2 * 1000;
-            DateTime deadTime = DateTime.Now.AddMinutes(5);
+            DateTime deadline = DateTime.Now.AddMinutes(5);
             rootSpan?.AddEvent("get login account");
 
             m_getLoginAccountTimer = new System.Timers.Timer(interval);
             m_getLoginAccountTimer.Elapsed += (object sender, System.Timers.ElapsedEventArgs e) =>
             {
-                AccountTimerTask(state, deadTime, rootSpan);
+                AccountTimerTask(state, deadline, rootSpan);
             };
             m_getLoginAccountTimer.Start();
         }

@@ -156,7 +156,7 @@ namespace WelriFen.Extension.Auth.TencentCloudAuth.Service
         {
             m_loginAborted = false;
             int interval = 2000;
-            DateTime deadTime = DateTime.Now.AddMinutes(5);
+            DateTime deadline = DateTime.Now.AddMinutes(5);
 
             rootSpan?.AddEvent("start loop get login status");
 
@@ -165,7 +165,7 @@ namespace WelriFen.Extension.Auth.TencentCloudAuth.Service
             m_checkLoginStatusTimer = new Timer(interval);
             // The lambda captures the deadline and device code, so each timer keeps polling for
             // the code it was created for.
-            m_checkLoginStatusTimer.Elapsed += (sender, e) => CheckLoginTimerTask(deadTime, deviceCode, rootSpan);
+            m_checkLoginStatusTimer.Elapsed += (sender, e) => CheckLoginTimerTask(deadline, deviceCode, rootSpan);
 
             m_checkLoginStatusTimer.Start();
         }
@@ -174,7 +174,7 @@ namespace WelriFen.Extension.Auth.TencentCloudAuth.Service
         /// Runs on every tick. An abort is checked before the deadline, so an aborted login never
         /// reports a timeout.
         /// </summary>
-        private void CheckLoginTimerTask(DateTime deadTime, string deviceCode, TelemetrySpan rootSpan)
+        private void CheckLoginTimerTask(DateTime deadline, string deviceCode, TelemetrySpan rootSpan)
         {
             if (m_loginAborted)
             {
@@ -182,7 +182,7 @@ namespace WelriFen.Extension.Auth.TencentCloudAuth.Service
                 return;
             }
 
-            if (DateTime.Now >= deadTime)
+            if (DateTime.Now >= deadline)
             {
                 StopCheckLoginStatus();
 
