@@ -103,11 +103,11 @@ namespace WelriFen.Extension.Auth.TencentCloudAuth.Service
 
                 authDeviceSpan = TelemetryHelper.Instance?.StartSpan("get qr code", rootSpan);
 
-                byte[] qrBys = await AuthHandler.GetQrCodeAsync(authDevice.VerificationUriComplete, authDevice.DeviceCode, TelemetryHelper.GetTraceHeaders(authDeviceSpan));
+                byte[] qrBytes = await AuthHandler.GetQrCodeAsync(authDevice.VerificationUriComplete, authDevice.DeviceCode, TelemetryHelper.GetTraceHeaders(authDeviceSpan));
 
                 // Convert.ToBase64String throws on null, so a null image ends up in the catch
                 // below; an empty array gives "" and skips the messages.
-                string imgBase64 = Convert.ToBase64String(qrBys);
+                string imgBase64 = Convert.ToBase64String(qrBytes);
                 if (!string.IsNullOrWhiteSpace(imgBase64))
                 {
                     string imgBase64WithHead = "data:image/png;base64," + imgBase64;
@@ -131,14 +131,14 @@ namespace WelriFen.Extension.Auth.TencentCloudAuth.Service
 
                 TelemetryHelper.Instance?.EndSpan(authDeviceSpan, TraceSpanStatus.OK);
 
-                if (qrBys != null)
+                if (qrBytes != null)
                 {
                     // Polling starts only after the QR code has been sent, so the user can scan
                     // before the first token request.
                     CheckLoginStatus(authDevice.DeviceCode, rootSpan);
                 }
 
-                return qrBys;
+                return qrBytes;
             }
             catch (Exception ex)
             {
@@ -494,10 +494,10 @@ namespace WelriFen.Extension.Auth.TencentCloudAuth.Service
                 // abort, and by the catch on failure.
                 StatusManager.Loading(true);
 
-                byte[] qrBys = await GetQrcodeAsync(rootSpan);
+                byte[] qrBytes = await GetQrcodeAsync(rootSpan);
                 // A null from GetQrcodeAsync makes this throw, which clears the loading flag in
                 // the catch.
-                string imgBase64 = Convert.ToBase64String(qrBys);
+                string imgBase64 = Convert.ToBase64String(qrBytes);
                 if (!string.IsNullOrWhiteSpace(imgBase64))
                 {
                     string imgBase64WithHead = "data:image/png;base64," + imgBase64;
