@@ -540,7 +540,7 @@ namespace WelriFen.Extension.Contracts.Product
         /// 从执行命令行获取
         /// </summary>
         [JsonProperty("conmandLine")]
-        public string ConmandLine { get; set; }
+        public string CommandLine { get; set; }
 
         /// <summary>
         /// 命令执行路径
