@@ -143,10 +143,10 @@ namespace WelriFen.Extension.ProductConfig
                 // The solution folder is read on the UI thread, and the switch is cancelled at
                 // shell shutdown.
                 await ThreadHelper.JoinableTaskFactory.SwitchToMainThreadAsync(VsShellUtilities.ShutdownToken);
-                var wsPath = CommonUtilities.Path2Uri(ProjectUtilities.GetSolutionFolderPath());
+                var workspaceUri = CommonUtilities.Path2Uri(ProjectUtilities.GetSolutionFolderPath());
                 var config = await m_clientManager.GetProductConfigAsync(new ProductConfigurationParams
                 {
-                    WorkspaceUri = wsPath
+                    WorkspaceUri = workspaceUri
                 });
                 // A null reply leaves the previous configuration in place, so a failed refresh
                 // keeps the old values.
