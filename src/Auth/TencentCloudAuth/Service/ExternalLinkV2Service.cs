@@ -80,9 +80,7 @@ namespace WelriFen.Extension.Auth.TencentCloudAuth.Service
             // The display name is EnterpriseUserName if it is set, else Nickname, else empty. It
             // is passed as both name arguments.
             string name = string.IsNullOrWhiteSpace(m_currentAccount.EnterpriseUserName) ? (string.IsNullOrWhiteSpace(m_currentAccount.Nickname) ? "" : m_currentAccount.Nickname) : m_currentAccount.EnterpriseUserName;
-            bool result = await AuthManager.DoAuthTencentCloudAsync(m_currentAccount.Uid, name, name, m_currentAccount.EnterpriseId, m_currentAccount.EnterpriseName, authContext.GetAccessTokenString(), authContext.GetRefreshTokenString(), authContext.Domain);
-
-            return result;
+            return await AuthManager.DoAuthTencentCloudAsync(m_currentAccount.Uid, name, name, m_currentAccount.EnterpriseId, m_currentAccount.EnterpriseName, authContext.GetAccessTokenString(), authContext.GetRefreshTokenString(), authContext.Domain);
         }
 
         public async Task<List<AccountInfo>> GetAccountListAsync(string token, TelemetrySpan traceSpan)
@@ -296,8 +294,7 @@ namespace WelriFen.Extension.Auth.TencentCloudAuth.Service
                 TelemetrySpan span = TelemetryHelper.Instance?.StartSpan("get account with state、token and domain", rootSpan);
                 try
                 {
-                    AccountInfo acount = await AuthHandler.GetLoginAccountAsync(state, m_authToken.AccessToken, m_authToken.Domain, TelemetryHelper.GetTraceHeaders(span));
-                    m_currentAccount = acount;
+                    m_currentAccount = await AuthHandler.GetLoginAccountAsync(state, m_authToken.AccessToken, m_authToken.Domain, TelemetryHelper.GetTraceHeaders(span));
                     if (m_currentAccount != null)
                     {
                         TelemetryHelper.Instance?.EndSpan(span, TraceSpanStatus.OK);
