@@ -96,8 +96,7 @@ namespace WelriFen.Extension.Auth.TencentCloudAuth
                 };
 
                 // Returns the raw bytes with no check of the response code.
-                var data = await HttpUtilties.GetByteArrayAsync(url, queryParams, headers);
-                return data;
+                return await HttpUtilties.GetByteArrayAsync(url, queryParams, headers);
             }
             catch (Exception ex) { throw new Exception("GetQrCodeAsync error: " + ex.Message); }
         }
