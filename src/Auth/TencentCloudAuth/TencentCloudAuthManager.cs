@@ -163,7 +163,7 @@ namespace WelriFen.Extension.Auth.TencentCloudAuth
                             TelemetrySpan refreshTokenSpan = null;
                             try
                             {
-                                refreshTokenSpan = TelemetryHelper.Instance?.StartRootSpan("refresh access token"); ;
+                                refreshTokenSpan = TelemetryHelper.Instance?.StartRootSpan("refresh access token");
                                 await m_authService.RefreshTokenAsync(refreshTokenSpan);
                             }
                             catch (Exception ex)
