@@ -23,7 +23,7 @@ namespace WelriFen.Extension.Auth.TencentCloudAuth.Model
         [JsonProperty("expiresIn")]
         public long ExpiresIn { get; set; }
         /// <summary>
-        /// The polling interval comes from this class's own 2000 ms constant, not from this value.
+        /// The polling interval comes from the service's own 2000 ms constant, not from this value.
         /// </summary>
         [JsonProperty("interval")]
         public long Interval { get; set; }

@@ -197,7 +197,6 @@ namespace WelriFen.Extension.Auth.TencentCloudAuth.Service
                     });
                 });
 
-                // rootSpan is dereferenced without a null check here, unlike elsewhere.
                 rootSpan?.AddEvent("login expired");
                 TelemetryHelper.Instance?.EndSpan(rootSpan, TraceSpanStatus.ERROR);
 
