@@ -60,21 +60,21 @@ namespace WelriFen.Extension.Languages
 
         private readonly IStatusManager StatusManager;
         
-        private readonly IProductionConfigurationManager ProducConfigManager;
+        private readonly IProductionConfigurationManager ProductConfigManager;
         internal IAuthenticationManager AuthenticationManager { get; set; }
         private readonly INotificationManager NotificationManager;
 
         [ImportingConstructor]
-        public LanguageClientManager(ITextDocumentFactoryService textDocumentFactoryService, ICopilotOutputWindow outputWindow, IStatusManager statusManager, IProductionConfigurationManager producConfigManager, INotificationManager notificationManager)
+        public LanguageClientManager(ITextDocumentFactoryService textDocumentFactoryService, ICopilotOutputWindow outputWindow, IStatusManager statusManager, IProductionConfigurationManager productConfigManager, INotificationManager notificationManager)
         {
             Client = new LanguageClient(this, outputWindow, statusManager, notificationManager);
             TextDocumentFactoryService = textDocumentFactoryService;
             this.OutputWindow = outputWindow;
             this.StatusManager = statusManager;
-            this.ProducConfigManager = producConfigManager;
+            this.ProductConfigManager = productConfigManager;
             this.NotificationManager = notificationManager;
 
-            ProducConfigManager.ProductConfigLoadCompleted += OnProductConfigLoadCompleted;
+            ProductConfigManager.ProductConfigLoadCompleted += OnProductConfigLoadCompleted;
             textDocumentFactoryService.TextDocumentDisposed += OnTextDocumentDisposed;
         }
 
@@ -131,7 +131,7 @@ namespace WelriFen.Extension.Languages
             // Only the product-config handler is removed here; the TextDocumentDisposed
             // subscription from the constructor stays attached.
             Client.ShutDown();
-            ProducConfigManager.ProductConfigLoadCompleted -= OnProductConfigLoadCompleted;
+            ProductConfigManager.ProductConfigLoadCompleted -= OnProductConfigLoadCompleted;
         }
 
         private void OnProductConfigLoadCompleted(object sender, bool isCompleted)
@@ -143,9 +143,9 @@ namespace WelriFen.Extension.Languages
 
             // Telemetry is initialized with whatever authentication manager is set at this moment,
             // which may be null.
-            TelemetryHelper.Instance.Init(this.ProducConfigManager, this.AuthenticationManager);
+            TelemetryHelper.Instance.Init(this.ProductConfigManager, this.AuthenticationManager);
 
-            if (!ProducConfigManager.IsGFAuth())
+            if (!ProductConfigManager.IsGFAuth())
             {
                 TencentCloudAuthManager.Instance.SetAuthService("wechat");
             }
@@ -194,7 +194,7 @@ namespace WelriFen.Extension.Languages
             // Loading the product configuration raises ProductConfigLoadCompleted, which restores
             // the login session; that step therefore only runs after the server is up and
             // documents are synced.
-            await ProducConfigManager.LoadProductConfigAsync();
+            await ProductConfigManager.LoadProductConfigAsync();
         }
 
         public void RegisterTextDocument(ITextDocument document)
