@@ -255,10 +255,10 @@ namespace WelriFen.Extension.Languages
 
         private void OnTextBufferChanged(object sender, TextContentChangedEventArgs args)
         {
-            TextDocumentRecord item;
+            TextDocumentRecord record;
             lock (TextDocuments)
             {
-                if (!TextDocuments.TryGetValue(args.After.TextBuffer, out item))
+                if (!TextDocuments.TryGetValue(args.After.TextBuffer, out record))
                     return;
             }
 
@@ -266,7 +266,7 @@ namespace WelriFen.Extension.Languages
             {
                 // The document comes from the record captured under the lock, so edits to buffers
                 // that were never registered or were already disposed are not sent.
-                await Client.OnDidChangeTextDocumentAsync(item.Document, args);
+                await Client.OnDidChangeTextDocumentAsync(record.Document, args);
             });
         }
 
@@ -278,11 +278,11 @@ namespace WelriFen.Extension.Languages
 
             lock (TextDocuments)
             {
-                if (TextDocuments.TryGetValue(document.TextBuffer, out var item))
+                if (TextDocuments.TryGetValue(document.TextBuffer, out var record))
                 {
                     // Only the stored path is updated; the record stays keyed by the same text
                     // buffer.
-                    item.filePath = args.FilePath;
+                    record.filePath = args.FilePath;
                 }
             }
             ThreadHelper.JoinableTaskFactory.RunAsync(async () =>
@@ -461,11 +461,11 @@ namespace WelriFen.Extension.Languages
 
             // Needs the main thread, which is why the method switches to it first; the setup
             // instance version, when available, replaces the DTE version.
-            var _dte = await ServiceProvider.GetServiceAsync<EnvDTE._DTE, EnvDTE80.DTE2>(true);
-            string editorVersion = _dte.Version;
+            var dte = await ServiceProvider.GetServiceAsync<EnvDTE._DTE, EnvDTE80.DTE2>(true);
+            string editorVersion = dte.Version;
 
-            Microsoft.VisualStudio.Setup.Configuration.SetupConfiguration sc = new Microsoft.VisualStudio.Setup.Configuration.SetupConfiguration();
-            Microsoft.VisualStudio.Setup.Configuration.ISetupInstance instance = sc.GetInstanceForCurrentProcess();
+            Microsoft.VisualStudio.Setup.Configuration.SetupConfiguration setupConfiguration = new Microsoft.VisualStudio.Setup.Configuration.SetupConfiguration();
+            Microsoft.VisualStudio.Setup.Configuration.ISetupInstance instance = setupConfiguration.GetInstanceForCurrentProcess();
 
             if (instance != null)
             {
