@@ -218,7 +218,7 @@ namespace WelriFen.Extension.Languages
                 // position to the delegate's parameters.
                 rpc.AddLocalRpcMethod("$/progress", (Action<string, object>)OnProgress);
 
-                rpc.AddLocalRpcMethod("telralio/new-version", (Action<string, string>)NewVersion);
+                rpc.AddLocalRpcMethod("telralio/new-version", (Action<string, string>)OnNewVersion);
 
                 rpc.AddLocalRpcMethod("telralio/open-url", (Action<string>)OnOpenUrl);
 
@@ -407,7 +407,7 @@ namespace WelriFen.Extension.Languages
         }
 
         //当前agent版本比远端版本低（可以在状态管理器中保存该版本信息以直接弹窗提示）
-        private void NewVersion(string version, string distUrl)
+        private void OnNewVersion(string version, string distUrl)
         {
 
             StatusManager.SetNewVersion(new NewVersion(version, distUrl));
