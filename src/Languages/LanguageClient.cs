@@ -36,10 +36,10 @@ namespace WelriFen.Extension.Languages
 
             public IEnumerable<string> ContentTypes { get; }
 
-            public LanguageClientMetadata(IEnumerable<string> ContentTypes, string ClientName)
+            public LanguageClientMetadata(IEnumerable<string> contentTypes, string clientName)
             {
-                this.ContentTypes = ContentTypes;
-                this.ClientName = ClientName;
+                this.ContentTypes = contentTypes;
+                this.ClientName = clientName;
             }
         }
 
@@ -330,8 +330,8 @@ namespace WelriFen.Extension.Languages
             // at offsets 5 and 20, applying offset 20 first leaves offset 5 unchanged.
             for (var i = args.Changes.Count - 1; i >= 0; i--)
             {
-                var tdcce = TextDocumentContentChangeEvent.FromTextChange(args.Changes[i], args);
-                changes.Add(tdcce);
+                var changeEvent = TextDocumentContentChangeEvent.FromTextChange(args.Changes[i], args);
+                changes.Add(changeEvent);
             }
 
             return SendNotificationAsync(Methods.TEXT_DOCUMENT_DID_CHANGE, new DidChangeTextDocumentParams()
