@@ -106,8 +106,8 @@ namespace WelriFen.Extension.Languages
                 {
                     // Handlers are told whether the flag was already set. The flag is written only
                     // after they return, so HasExited still reads its old value inside them.
-                    var changed = this.m_hasExited == 1;
-                    this.DidProcessExited?.Invoke(this, changed);
+                    var alreadyExited = this.m_hasExited == 1;
+                    this.DidProcessExited?.Invoke(this, alreadyExited);
                 }
 
                 this.m_hasExited = value ? 1 : 0;
@@ -138,7 +138,7 @@ namespace WelriFen.Extension.Languages
             m_rpcProxy = proxy;
         }
 
-        private void OnProcessExited(object Sender, EventArgs e)
+        private void OnProcessExited(object sender, EventArgs e)
         {
             if (HasExited)
             {
