@@ -41,13 +41,13 @@ namespace WelriFen.Extension.Telemetry
         /// </summary>
         private string GetServiceName(string configName)
         {
-            var res = "copilot-client";
+            var serviceName = "copilot-client";
             if (!string.IsNullOrEmpty(configName))
             {
-                res = configName.Replace("{ideType}", "visual-studio").Replace("{pluginVersion}", ThisAssembly.PackageVersion);
+                serviceName = configName.Replace("{ideType}", "visual-studio").Replace("{pluginVersion}", ThisAssembly.PackageVersion);
             }
 
-            return res;
+            return serviceName;
         }
 
         public void Init(IProductionConfigurationManager productConfigManager, IAuthenticationManager authenticationManager)
