@@ -217,14 +217,13 @@ namespace WelriFen.Extension.Telemetry
                 if (traceSpan != null)
                 {
                     var spanContext = traceSpan.Context;
-                    var parentSpanId = traceSpan.ParentSpanId;
                     // For a root span this is the default id, which prints as sixteen zeros.
-                    string pSpanId = traceSpan.ParentSpanId.ToString();
+                    string parentSpanId = traceSpan.ParentSpanId.ToString();
 
                     traceHeaders.Add("X-Request-Id", $"{spanContext.TraceId}");
-                    traceHeaders.Add("b3", $"{spanContext.TraceId}-{spanContext.SpanId}-{(int)spanContext.TraceFlags}-{pSpanId}");
+                    traceHeaders.Add("b3", $"{spanContext.TraceId}-{spanContext.SpanId}-{(int)spanContext.TraceFlags}-{parentSpanId}");
                     traceHeaders.Add("X-B3-TraceId", $"{spanContext.TraceId}");
-                    traceHeaders.Add("X-B3-ParentSpanId", $"{pSpanId}");
+                    traceHeaders.Add("X-B3-ParentSpanId", $"{parentSpanId}");
                     traceHeaders.Add("X-B3-SpanId", $"{spanContext.SpanId}");
                     traceHeaders.Add("X-B3-Sampled", $"{(int)spanContext.TraceFlags}");
                 }
