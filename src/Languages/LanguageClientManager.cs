@@ -389,7 +389,7 @@ namespace WelriFen.Extension.Languages
 
                     var @params = new StreamCompletionsParams
                     {
-                        Uri = uri.ToString(),
+                        Uri = uri,
                         Position = position,
                         InsertSpaces = editorContext.InsertSpaces,
                         IndentSize = editorContext.IndentSize,
