@@ -34,21 +34,21 @@ namespace WelriFen.Extension.Web.MessageHandler
                 return models;
             }
 
-            var chatModelConfigs = new List<ChatModeConfig>();
+            var chatModelConfigs = new List<ChatModelConfig>();
             // The official and compatible Deepseek entries share ModelName.Deepseek and differ
             // only in ApiProvider. Each one is added only when both its ApiKey and ModelId are
             // set.
-            var deepseekCm = new ChatModeConfig() { Name = ModelName.Deepseek, ApiProvider = DeepseekApiProvider.Official, BaseURL = modelSettings?.Deepseek?.Deepseek?.BaseUri ?? "", ApiKey = modelSettings?.Deepseek?.Deepseek?.ApiKey ?? "", ModelId = modelSettings?.Deepseek?.Deepseek?.Model ?? "" };
+            var deepseekCm = new ChatModelConfig() { Name = ModelName.Deepseek, ApiProvider = DeepseekApiProvider.Official, BaseURL = modelSettings?.Deepseek?.Deepseek?.BaseUri ?? "", ApiKey = modelSettings?.Deepseek?.Deepseek?.ApiKey ?? "", ModelId = modelSettings?.Deepseek?.Deepseek?.Model ?? "" };
             if (!string.IsNullOrEmpty(deepseekCm.ApiKey) && !string.IsNullOrEmpty(deepseekCm.ModelId))
             {
                 chatModelConfigs.Add(deepseekCm);
             }
-            var deepseek3rdCm = new ChatModeConfig() { Name = ModelName.Deepseek, ApiProvider = DeepseekApiProvider.Compatible, BaseURL = modelSettings?.Deepseek?.Deepseek3rd?.BaseUri ?? "", ApiKey = modelSettings?.Deepseek?.Deepseek3rd?.ApiKey ?? "", ModelId = modelSettings?.Deepseek?.Deepseek3rd?.Model ?? "" };
+            var deepseek3rdCm = new ChatModelConfig() { Name = ModelName.Deepseek, ApiProvider = DeepseekApiProvider.Compatible, BaseURL = modelSettings?.Deepseek?.Deepseek3rd?.BaseUri ?? "", ApiKey = modelSettings?.Deepseek?.Deepseek3rd?.ApiKey ?? "", ModelId = modelSettings?.Deepseek?.Deepseek3rd?.Model ?? "" };
             if (!string.IsNullOrEmpty(deepseek3rdCm.ApiKey) && !string.IsNullOrEmpty(deepseek3rdCm.ModelId))
             {
                 chatModelConfigs.Add(deepseek3rdCm);
             }
-            var ollamaCm = new ChatModeConfig() { Name = ModelName.Ollama, ApiProvider = OllamaApiProvider.Ollama, BaseURL = modelSettings?.Ollama?.BaseUri ?? "", ApiKey = modelSettings?.Ollama?.ApiKey ?? "", ModelId = modelSettings?.Ollama?.Model ?? "" };
+            var ollamaCm = new ChatModelConfig() { Name = ModelName.Ollama, ApiProvider = OllamaApiProvider.Ollama, BaseURL = modelSettings?.Ollama?.BaseUri ?? "", ApiKey = modelSettings?.Ollama?.ApiKey ?? "", ModelId = modelSettings?.Ollama?.Model ?? "" };
             // Ollama requires BaseURL and ModelId instead of an API key. Its ApiKey may be empty.
             if (!string.IsNullOrEmpty(ollamaCm.BaseURL) && !string.IsNullOrEmpty(ollamaCm.ModelId))
             {

@@ -7,14 +7,14 @@ namespace WelriFen.Extension.Languages.Contracts.Extend
     internal class ChatModelConfigParams
     {
         [JsonProperty("configInfos")]
-        public List<ChatModeConfig> ConfigInfos { get; set; }
+        public List<ChatModelConfig> ConfigInfos { get; set; }
     }
 
     /// <summary>
     /// The JsonProperty strings are the wire names. Properties can be renamed, but these strings
     /// must stay as they are.
     /// </summary>
-    internal class ChatModeConfig
+    internal class ChatModelConfig
     {
         [JsonProperty("name")]
         public string Name { get; set; }
