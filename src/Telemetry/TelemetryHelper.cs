@@ -23,14 +23,14 @@ namespace WelriFen.Extension.Telemetry
         private TracerProvider m_provider;
         private Tracer m_tracer;
 
-        private static readonly Lazy<TelemetryHelper> Lazy = new Lazy<TelemetryHelper>(() =>
+        private static readonly Lazy<TelemetryHelper> LazyInstance = new Lazy<TelemetryHelper>(() =>
         {
             return new TelemetryHelper();
         });
 
         public static TelemetryHelper Instance
         {
-            get { return Lazy.Value; }
+            get { return LazyInstance.Value; }
         }
 
         private TelemetryHelper() { }
