@@ -10,7 +10,7 @@ namespace WelriFen.Extension.Conversation.Request.Provider;
 // 路径
 internal class PathSnippetProvider : ISnippetProvider
 {
-    public int Priority => SnippetProviderProiority.PATH;
+    public int Priority => SnippetProviderPriority.PATH;
     /// <summary>
     /// Returns a single PATH snippet that holds the editor file's path relative to the solution
     /// folder.

@@ -9,7 +9,7 @@ namespace WelriFen.Extension.Conversation.Request.Provider;
 /// </summary>
 internal class RelatedSnippetProvider : ISnippetProvider
 {
-    public int Priority => SnippetProviderProiority.RELATED;
+    public int Priority => SnippetProviderPriority.RELATED;
     public async Task<bool> SupportAsync(ChatAgentContext context)
     {
         await Task.CompletedTask;
