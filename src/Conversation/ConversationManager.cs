@@ -762,7 +762,7 @@ internal class ConversationManager
             Model = requestParam?.ChatExtra?.Model ?? ""
         };
 
-        var progress = new ChatAgentContexProgress
+        var progress = new ChatAgentContextProgress
         {
             Report = new ProgressReport(OnReport),
             Reference = new ProgressReference(OnReference),

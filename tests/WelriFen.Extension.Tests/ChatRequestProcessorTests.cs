@@ -46,7 +46,7 @@ namespace WelriFen.Extension.Tests
                 },
                 EditorFileInfo = file,
                 WholeRange = range,
-                Progress = new ChatAgentContexProgress { Reference = (location, _) => m_shownReferences.Add(location) },
+                Progress = new ChatAgentContextProgress { Reference = (location, _) => m_shownReferences.Add(location) },
             };
         }
 

@@ -79,7 +79,7 @@ namespace WelriFen.Extension.Conversation.Model
 
         public string Locale { get; set; }
 
-        public ChatAgentContexProgress Progress { get; set; }
+        public ChatAgentContextProgress Progress { get; set; }
 
         /// <summary>
         /// Keyed lookup of context pieces whose Type values come from ContextElementType.
@@ -90,7 +90,7 @@ namespace WelriFen.Extension.Conversation.Model
     /// <summary>
     /// Pairs the progress report with its reference for one request.
     /// </summary>
-    internal class ChatAgentContexProgress
+    internal class ChatAgentContextProgress
     {
         public ProgressReport Report { get; set; }
 
