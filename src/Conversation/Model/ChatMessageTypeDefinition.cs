@@ -346,7 +346,7 @@ namespace WelriFen.Extension.Conversation.Model
 
     internal class ChatAgentResult
     {
-        public ChatAgentRequestChatMessage Messgae { get; set; }
+        public ChatAgentRequestChatMessage Message { get; set; }
 
         public List<ChatAgentFollowup> Followup { get; set; }
 
@@ -386,7 +386,7 @@ namespace WelriFen.Extension.Conversation.Model
 
         public bool ShowMainLanguage { get; set; }
 
-        public bool PartialWorkspaceStrucure { get; set; }
+        public bool PartialWorkspaceStructure { get; set; }
 
         public bool Diagnostics { get; set; }
 
