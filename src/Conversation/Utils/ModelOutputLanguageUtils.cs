@@ -12,9 +12,9 @@ namespace WelriFen.Extension.Conversation.Utils
             public const string Default = "Default";
         }
 
-        internal class MODELOUTPUTLAN
+        internal class ModelOutputLanguage
         {
-            public string Languagetext { get; set; }
+            public string LanguageText { get; set; }
 
             public string LanguageValue { get; set; }
 
@@ -24,14 +24,14 @@ namespace WelriFen.Extension.Conversation.Utils
         /// Always returns the Chinese pair. The display text is the ModelResponseLanguage.Chinese
         /// constant and the value is "Chinese". No setting is read.
         /// </summary>
-        public static MODELOUTPUTLAN GetModelOutputLanguage()//获取模型输出语言
+        public static ModelOutputLanguage GetModelOutputLanguage()//获取模型输出语言
         {
-            MODELOUTPUTLAN mODELOUTPUTLAN = new MODELOUTPUTLAN();
+            ModelOutputLanguage modelOutputLanguage = new ModelOutputLanguage();
             string languageValue = "Chinese";
-            mODELOUTPUTLAN.Languagetext = "中文";
-            mODELOUTPUTLAN.LanguageValue = languageValue;
+            modelOutputLanguage.LanguageText = "中文";
+            modelOutputLanguage.LanguageValue = languageValue;
 
-            return mODELOUTPUTLAN;
+            return modelOutputLanguage;
         }
 
     }
