@@ -791,7 +791,7 @@ internal class ConversationManager
     /// The same value is read in two JSON shapes. The active-selection shape overrides the
     /// two-point ref shape whenever both parse.
     /// </summary>
-    private FetchChatCompletionMessage.CodeActionChatRequestRange? GetSelectedRage(object range, EditorFileInfo ediorFileInfo)
+    private FetchChatCompletionMessage.CodeActionChatRequestRange? GetSelectedRage(object range, EditorFileInfo editorFileInfo)
     {
         var rangeFromMessageRef = range.SerializeObject().DeserializeObject<CurrentChatSessionMessage.RefRange>();
         var rangeFromMessageActiveSelection = range.SerializeObject()
@@ -831,23 +831,23 @@ internal class ConversationManager
         }
 
         FetchChatCompletionMessage.CodeActionChatRequestRange? editorFileInfoRange = null;
-        if (ediorFileInfo?.Selection != null)
+        if (editorFileInfo?.Selection != null)
         {
             // The editor selection is used only when its text is not blank. Otherwise the result
             // is null.
-            if (!string.IsNullOrWhiteSpace(ediorFileInfo?.Selection?.Text))
+            if (!string.IsNullOrWhiteSpace(editorFileInfo?.Selection?.Text))
             {
                 editorFileInfoRange = new()
                 {
                     Start = new()
                     {
-                        Line = ediorFileInfo.Selection.Start.Line,
-                        Character = ediorFileInfo.Selection.Start.Character,
+                        Line = editorFileInfo.Selection.Start.Line,
+                        Character = editorFileInfo.Selection.Start.Character,
                     },
                     End = new()
                     {
-                        Line = ediorFileInfo.Selection.End.Line,
-                        Character = ediorFileInfo.Selection.End.Character,
+                        Line = editorFileInfo.Selection.End.Line,
+                        Character = editorFileInfo.Selection.End.Character,
                     },
                 };
             }
@@ -1006,7 +1006,7 @@ internal class ConversationManager
     {
         var turns = context.Context.History;
         // Try to get existing conversationId from metadata
-        var existingId = CommonUtilities.GenerateUuid();
+        var conversationId = CommonUtilities.GenerateUuid();
         foreach (var turn in turns)
         {
             if (turn.Result != null)
@@ -1014,11 +1014,11 @@ internal class ConversationManager
                 var id = ChatResultUtils.GetMetadata<string>(turn.Result, "conversationId");
                 if (!string.IsNullOrWhiteSpace(id))
                 {
-                    existingId = id;
+                    conversationId = id;
                     break;
                 }
             }
         }
-        return existingId;
+        return conversationId;
     }
 }

@@ -61,10 +61,10 @@ namespace WelriFen.Extension.Conversation.Agent
                     }
                 }
                 var slashFollowups = slashCommand.Followup ?? new List<ChatSlashCommandFollowup>();
-                var ccfollowups = new List<ChatSlashCommandFollowup>();
+                var followups = new List<ChatSlashCommandFollowup>();
                 foreach (var followup in slashFollowups)
                 {
-                    ccfollowups.Add(new ChatSlashCommandFollowup()
+                    followups.Add(new ChatSlashCommandFollowup()
                     {
                         Title = followup.TitleZHCN,
                         TitleEN = followup.TitleEN,
@@ -95,7 +95,7 @@ namespace WelriFen.Extension.Conversation.Agent
                     Model = slashCommand.Model,
                     UseTinyModel = slashCommand.UseTinyModel ?? false,
                     ContentReference = slashCommand.ContentReference,
-                    Followup = ccfollowups,
+                    Followup = followups,
                     DisableQuestionRecommendation = slashCommand.DisableQuestionRecommendation ?? false,
                     MaxHistoryMessageCount = slashCommand.MaxHistoryMessageCount,
                     DisableStreamingContent = slashCommand.DisableStreamingContent ?? false,

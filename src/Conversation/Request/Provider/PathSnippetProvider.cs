@@ -32,9 +32,9 @@ internal class PathSnippetProvider : ISnippetProvider
         var fileName = context?.EditorFileInfo?.FileName ?? "";
         // Every occurrence of the base path is removed, not just a leading one. For C:\s and
         // C:\s\a.cs, the snippet reads "Path: \a.cs".
-        var pathItem = filePath.Replace(basePath, "");
+        var relativePath = filePath.Replace(basePath, "");
 
-        var snippet = $"Path: {pathItem}";
+        var title = $"Path: {relativePath}";
 
         var codeSnippet = new CodeSnippet
         {
@@ -43,7 +43,7 @@ internal class PathSnippetProvider : ISnippetProvider
             FilePath = filePath,
             Snippet = "",
             Score = 1,
-            Title = snippet
+            Title = title
         };
 
         return new List<CodeSnippet>
@@ -54,10 +54,10 @@ internal class PathSnippetProvider : ISnippetProvider
 
     public async Task<bool> SupportAsync(ChatAgentContext context)
     {
-        var isCollectionPath = context?.Request?.SlashCommand?.ContentReference?.SnippetContext?.IsCollectPathInfo == true;
+        var isCollectPathInfo = context?.Request?.SlashCommand?.ContentReference?.SnippetContext?.IsCollectPathInfo == true;
 
         await Task.CompletedTask;
 
-        return isCollectionPath;
+        return isCollectPathInfo;
     }
 }

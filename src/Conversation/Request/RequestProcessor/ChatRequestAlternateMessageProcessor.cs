@@ -59,8 +59,8 @@ namespace WelriFen.Extension.Conversation.Request.RequestProcessor
         /// </summary>
         public async Task<bool> SupportAsync(ChatAgentContext ctx, ChatAgentRequest request)
         {
-            bool? aleterNateMessage = ProductConfigManager.GetFeatureTogglesConfig()?.AlternateMessage;
-            return await Task.FromResult(aleterNateMessage.GetValueOrDefault());
+            bool? alternateMessage = ProductConfigManager.GetFeatureTogglesConfig()?.AlternateMessage;
+            return await Task.FromResult(alternateMessage.GetValueOrDefault());
         }
     }
 
