@@ -9,7 +9,7 @@ namespace WelriFen.Extension.Conversation.Request.RequestProcessor
         /// Priority value that orders this processor among the other IChatRequestProcessor
         /// implementations.
         /// </summary>
-        public int Priority => 9986;
+        public int Priority => ChatRequestProcessorPriority.AGENT_INFO;
 
         public async Task ProcessAsync(ChatAgentContext context, ChatAgentRequest request)
         {

@@ -13,7 +13,7 @@ namespace WelriFen.Extension.Conversation.Request.RequestProcessor
         /// Priority value that orders this processor among the other IChatRequestProcessor
         /// implementations.
         /// </summary>
-        public int Priority => 1;
+        public int Priority => ChatRequestProcessorPriority.ALTERNATE_MESSAGE;
 
         private readonly IProductionConfigurationManager ProductConfigManager;
 

@@ -23,7 +23,7 @@ namespace WelriFen.Extension.Conversation.Request.RequestProcessor
     /// </summary>
     internal class ChatRequestContentReferenceProcessor : IChatRequestProcessor
     {
-        public int Priority => 9995;
+        public int Priority => ChatRequestProcessorPriority.CONTENT_REFERENCE;
         private readonly SnippetService SnippetService = new SnippetService();
         private readonly IProductionConfigurationManager ProductionConfigManager;
         private const int MAX_CHAR_COUNT = 8000;
