@@ -49,7 +49,7 @@ namespace WelriFen.Extension.Conversation.Request.RequestProcessor
                         return ret;
                     });
 
-            request.Messages = processedMessages.Cast<ChatAgentRequestChatMessage>().ToList();
+            request.Messages = processedMessages.ToList();
             await Task.CompletedTask;
         }
 
