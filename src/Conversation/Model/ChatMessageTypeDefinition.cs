@@ -71,7 +71,7 @@ namespace WelriFen.Extension.Conversation.Model
 
         public List<ChatAgentRequestChatMessage> RawMessages { get; set; }
 
-        public IProductionConfigurationManager ProductService { get; set; }
+        public IProductionConfigurationManager ProductConfigManager { get; set; }
 
         public ChatExtra ChatExtra { get; set; }
 
