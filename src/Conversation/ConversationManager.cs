@@ -735,7 +735,7 @@ internal class ConversationManager
         var editorFileInfo = await GetEditorFileInfoAsync();
         var locale = await GetCurrentLocaleAsync();
 
-        var selectedRange = GetSelectedRage(requestParam.SelectedRange, editorFileInfo);
+        var selectedRange = GetSelectedRange(requestParam.SelectedRange, editorFileInfo);
         
         var language = editorFileInfo?.Language ?? "";
 
@@ -791,7 +791,7 @@ internal class ConversationManager
     /// The same value is read in two JSON shapes. The active-selection shape overrides the
     /// two-point ref shape whenever both parse.
     /// </summary>
-    private FetchChatCompletionMessage.CodeActionChatRequestRange? GetSelectedRage(object range, EditorFileInfo editorFileInfo)
+    private FetchChatCompletionMessage.CodeActionChatRequestRange? GetSelectedRange(object range, EditorFileInfo editorFileInfo)
     {
         var rangeFromMessageRef = range.SerializeObject().DeserializeObject<CurrentChatSessionMessage.RefRange>();
         var rangeFromMessageActiveSelection = range.SerializeObject()

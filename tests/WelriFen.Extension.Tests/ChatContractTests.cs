@@ -28,7 +28,7 @@ namespace WelriFen.Extension.Tests
                 },
             };
             var conversation = new ConversationManager(null, null, new ProductConfigFake(), null, null, null, null, null, null);
-            var getSelectedRange = typeof(ConversationManager).GetMethod("GetSelectedRage", BindingFlags.NonPublic | BindingFlags.Instance);
+            var getSelectedRange = typeof(ConversationManager).GetMethod("GetSelectedRange", BindingFlags.NonPublic | BindingFlags.Instance);
 
             var range = (CodeActionChatRequestRange)getSelectedRange.Invoke(conversation, new object[] { request.SelectedRange, editor });
 
