@@ -47,9 +47,9 @@ namespace WelriFen.Extension.Commands
             }
         }
         /// <summary>
-        /// Registe command handler
+        /// Register command handler
         /// </summary>
-        public async Task RegisteAsync()
+        public async Task RegisterAsync()
         {
             // Creating and adding menu commands must happen on the UI thread, so the switch comes
             // before any other step.
@@ -65,7 +65,7 @@ namespace WelriFen.Extension.Commands
         }
         /// <summary>
         /// This function is the callback used to execute the command when the menu item is clicked.
-        /// See RegisteAsync to see how the menu item is associated with this function using
+        /// See RegisterAsync to see how the menu item is associated with this function using
         /// OleMenuCommandService service and MenuCommand class.
         /// </summary>
         /// <param name="sender">Event sender.</param>

@@ -97,38 +97,38 @@ namespace WelriFen.Extension.Commands
                 m_commandService = commandService;
             }
             m_loginCommand = new LoginCommand(m_commandService, CopilotChatManager, ProductConfigManager, AuthManager);
-            await m_loginCommand.RegisteAsync();
+            await m_loginCommand.RegisterAsync();
 
             m_switchUserCommand = new SwitchUserCommand(m_commandService, CopilotChatManager, ProductConfigManager, AuthManager, OutputWindow);
-            await m_switchUserCommand.RegisteAsync();
+            await m_switchUserCommand.RegisterAsync();
 
             m_triggerInlineCompletionCommand = new TriggerInlineCompletionCommand(m_commandService, CopilotChatManager, ProductConfigManager, AuthManager, TextViewManager, CommandHandlerServiceFactory.Value);
-            await m_triggerInlineCompletionCommand.RegisteAsync();
+            await m_triggerInlineCompletionCommand.RegisterAsync();
 
             var triggerCommentToCodeCommand = new TriggerCommentToCodeCommand(m_commandService, CopilotChatManager, ProductConfigManager, AuthManager, TextViewManager, CommandHandlerServiceFactory.Value, CommentManager);
 
-            await triggerCommentToCodeCommand.RegisteAsync();
+            await triggerCommentToCodeCommand.RegisterAsync();
 
             m_autoCompletionCommand = new AutoCompletionCommand(m_commandService, CopilotChatManager, ProductConfigManager, AuthManager, StatusManager);
-            await m_autoCompletionCommand.RegisteAsync();
+            await m_autoCompletionCommand.RegisterAsync();
 
             m_copilotToolWindowCommand = new CopilotToolWindowCommand(m_commandService, CopilotChatManager, ProductConfigManager, package);
-            await m_copilotToolWindowCommand.RegisteAsync();
+            await m_copilotToolWindowCommand.RegisterAsync();
 
             m_checkUpdateCommand = new CheckUpdateCommand(m_commandService, CopilotChatManager, ProductConfigManager, AuthManager, ClientManager, OutputWindow);
-            await m_checkUpdateCommand.RegisteAsync();
+            await m_checkUpdateCommand.RegisterAsync();
 
             m_updateCommand = new UpdateCommand(m_commandService, CopilotChatManager, ProductConfigManager, AuthManager, StatusManager, OutputWindow);
-            await m_updateCommand.RegisteAsync();
+            await m_updateCommand.RegisterAsync();
 
             m_instructionsCommand = new InstructionsCommand(m_commandService, CopilotChatManager, ProductConfigManager, AuthManager, OutputWindow);
-            await m_instructionsCommand.RegisteAsync();
+            await m_instructionsCommand.RegisterAsync();
 
             m_feedbackCommand = new FeedbackCommand(m_commandService, CopilotChatManager, ProductConfigManager, AuthManager, OutputWindow);
-            await m_feedbackCommand.RegisteAsync();
+            await m_feedbackCommand.RegisterAsync();
 
             m_logoutCommand   = new LogoutCommand(m_commandService, CopilotChatManager, ProductConfigManager, AuthManager);
-            await m_logoutCommand.RegisteAsync();
+            await m_logoutCommand.RegisterAsync();
 
             // The five chat commands share this manager's callbacks instead of each having its own
             // handler object.
@@ -138,7 +138,7 @@ namespace WelriFen.Extension.Commands
             }
         }
         /// <summary>
-        /// Registe command handler
+        /// Register command handler
         /// </summary>
         internal async Task RegisterCommandAsync(CommandID commandID)
         {

@@ -36,7 +36,7 @@ namespace WelriFen.Extension.Commands
         /// <summary>
         /// 初始化函数
         /// </summary>
-        public async Task RegisteAsync()
+        public async Task RegisterAsync()
         {
             // 检查依赖
             await ThreadHelper.JoinableTaskFactory.SwitchToMainThreadAsync();

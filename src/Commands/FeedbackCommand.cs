@@ -38,7 +38,7 @@ namespace WelriFen.Extension.Commands
             OutputWindow = outputWindow;
         }
 
-        public async Task RegisteAsync()
+        public async Task RegisterAsync()
         {
             await ThreadHelper.JoinableTaskFactory.SwitchToMainThreadAsync();
 

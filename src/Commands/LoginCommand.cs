@@ -30,9 +30,9 @@ namespace WelriFen.Extension.Commands
             AuthManager = authManager;
         }
         /// <summary>
-        /// Registe command handler
+        /// Register command handler
         /// </summary>
-        public async Task RegisteAsync()
+        public async Task RegisterAsync()
         {
             await ThreadHelper.JoinableTaskFactory.SwitchToMainThreadAsync();
             if (CommandService is null)
@@ -44,7 +44,7 @@ namespace WelriFen.Extension.Commands
         }
         /// <summary>
         /// This function is the callback used to execute the command when the menu item is clicked.
-        /// See RegisteAsync to see how the menu item is associated with this function using
+        /// See RegisterAsync to see how the menu item is associated with this function using
         /// OleMenuCommandService service and MenuCommand class.
         /// </summary>
         /// <param name="sender">Event sender.</param>

@@ -39,7 +39,7 @@ namespace WelriFen.Extension.Commands
         /// Runs on the UI thread. Without a command service nothing is added and m_command stays
         /// null.
         /// </summary>
-        public async Task RegisteAsync()
+        public async Task RegisterAsync()
         {
             await ThreadHelper.JoinableTaskFactory.SwitchToMainThreadAsync();
 

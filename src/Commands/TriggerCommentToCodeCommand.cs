@@ -42,7 +42,7 @@ namespace WelriFen.Extension.Commands
             m_commentManager = commentManager;
         }
 
-        public async Task RegisteAsync()
+        public async Task RegisterAsync()
         {
             // OleMenuCommandService must be used on the UI thread, so registration switches there
             // first.

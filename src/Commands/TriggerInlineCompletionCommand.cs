@@ -44,7 +44,7 @@ namespace WelriFen.Extension.Commands
             CommandHandlerServiceFactory = commandHandlerServiceFactory;
         }
 
-        public async Task RegisteAsync()
+        public async Task RegisterAsync()
         {
             await ThreadHelper.JoinableTaskFactory.SwitchToMainThreadAsync();
 

@@ -65,7 +65,7 @@ namespace WelriFen.Extension.Tests
             // which holds a WebView2 and does not load under Mono.
             var commands = new OleMenuCommandService(vs.Host);
             var checkUpdate = new CheckUpdateCommand(commands, null, config, VisualStudioHost.Get<IAuthenticationManager>(), manager, VisualStudioHost.Get<ICopilotOutputWindow>());
-            vs.MainThread.Run(checkUpdate.RegisteAsync);
+            vs.MainThread.Run(checkUpdate.RegisterAsync);
             async Task ClickAsync(string what)
             {
                 var shown = VisualStudioHost.Lines.Count(line => line == AlreadyLatest);
