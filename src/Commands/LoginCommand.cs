@@ -81,20 +81,20 @@ namespace WelriFen.Extension.Commands
                 return;
             }
             // Default label, used whenever the user is not logged in.
-            string text = "立即登录";
+            string label = "立即登录";
             if (AuthManager.IsAuthenticated)
             {
                 // When logged in, the label is the user name followed by the bracketed enterprise
                 // name. For example, "dev" with enterprise "Team" gives "dev[Team]". With no
                 // enterprise it is just "dev", and with no Authentication the label is empty.
-                string text2 = ThisAssembly.Authentication?.UserName ?? "";
-                string str = string.IsNullOrEmpty(ThisAssembly.Authentication?.EnterpriseName) ? "" : "[" + ThisAssembly.Authentication.EnterpriseName + "]";
-                text = text2 + str;
+                string userName = ThisAssembly.Authentication?.UserName ?? "";
+                string enterpriseSuffix = string.IsNullOrEmpty(ThisAssembly.Authentication?.EnterpriseName) ? "" : "[" + ThisAssembly.Authentication.EnterpriseName + "]";
+                label = userName + enterpriseSuffix;
             }
             // Disabled once logged in, so the item then only displays the current user. It is also
             // disabled while the language server is down.
             oleMenuCommand.Enabled = CopilotChatManager.IsLanguageServerRunning() && !AuthManager.IsAuthenticated;
-            oleMenuCommand.Text = text;
+            oleMenuCommand.Text = label;
         }
     }
 }
