@@ -13,7 +13,7 @@ namespace WelriFen.Extension.Utilities
         /// </summary>
         public static string Render(string content, ChatAgentContext ctx, Dictionary<string, string> ext = null)
         {
-            var tmpStr = content.Replace("{name}", CopilotResource.ChatTranslations_AssistantName)
+            var result = content.Replace("{name}", CopilotResource.ChatTranslations_AssistantName)
                 .Replace("{country}", CopilotResource.Country)
                 .Replace("{company}", CopilotResource.Company)
                 .Replace("{language}", ctx?.EditorFileInfo?.Language ?? "" )
@@ -26,10 +26,10 @@ namespace WelriFen.Extension.Utilities
                 foreach (var key in ext.Keys)
                 {
                     var value = ext[key];
-                    tmpStr = tmpStr.Replace(key, value);
+                    result = result.Replace(key, value);
                 }
             }
-            return tmpStr;
+            return result;
         }
     }
 }

@@ -39,15 +39,15 @@ namespace WelriFen.Extension.Utilities
             ThreadHelper.ThrowIfNotOnUIThread(nameof(GetActiveWpfTextView));
             try
             {
-                IWpfTextView useTextView = null;
+                IWpfTextView wpfTextView = null;
                 var textManager = (IVsTextManager)Package.GetGlobalService(typeof(SVsTextManager));
                 if (textManager != null)
                 {
-                    IVsTextView v;
-                    textManager.GetActiveView(1, null, out v);
-                    useTextView = AdapterService.GetWpfTextView(v);
+                    IVsTextView vsTextView;
+                    textManager.GetActiveView(1, null, out vsTextView);
+                    wpfTextView = AdapterService.GetWpfTextView(vsTextView);
                 }
-                return useTextView;
+                return wpfTextView;
             }
             catch (Exception) { }
             return null;
