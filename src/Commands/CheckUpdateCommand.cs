@@ -134,9 +134,9 @@ namespace WelriFen.Extension.Commands
             }
             // Visible and Enabled follow one condition, so the item is hidden rather than greyed
             // out when logged out or when the server is not running.
-            var status = CopilotChatManager.IsLanguageServerRunning() && AuthManager.IsAuthenticated;
-            oleMenuCommand.Enabled = status;
-            oleMenuCommand.Visible = status;
+            var isEnabled = CopilotChatManager.IsLanguageServerRunning() && AuthManager.IsAuthenticated;
+            oleMenuCommand.Enabled = isEnabled;
+            oleMenuCommand.Visible = isEnabled;
         }
     }
 }

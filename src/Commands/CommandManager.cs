@@ -192,14 +192,14 @@ namespace WelriFen.Extension.Commands
             {
                 return;
             }
-            ChatWithAction? vw = ChatCommand.GetPromptAndType(oleMenuCommand.CommandID.ID);
-            if (vw is null)
+            ChatWithAction? chatWithAction = ChatCommand.GetPromptAndType(oleMenuCommand.CommandID.ID);
+            if (chatWithAction is null)
             {
                 return;
             }
             // The returned task is not awaited, so the menu click returns before the chat request
             // completes.
-            CopilotChatManager.ChatWithActionAsync(vw);
+            CopilotChatManager.ChatWithActionAsync(chatWithAction);
         }
     }
 }

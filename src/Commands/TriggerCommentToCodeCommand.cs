@@ -61,15 +61,15 @@ namespace WelriFen.Extension.Commands
             // Only this command's own ID triggers generation.
             if (m_command.CommandID.ID != menuCommand.CommandID.ID) { return; }
 
-            var textview = TextViewManager.GetActiveTextView();
-            if (textview == null) { return; }
+            var textView = TextViewManager.GetActiveTextView();
+            if (textView == null) { return; }
             // Invoking from a menu can leave focus outside the editor, so the view is focused
             // before generation runs.
-            if (!textview.HasAggregateFocus)
+            if (!textView.HasAggregateFocus)
             {
-                textview.VisualElement.Focus();
+                textView.VisualElement.Focus();
             }
-            m_commentManager.OnCodeGeneration(textview);
+            m_commentManager.OnCodeGeneration(textView);
         }
 
         private void OnQueryCommandStatus(object sender, EventArgs e)
