@@ -68,14 +68,14 @@ abstract class Setting<T> : Setting
     public bool GetEnabled(CopilotOptionsBase copilotOptionsBase)
     {
         var productConfigurationManager = copilotOptionsBase.ProductConfigurationManager;
-        if (GetFeatureGoggleEnable(productConfigurationManager?.GetFeatureTogglesConfig()))
+        if (GetFeatureToggleEnable(productConfigurationManager?.GetFeatureTogglesConfig()))
         {
             return GetProductFeatureEnable(productConfigurationManager?.GetFeaturesConfig());
         }
         return false;
     }
 
-    private bool GetFeatureGoggleEnable(FeatureTogglesConfiguration featureTogglesConfiguration)
+    private bool GetFeatureToggleEnable(FeatureTogglesConfiguration featureTogglesConfiguration)
     {
         if (FeatureToggle != null)
         {
