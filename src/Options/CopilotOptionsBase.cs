@@ -120,30 +120,30 @@ abstract class CopilotOptionsBase : INotifyPropertyChanged
     /// </summary>
     private IEnumerable<Setting> GenerateSettings()
     {
-        var group = Groups.GetEnumerator();
+        var groupEnumerator = Groups.GetEnumerator();
         try
         {
-            while (group.MoveNext())
+            while (groupEnumerator.MoveNext())
             {
-                SettingsGroup settingsGroup = group.Current;
-                var subGroup = settingsGroup.Settings.GetEnumerator();
+                SettingsGroup settingsGroup = groupEnumerator.Current;
+                var settingEnumerator = settingsGroup.Settings.GetEnumerator();
                 try
                 {
-                    while (subGroup.MoveNext())
+                    while (settingEnumerator.MoveNext())
                     {
-                        var setting= subGroup.Current;
+                        var setting= settingEnumerator.Current;
                         yield return setting;
                     }
                 }
                 finally
                 {
-                    subGroup.Dispose();
+                    settingEnumerator.Dispose();
                 }
             }
         }
         finally
         {
-            group.Dispose();
+            groupEnumerator.Dispose();
         }
     }
 
@@ -253,10 +253,10 @@ abstract class CopilotOptionsBase : INotifyPropertyChanged
             return;
         }
         // Captured before the fields change so the effective value can be compared afterwards.
-        T value2 = setting.GetValue(this);
+        T previousValue = setting.GetValue(this);
         setting.HasUserValue = hasUserValue;
         setting.userValue = value;
-        if (!object.Equals(value2, setting.GetValue(this)))
+        if (!object.Equals(previousValue, setting.GetValue(this)))
         {
             GuardedOperation(delegate
             {

@@ -21,14 +21,14 @@ public partial class OptionsControl
     {
         InitializeComponent();
         Groups = CopilotOptions.Instance.Groups;
-        foreach (SettingsGroup group1 in Groups)
+        foreach (SettingsGroup group in Groups)
         {
-            var controls = new List<SettingControl>(group1.Settings.Count);
+            var controls = new List<SettingControl>(group.Settings.Count);
             var groupStackPanel = new System.Windows.Controls.StackPanel
             {
                 Orientation = System.Windows.Controls.Orientation.Vertical
             };
-            foreach (Setting setting in group1.Settings)
+            foreach (Setting setting in group.Settings)
             {
                 SettingControl settingControl = new CheckBoxControl((BoolSetting)setting);
                 controls.Add(settingControl);
@@ -49,7 +49,7 @@ public partial class OptionsControl
                 }
                 var groupBox = new System.Windows.Controls.GroupBox
                 {
-                    Header = group1.DisplayName,
+                    Header = group.DisplayName,
                     Margin = new Thickness(0.0, OptionsStackPanel.Children.Count == 0 ? 0.0 : 5.0, 0.0, 0.0)
                 };
                 groupBox.Foreground = System.Windows.SystemColors.WindowTextBrush;

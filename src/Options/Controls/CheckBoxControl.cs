@@ -85,9 +85,9 @@ class CheckBoxControl : SettingControl
     private void ChangeFontWeight()
     {
         var panel = CheckBox.Content as StackPanel;
-        var text = panel.Children[0] as TextBlock;
-        var flag = !BoolSetting.defaultValue.Equals(CheckBox.IsChecked.GetValueOrDefault());
-        text.FontWeight = flag ? FontWeights.Bold : FontWeights.Normal;
+        var label = panel.Children[0] as TextBlock;
+        var differsFromDefault = !BoolSetting.defaultValue.Equals(CheckBox.IsChecked.GetValueOrDefault());
+        label.FontWeight = differsFromDefault ? FontWeights.Bold : FontWeights.Normal;
     }
 
     public override void Reset(bool ignoreUserValue)

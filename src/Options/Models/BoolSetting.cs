@@ -51,14 +51,14 @@ class BoolSetting : Models.Setting<bool>
     public override bool SetFromSettingsStore(ISettingsManager settingsManager)
     {
         int value;
-        var getValue = settingsManager.TryGetValue(SharedSetting, out value);
+        var result = settingsManager.TryGetValue(SharedSetting, out value);
         // A missing key leaves the current state alone and reports no change.
-        if (getValue == GetValueResult.Missing)
+        if (result == GetValueResult.Missing)
         {
             return false;
         }
-        var hasUserValue = HasUserValue;
-        var flag = userValue;
+        var previousHasUserValue = HasUserValue;
+        var previousUserValue = userValue;
         switch (value)
         {
             case 1:
@@ -79,6 +79,6 @@ class BoolSetting : Models.Setting<bool>
         }
         // True when either the flag or the raw value changed; the caller uses this to raise
         // PropertyChanged.
-        return hasUserValue != HasUserValue || flag != userValue;
+        return previousHasUserValue != HasUserValue || previousUserValue != userValue;
     }
 }
