@@ -76,9 +76,9 @@ namespace WelriFen.Extension.Notifications
                     return;
                 }
 
-                InfoBarModel display = new InfoBarModel(message, WrapForActions(actions), KnownMonikers.StatusInformation, true);
+                InfoBarModel infoBarModel = new InfoBarModel(message, WrapForActions(actions), KnownMonikers.StatusInformation, true);
 
-                m_infoBar = m_infoBarFactory.CreateInfoBar(display);
+                m_infoBar = m_infoBarFactory.CreateInfoBar(infoBarModel);
 
                 // Advise as soon as we create. If we advise later we might miss an event.
                 m_infoBar.Advise(this, out m_infoBarCookie);

@@ -106,9 +106,9 @@ namespace WelriFen.Extension.Views.TextView
         /// </summary>
         private void SelectedIndexChanged(object sender, SelectionChangedEventArgs e)
         {
-            ListBox m_listbox = (ListBox)sender;
+            ListBox listBox = (ListBox)sender;
             m_popup.IsOpen = false;
-            switch (m_listbox.SelectedItem as string)
+            switch (listBox.SelectedItem as string)
             {
                 case ACTIVE:
                     StatusManager.SetActivated(true);
