@@ -71,7 +71,7 @@ namespace WelriFen.Extension.Auth.TencentCloudAuth
 
                 // A response is accepted only with Code 0 and non-null Data; anything else becomes
                 // an exception carrying the URL and serialized response.
-                var response = await HttpUtilties.PostAsync<DeviceAuth>(url, null, null, headers);
+                var response = await HttpUtilities.PostAsync<DeviceAuth>(url, null, null, headers);
                 if (response.Code == 0 && response.Data != null)
                 {
                     return response.Data;
@@ -96,7 +96,7 @@ namespace WelriFen.Extension.Auth.TencentCloudAuth
                 };
 
                 // Returns the raw bytes with no check of the response code.
-                return await HttpUtilties.GetByteArrayAsync(url, queryParams, headers);
+                return await HttpUtilities.GetByteArrayAsync(url, queryParams, headers);
             }
             catch (Exception ex) { throw new Exception("GetQrCodeAsync error: " + ex.Message); }
         }
@@ -114,7 +114,7 @@ namespace WelriFen.Extension.Auth.TencentCloudAuth
 
                 // The JsonResponse is returned unchecked so a caller can inspect Code itself, for
                 // example while polling until the token is issued.
-                return await HttpUtilties.PostAsync<TokenInfo>(url, null, queryParams, headers, cancellationToken);
+                return await HttpUtilities.PostAsync<TokenInfo>(url, null, queryParams, headers, cancellationToken);
             }
             catch (Exception ex) { throw new Exception("PostTokenAsync error:" + ex.Message); }
         }
@@ -130,7 +130,7 @@ namespace WelriFen.Extension.Auth.TencentCloudAuth
                 headers.Add("Authorization", "Bearer " + token);
                 await AddDomainHeaderAsync(headers);
 
-                var response = await HttpUtilties.GetAsync<AccountsData>(url, null, headers);
+                var response = await HttpUtilities.GetAsync<AccountsData>(url, null, headers);
 
                 if (response.Code == 0 && response.Data != null) {
                     return response.Data;
@@ -157,7 +157,7 @@ namespace WelriFen.Extension.Auth.TencentCloudAuth
                 // the caller is kept and the stored domain is not added.
                 await AddDomainHeaderAsync(headers);
 
-                var response = await HttpUtilties.PostAsync<TokenInfo>(url, null, null, headers);
+                var response = await HttpUtilities.PostAsync<TokenInfo>(url, null, null, headers);
                 if (response.Code == 0 && response.Data != null)
                 {
                     return response.Data;
@@ -179,7 +179,7 @@ namespace WelriFen.Extension.Auth.TencentCloudAuth
                 headers.Add("X-Refresh-Token", refreshToken);
                 await AddDomainHeaderAsync(headers);
 
-                var response = await HttpUtilties.PostAsync<TokenInfo>(url, null, null, headers);
+                var response = await HttpUtilities.PostAsync<TokenInfo>(url, null, null, headers);
                 if (response.Code == 0 && response.Data != null)
                 {
                     return response.Data;
@@ -203,7 +203,7 @@ namespace WelriFen.Extension.Auth.TencentCloudAuth
                 {
                     { "platform", "visual-studio" },
                 };
-                var response = await HttpUtilties.PostAsync<AuthStateData>(url, null, queryParams, headers);
+                var response = await HttpUtilities.PostAsync<AuthStateData>(url, null, queryParams, headers);
                 if (response.Code == 0 && response.Data != null)
                 {
                     return response.Data;
@@ -229,7 +229,7 @@ namespace WelriFen.Extension.Auth.TencentCloudAuth
 
                 headers = headers == null ? new Dictionary<string, string>() : headers;
                 await AddDomainHeaderAsync(headers);
-                var response = await HttpUtilties.GetAsync<TokenInfo>(url, queryParams, headers, cancellationToken);
+                var response = await HttpUtilities.GetAsync<TokenInfo>(url, queryParams, headers, cancellationToken);
                 if(response.Code == 0 && response.Data != null)
                 {
                     return response.Data;
@@ -254,7 +254,7 @@ namespace WelriFen.Extension.Auth.TencentCloudAuth
                     { "state", state }
                 };
 
-                var response = await HttpUtilties.GetAsync<AccountInfo>(
+                var response = await HttpUtilities.GetAsync<AccountInfo>(
                         url,
                         queryParams,
                         headers,

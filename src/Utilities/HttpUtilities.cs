@@ -9,7 +9,7 @@ using System.Web;
 
 namespace WelriFen.Extension.Utilities
 {
-    public class HttpUtilties : IDisposable
+    public class HttpUtilities : IDisposable
     {
         /// <summary>
         /// One HttpClient is created on first use and shared by every static method, so sockets are
