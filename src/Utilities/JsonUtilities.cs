@@ -16,7 +16,7 @@ namespace WelriFen.Extension.Utilities
             }
             return default(T);
         }
-        public static string SerializeObject(this object json,bool isIgnoreNullValue=false)
+        public static string SerializeObject(this object value,bool isIgnoreNullValue=false)
         {
             
             try
@@ -27,7 +27,7 @@ namespace WelriFen.Extension.Utilities
                     jsonSerializerSettings.NullValueHandling = NullValueHandling.Ignore;
                 }
                 
-                return JsonConvert.SerializeObject(json, jsonSerializerSettings);
+                return JsonConvert.SerializeObject(value, jsonSerializerSettings);
             }
             catch (JsonException)
             {
