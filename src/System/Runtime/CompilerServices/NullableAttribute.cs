@@ -18,11 +18,11 @@ namespace System.Runtime.CompilerServices
         /// <summary>
         /// One byte describes every type position. The array form gives one flag per position.
         /// </summary>
-        public NullableAttribute(byte a) => NullableFlags = new byte[] { a };
+        public NullableAttribute(byte flag) => NullableFlags = new byte[] { flag };
 
         /// <summary>
         /// Stores the caller's array itself, not a copy.
         /// </summary>
-        public NullableAttribute(byte[] a) => NullableFlags = a;
+        public NullableAttribute(byte[] flags) => NullableFlags = flags;
     }
 }

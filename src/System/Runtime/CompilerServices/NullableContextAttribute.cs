@@ -19,6 +19,6 @@ namespace System.Runtime.CompilerServices
         /// Sets the default nullability flag for members that carry no NullableAttribute of their
         /// own.
         /// </summary>
-        public NullableContextAttribute(byte a) => Flag = a;
+        public NullableContextAttribute(byte flag) => Flag = flag;
     }
 }
