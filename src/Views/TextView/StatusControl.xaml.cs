@@ -16,7 +16,7 @@ namespace WelriFen.Extension.Views.TextView
     public partial class StatusControl : UserControl
     {
         /// <summary>
-        /// The switch in SelectedIndexChanged matches on these exact strings, so menu text and
+        /// The switch in OnSelectionChanged matches on these exact strings, so menu text and
         /// dispatch change together.
         /// </summary>
         private const string ACTIVE = "启用自动补全";
@@ -45,10 +45,10 @@ namespace WelriFen.Extension.Views.TextView
             this.OutputWindow = outputWindow;
             this.ProductConfigManager = productConfigManager;
 
-            InitPop();
+            InitPopup();
         }
 
-        private void InitPop()
+        private void InitPopup()
         {
             m_popup = new Popup();
             m_listBox = new ListBox();
@@ -58,7 +58,7 @@ namespace WelriFen.Extension.Views.TextView
 
             // SelectionChanged also fires when Items.Clear() removes the selection; SelectedItem
             // is then null and no case matches.
-            m_listBox.SelectionChanged += SelectedIndexChanged;
+            m_listBox.SelectionChanged += OnSelectionChanged;
 
             m_popup.Child = m_listBox;
             m_popup.PlacementTarget = this;
@@ -104,7 +104,7 @@ namespace WelriFen.Extension.Views.TextView
         /// Closes the popup first, then acts on the chosen entry; unknown or null selections do
         /// nothing.
         /// </summary>
-        private void SelectedIndexChanged(object sender, SelectionChangedEventArgs e)
+        private void OnSelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             ListBox listBox = (ListBox)sender;
             m_popup.IsOpen = false;
