@@ -231,7 +231,7 @@ namespace WelriFen.Extension.Web
         }
 
 
-        private string GetCurrrentEntry()
+        private string GetCurrentEntry()
         {
             // 多登录时如果调用的方式是 Chat 且未登录，则跳转到登录页面
             if( (ProductionConfigurationManager.IsMultipleAuth() && !IsAuth) || switchingEnterprise )
@@ -257,7 +257,7 @@ namespace WelriFen.Extension.Web
             // chat actions until OnViewReadyAsync runs for the new page.
             m_themeStatus = 0;
             IsInitialized = false;
-            var entryPage = GetCurrrentEntry();
+            var entryPage = GetCurrentEntry();
             WebView.CoreWebView2.Navigate($"https://{WebviewVirtualHost}/{entryPage}");
         }
 
@@ -272,11 +272,11 @@ namespace WelriFen.Extension.Web
                 var relativePath = uri.AbsolutePath.Substring(1).Replace('/', Path.DirectorySeparatorChar);
                 var mimeType = WebviewMimeType.GetMimeType(uri.AbsolutePath);
                 //模版配置文件存储在static目录下
-                var stream = uri.Query.Contains("static") ?
+                var filePath = uri.Query.Contains("static") ?
                     Path.Combine(StaticResourceRoot, relativePath)
                     :
                     Path.Combine(GenResourceRoot, relativePath);
-                if (File.Exists(stream))
+                if (File.Exists(filePath))
                 {
                     Stream readStream = null;
                     try
@@ -288,20 +288,20 @@ namespace WelriFen.Extension.Web
                         if (ChatEntry.Equals(path))
                         {
                             // 如果是 chat.html，需要动态注入脚本
-                            var htmlContent = File.ReadAllText(stream);
+                            var htmlContent = File.ReadAllText(filePath);
                             htmlContent = InjectChatScript(htmlContent);
                             readStream = new ManagedReadStream(Encoding.UTF8.GetBytes(htmlContent));
                         }
                         else if(LoginEntry.Equals(path))
                         {
                             // 登录页面
-                            var htmlContent = File.ReadAllText(stream);
+                            var htmlContent = File.ReadAllText(filePath);
                             htmlContent = InjectLoginScript(htmlContent);
                             readStream = new ManagedReadStream(Encoding.UTF8.GetBytes(htmlContent));
                         }
                         else
                         {
-                            readStream = new ManagedReadStream(new FileStream(stream, FileMode.Open, FileAccess.Read));
+                            readStream = new ManagedReadStream(new FileStream(filePath, FileMode.Open, FileAccess.Read));
                         }
 
                         e.Response = WebView.CoreWebView2.Environment.CreateWebResourceResponse(readStream, 200, "OK", string.Empty);
@@ -671,7 +671,7 @@ namespace WelriFen.Extension.Web
             }
             var session = await this.AuthManager.GetCurrentSessionAsync();
             var userName = CopilotResource.ChatMessage_DefaultUser;
-            var accesssToken = "";
+            var accessToken = "";
             // Counts as signed in only when a session exists and the manager reports
             // authenticated.
             var isAuthed = session != null && this.AuthManager.IsAuthenticated;
@@ -684,14 +684,14 @@ namespace WelriFen.Extension.Web
             if (isAuthed)
             {
                 userName = session.Username;
-                accesssToken = session.GetAccessTokenString();
+                accessToken = session.GetAccessTokenString();
             }
             var msg = new WebviewAuthMessage
             {
                 Payload = new WebviewAuthMessage.WebviewAuthParams
                 {
                     User = userName,
-                    Token = accesssToken,
+                    Token = accessToken,
                     Permissions = permissions
                 }
             };
@@ -839,7 +839,7 @@ namespace WelriFen.Extension.Web
         {
             IsAuth = isAuth;
             // Before the page is ready only IsAuth is stored. It is read later through
-            // initLoggedIn and GetCurrrentEntry.
+            // initLoggedIn and GetCurrentEntry.
             if (!IsInitialized)
             {
                 return;
@@ -913,7 +913,7 @@ namespace WelriFen.Extension.Web
             SetFont(this, Web.MessageEvents.GetFontInfoSize());
             // The entry is computed again now, from the current auth and switching state, not from
             // the page that was loaded.
-            if (ChatEntry == GetCurrrentEntry())
+            if (ChatEntry == GetCurrentEntry())
             {
                 // 发送登录授权信息
                 await BeginAuthAsync();
@@ -924,7 +924,7 @@ namespace WelriFen.Extension.Web
                 {
                     await ChatWithActionAsync(m_chatAction);
                 }
-            }else if( LoginEntry == GetCurrrentEntry())
+            }else if( LoginEntry == GetCurrentEntry())
             {
                 if(switchingEnterprise)
                 {
