@@ -22,7 +22,7 @@ namespace WelriFen.Extension.Web.MessageHandler
         /// <summary>
         /// 通过IVsSolution判断是否在solution中
         /// </summary>
-        public bool IsSulotion => Package.GetGlobalService(typeof(IVsSolution)) != null;
+        public bool IsSolution => Package.GetGlobalService(typeof(IVsSolution)) != null;
         /// <summary>
         /// 通过IVsProject判断是否在project中
         /// </summary>
@@ -32,27 +32,27 @@ namespace WelriFen.Extension.Web.MessageHandler
         /// 获取.vs文件夹路径
         /// </summary>
         /// <returns>返回.vs文件夹路径</returns>
-        private string fireDirPath()
+        private string GetVsFolderPath()
         {
             // An empty path means there is no location. Store then writes nothing and Get returns
             // an empty string.
-            if (!IsSulotion && !IsProject)
+            if (!IsSolution && !IsProject)
             {
                 return "";
             }
-            var tempPath = "";
+            var vsFolderPath = "";
 
             // The solution path wins whenever the solution service exists, even if a project
             // service is also present.
-            if (IsSulotion)
+            if (IsSolution)
             {
                 var vsSolution = Package.GetGlobalService(typeof(IVsSolution)) as IVsSolution;
-                // Any HRESULT other than 0 (S_OK), or no solution file, leaves tempPath empty, so
+                // Any HRESULT other than 0 (S_OK), or no solution file, leaves vsFolderPath empty, so
                 // nothing is read or written.
                 int hr = vsSolution.GetSolutionInfo(out var _, out var slnFile, out var _);
                 if (hr == 0 && !string.IsNullOrEmpty(slnFile))
                 {
-                    tempPath = Path.Combine(System.IO.Path.GetDirectoryName(slnFile), ".vs");
+                    vsFolderPath = Path.Combine(System.IO.Path.GetDirectoryName(slnFile), ".vs");
                 }
             }
             else
@@ -67,50 +67,50 @@ namespace WelriFen.Extension.Web.MessageHandler
                     if (hr == 0)
                     {
                         var projectDir = System.IO.Path.GetDirectoryName(projectFile);
-                        tempPath = Path.Combine(projectDir, ".vs");
+                        vsFolderPath = Path.Combine(projectDir, ".vs");
                     }
                 }
             }
-            return tempPath;
+            return vsFolderPath;
         }
 
-        private void Store(string fileSuffix, object Content)
+        private void Store(string fileName, object content)
         {
-            var path = fireDirPath();
+            var path = GetVsFolderPath();
             if (path == "")
             {
                 return;
             }
             // Creates .vs when it is missing and does nothing when it already exists.
             System.IO.Directory.CreateDirectory(path);
-            var filetmp = Path.Combine(path, fileSuffix);
-            string  data = JsonUtilities.SerializeObject(Content, false);
+            var filePath = Path.Combine(path, fileName);
+            string  data = JsonUtilities.SerializeObject(content, false);
             // Overwrites the whole file on each call, so the last save wins.
-            File.WriteAllText(filetmp, data);
+            File.WriteAllText(filePath, data);
         }
 
-        private string Get(string fileSuffix)
+        private string Get(string fileName)
         {
-            var path = fireDirPath();
+            var path = GetVsFolderPath();
             if (path == "")
             {
                 return "";
             }
-            var filetmp = Path.Combine(path, fileSuffix);
-            if (File.Exists(filetmp))
+            var filePath = Path.Combine(path, fileName);
+            if (File.Exists(filePath))
             {
-                return File.ReadAllText(filetmp);
+                return File.ReadAllText(filePath);
             }
             return "";
         }
-        public void StoreCurrentChatSession(CurrentChatSessionMessage.CurrentChatSessionWithVersion s)
+        public void StoreCurrentChatSession(CurrentChatSessionMessage.CurrentChatSessionWithVersion session)
         {
-            Store(CurrentSessionFile, s);
+            Store(CurrentSessionFile, session);
         }
 
-        public void StoreHistorySession(List<CurrentChatSessionMessage.ChatSession> sl)
+        public void StoreHistorySession(List<CurrentChatSessionMessage.ChatSession> sessions)
         {
-            Store(ChatHistoryFile, sl);
+            Store(ChatHistoryFile, sessions);
         }
 
         public CurrentChatSessionMessage.CurrentChatSessionWithVersion GetCurrentSession()
