@@ -18,7 +18,7 @@ namespace WelriFen.Extension.Web.MessageHandler
         [Import]
         internal readonly ICopilotChatManager CopilotChatManager = default;
 
-        LocalStorageSession m_session = new LocalStorageSession();
+        LocalStorageSession m_localStorageSession = new LocalStorageSession();
 
         public override async Task InternalMessageAsync(CurrentChatSessionMessage message)
         {
@@ -30,13 +30,13 @@ namespace WelriFen.Extension.Web.MessageHandler
                 ChatSession session = chatSessionParams.Data;
                 // The file holds the session inside a wrapper tagged "v1". The get branch reads
                 // the session back from the wrapper's Data.
-                var s = new CurrentChatSessionWithVersion()
+                var versionedSession = new CurrentChatSessionWithVersion()
                 {
                     Version = "v1",
                     Data = session,
                 };
                 // save session
-                m_session.StoreCurrentChatSession(s);
+                m_localStorageSession.StoreCurrentChatSession(versionedSession);
                 // send session to web
                 var sessionMessage = new CurrentChatSessionMessage()
                 {
@@ -54,7 +54,7 @@ namespace WelriFen.Extension.Web.MessageHandler
             {
                 // No open solution, a missing file or an empty file all produce an empty
                 // ChatSession instead of null.
-                ChatSession session = m_session.GetCurrentSession()?.Data ?? new ChatSession();
+                ChatSession session = m_localStorageSession.GetCurrentSession()?.Data ?? new ChatSession();
                 var sessionMessage = new CurrentChatSessionMessage()
                 {
                     Payload = new CurrentChatSessionParams()

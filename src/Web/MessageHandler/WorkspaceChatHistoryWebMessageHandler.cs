@@ -29,10 +29,10 @@ namespace WelriFen.Extension.Web.MessageHandler
 
             if (chatSessionParams.Type == "save") // save history sessions to file
             {
-                var sl = chatSessionParams.Data;
+                var sessions = chatSessionParams.Data;
                 // The list from the web replaces the whole stored history, with no merge against
                 // existing entries.
-                m_localStorageSession.StoreHistorySession(sl);
+                m_localStorageSession.StoreHistorySession(sessions);
                 
                 // send session to web
                 var sessionMessage = new WorkspaceChatHistoryMessage()
@@ -40,7 +40,7 @@ namespace WelriFen.Extension.Web.MessageHandler
                     Payload = new WorkspaceChatHistoryParams()
                     {
                         Type = "save",
-                        Data = sl
+                        Data = sessions
                     }
                 };
                 // Echoed to the web even when no solution or project is open and nothing was
@@ -51,13 +51,13 @@ namespace WelriFen.Extension.Web.MessageHandler
             {
                 // No open solution, a missing file or an empty file all produce an empty list
                 // instead of null.
-                List<CurrentChatSessionMessage.ChatSession> sl = m_localStorageSession.GetHistoryChatSessions() ?? new List<CurrentChatSessionMessage.ChatSession>();
+                List<CurrentChatSessionMessage.ChatSession> sessions = m_localStorageSession.GetHistoryChatSessions() ?? new List<CurrentChatSessionMessage.ChatSession>();
                 var sessionMessage = new WorkspaceChatHistoryMessage()
                 {
                     Payload = new WorkspaceChatHistoryParams()
                     {
                         Type = "get",
-                        Data = sl
+                        Data = sessions
                     }
                 };
                 await CopilotChatManager.SendMessageToWebAsync(sessionMessage);
