@@ -45,11 +45,11 @@ namespace WelriFen.Extension.Web
         /// All three must hold: suggested actions not disabled (missing feature config counts as
         /// enabled), language server running, user signed in. UI thread only.
         /// </summary>
-        public static bool Enable(ICopilotChatManager CopilotChatManager, IAuthenticationManager AuthManager, IProductionConfigurationManager productConfigManager)
+        public static bool Enable(ICopilotChatManager copilotChatManager, IAuthenticationManager authManager, IProductionConfigurationManager productConfigManager)
         {
             ThreadHelper.ThrowIfNotOnUIThread();
 
-            return !(productConfigManager.GetFeaturesConfig()?.VsSuggestedActionsDisabled ?? false) && CopilotChatManager.IsLanguageServerRunning() && AuthManager.IsAuthenticated;
+            return !(productConfigManager.GetFeaturesConfig()?.VsSuggestedActionsDisabled ?? false) && copilotChatManager.IsLanguageServerRunning() && authManager.IsAuthenticated;
         }
     }
 

@@ -21,11 +21,11 @@ namespace WelriFen.Extension.Web.MessageHandler
     internal class LspModelsWithModelSettingsHelper
     {
         public static async Task<List<ModelConfiguration>> GetLspModelsWithModelSettingsAsync(
-            IProductionConfigurationManager ProductConfigManager,
-            ILanguageClientManager ClientManager,
+            IProductionConfigurationManager productConfigManager,
+            ILanguageClientManager clientManager,
             string modelSettingStr)
         {
-            List<ModelConfiguration> models = ProductConfigManager.GetModelsConfig() ?? new List<ModelConfiguration>();
+            List<ModelConfiguration> models = productConfigManager.GetModelsConfig() ?? new List<ModelConfiguration>();
             var modelSettings = JsonUtilities.DeserializeObject<ModelSettings>(modelSettingStr);
             // When there are no settings, the product-config models are returned unchanged and the
             // language client is not updated.
@@ -56,7 +56,7 @@ namespace WelriFen.Extension.Web.MessageHandler
             }
             // The list is sent even when it is empty because no entry qualified. From here on the
             // product-config list is not merged in, and a null reply becomes an empty list.
-            var modelInfo = await ClientManager.SetCurrentChatModelAsync(new ChatModelConfigParams { ConfigInfos = chatModelConfigs });
+            var modelInfo = await clientManager.SetCurrentChatModelAsync(new ChatModelConfigParams { ConfigInfos = chatModelConfigs });
             return modelInfo?.Models ?? new List<ModelConfiguration>();
         }
     }
