@@ -86,7 +86,7 @@ namespace WelriFen.Extension.Web
                 List<ISuggestedAction> actions = new List<ISuggestedAction>
                 {
                     new ExplainAction(CopilotChatManager),
-                    new CompletionAction(CopilotChatManager),
+                    new CommentsAction(CopilotChatManager),
                     new FixAction(CopilotChatManager)                
                 };
                 // Name-variable is added only when the feature flag is set; missing config hides
@@ -143,9 +143,9 @@ namespace WelriFen.Extension.Web
         }
     }
 
-    internal class CompletionAction : BaseSuggestedAction
+    internal class CommentsAction : BaseSuggestedAction
     {
-        public CompletionAction(ICopilotChatManager copilotChatManager) : base(copilotChatManager)
+        public CommentsAction(ICopilotChatManager copilotChatManager) : base(copilotChatManager)
         {
 
         }
