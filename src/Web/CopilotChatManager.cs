@@ -152,7 +152,6 @@ namespace WelriFen.Extension.Web
             clientManager.BeforeAgentRestart += BeforeAgentRestart;
             this.MessageEvents.OnFontChange += SetFont;
             this.MessageEvents.OnThemeChange += OnThemeChange;
-            this.StatusManager = statusManager;
         
             // 输出日志以确认构造函数是否执行完成
             OutputWindow.LogMessageAsync("CopilotChatManager constructor finished", true, nameof(CopilotChatManager));
@@ -427,7 +426,7 @@ namespace WelriFen.Extension.Web
             }
             catch (Exception ex)
             {
-                OutputWindow.LogMessageAsync("open url error: " + ex.GetExceptionMessageSimple() + ", url: " + e.Uri); ;
+                OutputWindow.LogMessageAsync("open url error: " + ex.GetExceptionMessageSimple() + ", url: " + e.Uri);
             }
         }
 
