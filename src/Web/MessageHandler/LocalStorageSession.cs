@@ -4,6 +4,7 @@ using System.IO;
 using System.Runtime.InteropServices;
 using WelriFen.Extension.Utilities;
 using WelriFen.Resources;
+using Microsoft.VisualStudio;
 using Microsoft.VisualStudio.Shell;
 using Microsoft.VisualStudio.Shell.Interop;
 
@@ -50,7 +51,7 @@ namespace WelriFen.Extension.Web.MessageHandler
                 // Any HRESULT other than 0 (S_OK), or no solution file, leaves vsFolderPath empty, so
                 // nothing is read or written.
                 int hr = vsSolution.GetSolutionInfo(out var _, out var slnFile, out var _);
-                if (hr == 0 && !string.IsNullOrEmpty(slnFile))
+                if (hr == VSConstants.S_OK && !string.IsNullOrEmpty(slnFile))
                 {
                     vsFolderPath = Path.Combine(System.IO.Path.GetDirectoryName(slnFile), ".vs");
                 }
@@ -60,11 +61,8 @@ namespace WelriFen.Extension.Web.MessageHandler
                 if (IsProject)
                 {
                     var vsProject = Package.GetGlobalService(typeof(IVsProject)) as IVsProject;
-                    // This is -2 reinterpreted as uint (0xFFFFFFFE), the shell's item id for the
-                    // project root node.
-                    const uint VSITEMID_ROOT = unchecked(((uint)(int)(-2)));
-                    int hr = vsProject.GetMkDocument(VSITEMID_ROOT, out var projectFile);
-                    if (hr == 0)
+                    int hr = vsProject.GetMkDocument(VSConstants.VSITEMID_ROOT, out var projectFile);
+                    if (hr == VSConstants.S_OK)
                     {
                         var projectDir = System.IO.Path.GetDirectoryName(projectFile);
                         vsFolderPath = Path.Combine(projectDir, ".vs");
