@@ -27,7 +27,7 @@ namespace WelriFen.Extension.Web.MessageHandler
 
             // The request's ReqId is echoed so the page can match this reply to its pending
             // request. Result is true only when OK was pressed.
-            await CopilotChatManager.SendMessageToWebAsync(new ConfirmationBoxMessage() { Type = 1, ReqId = message.ReqId, Result = result == 1 }, true);
+            await CopilotChatManager.SendMessageToWebAsync(new ConfirmationBoxMessage() { Type = IDEWebMessageType.Response, ReqId = message.ReqId, Result = result == 1 }, true);
         }
     }
 }
