@@ -6,6 +6,7 @@ using Microsoft.VisualStudio;
 using Microsoft.VisualStudio.Shell;
 using Microsoft.VisualStudio.Shell.Interop;
 using Microsoft.VisualStudio.PlatformUI;
+using Microsoft.VisualStudio.Editor;
 
 namespace WelriFen.Extension.Web
 {
@@ -71,7 +72,7 @@ namespace WelriFen.Extension.Web
             }
             // This GUID selects the text editor font category, so the size reported is the
             // editor's, not another IDE setting's.
-            Guid textEditorCategory = new Guid("A27B4E24-A735-4d1d-B8E7-9716E1E3D8E0");
+            Guid textEditorCategory = DefGuidList.guidTextEditorFontCategory;
 
             var categoryResult = fontService.OpenCategory(ref textEditorCategory, (uint)__FCSTORAGEFLAGS.FCSF_LOADDEFAULTS);
             if (categoryResult != VSConstants.S_OK)
