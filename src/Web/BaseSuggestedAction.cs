@@ -28,7 +28,7 @@ namespace WelriFen.Extension.Web
             // GetTitle runs here, before the derived constructor body, so an override must not
             // rely on fields the derived class sets. The text goes through string.Format with no
             // arguments, so a brace in the product name or title would make it throw.
-            DisplayText = string.Format(CopilotResource.ProductShowName + "：" + GetTitle(), Array.Empty<object>());
+            DisplayText = string.Format(CopilotResource.ProductShowName + "：" + GetTitle());
         }
 
         public abstract string GetTitle();
