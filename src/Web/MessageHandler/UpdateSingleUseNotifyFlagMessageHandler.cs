@@ -31,10 +31,10 @@ namespace WelriFen.Extension.Web.MessageHandler
 
             // 前端异步必传的命令数据
             var notificationFlags = new Dictionary<string, bool>();
-            var eventSingleUseNotify = await SettingsStorageManager.Instance.GetObjectValueAsync<Dictionary<string, bool>>("SingleUseNotify");
+            var storedFlags = await SettingsStorageManager.Instance.GetObjectValueAsync<Dictionary<string, bool>>("SingleUseNotify");
             // With nothing stored, the merge starts from an empty map, and that map is still saved
             // below.
-            var singleUseInfo = eventSingleUseNotify ?? new Dictionary<string, bool>();
+            var singleUseInfo = storedFlags ?? new Dictionary<string, bool>();
             notificationFlags = message.Payload;
             if (notificationFlags != null && notificationFlags.Count > 0)
             {
