@@ -676,9 +676,9 @@ namespace WelriFen.Extension.Web
             var isAuthed = session != null && this.AuthManager.IsAuthenticated;
             // 添加功能开关和权限列表
             var permissions = new string[1];
-            if((ProductionConfigurationManager.GetFeaturesConfig()?.ChatCheckVulnCommandEnabled??false))
+            if(ProductionConfigurationManager.GetFeaturesConfig()?.ChatCheckVulnCommandEnabled??false)
             {
-                permissions[0]=("chat:/check-vulnerabilities");
+                permissions[0]="chat:/check-vulnerabilities";
             }
             if (isAuthed)
             {
