@@ -26,9 +26,9 @@ namespace WelriFen.Extension.Commands
         {
             var view = args.TextView;
             if (view.TextBuffer == args.SubjectBuffer
-                && view.Properties.TryGetProperty(InlineCompletionsInstance.s_explicitInvocationPropertyKey, out System.Action<CompletionSeenario> triggerExplicitCompletion))
+                && view.Properties.TryGetProperty(InlineCompletionsInstance.s_explicitInvocationPropertyKey, out System.Action<CompletionScenario> triggerExplicitCompletion))
             {
-                triggerExplicitCompletion(CompletionSeenario.ExplicitInvocation);
+                triggerExplicitCompletion(CompletionScenario.ExplicitInvocation);
                 return true;
             }
 

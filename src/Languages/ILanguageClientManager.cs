@@ -66,7 +66,7 @@ internal interface ILanguageClientManager
     /// Takes an ITextDocument and a Position rather than a params object, unlike the proxy's
     /// StreamCompletionsAsync. extOptions and cancellationToken may be omitted.
     /// </summary>
-    Task<StreamCompletionsResponse> StreamCompletionsAsync(ITextDocument document, Position position, CompletionSeenario scenario, WelriFen.Extension.Contracts.EditorContext editorContext, string traceId, CompletionExtOptions extOptions = null, CancellationToken cancellationToken = default);
+    Task<StreamCompletionsResponse> StreamCompletionsAsync(ITextDocument document, Position position, CompletionScenario scenario, WelriFen.Extension.Contracts.EditorContext editorContext, string traceId, CompletionExtOptions extOptions = null, CancellationToken cancellationToken = default);
 
     /// <summary>
     /// The document and editor context are converted here into a position-based request;

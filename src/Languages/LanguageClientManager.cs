@@ -372,9 +372,9 @@ namespace WelriFen.Extension.Languages
             return StreamCompletionsAsync(document, position, triggerSource, editorContext, traceId, null, cancellationToken);
         }
 
-        public Task<StreamCompletionsResponse> StreamCompletionsAsync(ITextDocument document, Position position, CompletionSeenario scenario, EditorContext editorContext, string traceId, CompletionExtOptions extOptions = null, CancellationToken cancellationToken = default)
+        public Task<StreamCompletionsResponse> StreamCompletionsAsync(ITextDocument document, Position position, CompletionScenario scenario, EditorContext editorContext, string traceId, CompletionExtOptions extOptions = null, CancellationToken cancellationToken = default)
         {
-            var triggerSource = scenario == CompletionSeenario.ExplicitInvocation || scenario == CompletionSeenario.CommentToCode ? TriggerSource.Shortcut : TriggerSource.Auto;
+            var triggerSource = scenario == CompletionScenario.ExplicitInvocation || scenario == CompletionScenario.CommentToCode ? TriggerSource.Shortcut : TriggerSource.Auto;
             return StreamCompletionsAsync(document, position, triggerSource, editorContext, traceId, extOptions, cancellationToken);
         }
 

@@ -76,7 +76,7 @@ namespace WelriFen.Extension.Suggestion
             if ((originalProposal.Flags & ProposalFlags.QueueProposalRequestOnCommit) != 0)
             {
                 CaretPosition caret = this.Instance.View.Caret.Position;
-                this.Instance.EnqueueProposal(caret.VirtualBufferPosition, null, CompletionSeenario.CompletedProposal);
+                this.Instance.EnqueueProposal(caret.VirtualBufferPosition, null, CompletionScenario.CompletedProposal);
             }
             return Task.CompletedTask;
         }

@@ -36,7 +36,7 @@ namespace WelriFen.Extension.Suggestion
         internal readonly IInlineCompletionItemProvider InlineCompletionProvider;
 
         /// <summary>
-        /// Key for an Action&lt;CompletionSeenario&gt; stored on the view, so code holding only the
+        /// Key for an Action&lt;CompletionScenario&gt; stored on the view, so code holding only the
         /// view can request a proposal at the current caret.
         /// </summary>
         internal static string s_explicitInvocationPropertyKey = "ExplicitInvocation.EnqueueProposal";
@@ -61,7 +61,7 @@ namespace WelriFen.Extension.Suggestion
             // that arrive before then are dropped.
             view.Properties.GetOrCreateSingletonProperty(s_explicitInvocationPropertyKey, () =>
             {
-                return new Action<CompletionSeenario>((seenario) =>
+                return new Action<CompletionScenario>((seenario) =>
                 {
                     if (self.m_suggestionManager != null)
                     {
@@ -120,7 +120,7 @@ namespace WelriFen.Extension.Suggestion
             ThreadHelper.ThrowIfNotOnUIThread(nameof(ExecuteTypeCharCommand));
 
             CaretPosition caret = this.View.Caret.Position;
-            this.EnqueueProposal(caret.VirtualBufferPosition, null, CompletionSeenario.TypeChar, args.TypedChar);
+            this.EnqueueProposal(caret.VirtualBufferPosition, null, CompletionScenario.TypeChar, args.TypedChar);
         }
 
         internal void ExecuteReturnCommand()
@@ -128,14 +128,14 @@ namespace WelriFen.Extension.Suggestion
             ThreadHelper.ThrowIfNotOnUIThread(nameof(ExecuteReturnCommand));
 
             CaretPosition caret = this.View.Caret.Position;
-            this.EnqueueProposal(caret.VirtualBufferPosition, null, CompletionSeenario.Return);
+            this.EnqueueProposal(caret.VirtualBufferPosition, null, CompletionScenario.Return);
         }
 
         /// <summary>
         /// The filter runs synchronously on the caller's thread. Generation is fire-and-forget on
         /// the listener's factory, so Dispose can wait for it.
         /// </summary>
-        internal void EnqueueProposal(VirtualSnapshotPoint caret, CompletionState completionState, CompletionSeenario scenario, char triggerCharacter = '\0', ReasonForDismiss? dismissReason = null)
+        internal void EnqueueProposal(VirtualSnapshotPoint caret, CompletionState completionState, CompletionScenario scenario, char triggerCharacter = '\0', ReasonForDismiss? dismissReason = null)
         {
             if (!this.ShouldGenerateCompletion(caret, completionState, scenario, triggerCharacter))
             {
@@ -160,7 +160,7 @@ namespace WelriFen.Extension.Suggestion
         }
 
 
-        private async Task<bool> GenerateAndDisplayProposalAsync(VirtualSnapshotPoint caret, CompletionState completionState, CompletionSeenario scenario, char triggerCharacter = '\0', ReasonForDismiss? dismissReason = null)
+        private async Task<bool> GenerateAndDisplayProposalAsync(VirtualSnapshotPoint caret, CompletionState completionState, CompletionScenario scenario, char triggerCharacter = '\0', ReasonForDismiss? dismissReason = null)
         {
             var self = this;
 
@@ -218,13 +218,13 @@ namespace WelriFen.Extension.Suggestion
         /// next-edit suggestions are on. Otherwise the caret must be unchanged and at the end of
         /// the line, or followed only by auto-closed braces.
         /// </summary>
-        private bool ShouldGenerateCompletion(VirtualSnapshotPoint caret, CompletionState completionState, CompletionSeenario scenario, char triggerCharacter)
+        private bool ShouldGenerateCompletion(VirtualSnapshotPoint caret, CompletionState completionState, CompletionScenario scenario, char triggerCharacter)
         {
             // enable next edit suggestions
             switch (scenario)
             {
-                case CompletionSeenario.ExplicitInvocation:
-                case CompletionSeenario.CommentToCode:
+                case CompletionScenario.ExplicitInvocation:
+                case CompletionScenario.CommentToCode:
                     return true;
                 default:
                     if (CopilotOptions.Instance.NextEditSuggestions)

@@ -16,7 +16,7 @@ internal interface IInlineCompletionItemProvider
     Task<IReadOnlyList<InlineCompletionItem>> ProvideInlineCompletionItemsAsync(
         VirtualSnapshotPoint caret,
         CompletionState completionState,
-        CompletionSeenario scenario,
+        CompletionScenario scenario,
         char triggeringCharacter,
         CancellationToken cancel);
 

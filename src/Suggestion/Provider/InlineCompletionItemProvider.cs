@@ -105,7 +105,7 @@ internal class InlineCompletionItemProvider : IInlineCompletionItemProvider
     }
 
     public async Task<IReadOnlyList<InlineCompletionItem>> ProvideInlineCompletionItemsAsync(VirtualSnapshotPoint caret,
-        CompletionState completionState, CompletionSeenario scenario, char triggeringCharacter,
+        CompletionState completionState, CompletionScenario scenario, char triggeringCharacter,
         CancellationToken cancel)
     {
         if (!Factory.ClientManager.IsInitialized) return null;
@@ -117,16 +117,16 @@ internal class InlineCompletionItemProvider : IInlineCompletionItemProvider
         m_requestProposalToken = CancellationTokenSource.CreateLinkedTokenSource(cancel);
         switch (scenario)
         {
-            case CompletionSeenario.CaretMove:
+            case CompletionScenario.CaretMove:
                 return null;
-            case CompletionSeenario.DivergedProposal:
+            case CompletionScenario.DivergedProposal:
                 return null;
-            case CompletionSeenario.UserDismissed:
+            case CompletionScenario.UserDismissed:
                 return null;
         }
 
         // While not activated, only an explicit invocation still requests completions.
-        if (!StatusManager.IsActivated() && scenario != CompletionSeenario.ExplicitInvocation) return null;
+        if (!StatusManager.IsActivated() && scenario != CompletionScenario.ExplicitInvocation) return null;
 
         TelemetrySpan span = null;
         try
@@ -146,13 +146,13 @@ internal class InlineCompletionItemProvider : IInlineCompletionItemProvider
             var cursorPosition = Position.Create((uint)containLine.LineNumber, characterIndex);
             // NewCode is chosen only right after a completed proposal and only with next-edit
             // suggestions enabled.
-            var range = scenario == CompletionSeenario.CompletedProposal &&
+            var range = scenario == CompletionScenario.CompletedProposal &&
                         CopilotOptions.Instance.NextEditSuggestions
                 ? TriggerSceneType.NewCode
                 : TriggerSceneType.Code;
             var extOptions = new CompletionExtOptions
             {
-                TriggerCommentToCode = scenario == CompletionSeenario.CommentToCode,
+                TriggerCommentToCode = scenario == CompletionScenario.CommentToCode,
                 LastPredictionReject = !CopilotOptions.Instance.NextEditSuggestions || m_lastPredictionReject,
                 NextEditSuggestionEnable = CopilotOptions.Instance.NextEditSuggestions,
                 TriggerScene = CompletionExtOptions.GetTriggerScene(range),

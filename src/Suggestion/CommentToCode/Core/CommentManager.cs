@@ -162,9 +162,9 @@ namespace WelriFen.Extension.Suggestion.CommentToCode.Core
             // Generation runs through the explicit-invocation callback that the inline completion
             // code stores on the view. When that callback is absent, only the caret move and
             // hiding happen.
-            if (textView.Properties.TryGetProperty(InlineCompletionsInstance.s_explicitInvocationPropertyKey, out Action<CompletionSeenario> invokeExplicitly))
+            if (textView.Properties.TryGetProperty(InlineCompletionsInstance.s_explicitInvocationPropertyKey, out Action<CompletionScenario> invokeExplicitly))
             {
-                invokeExplicitly.Invoke(CompletionSeenario.CommentToCode);
+                invokeExplicitly.Invoke(CompletionScenario.CommentToCode);
             }
             
             HiddenTags(textView);

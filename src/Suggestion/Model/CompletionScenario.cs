@@ -12,7 +12,7 @@ namespace WelriFen.Extension.Suggestion.Model;
 /// 8 CompletionAccepted
 /// 9 CommentToCode.
 /// </summary>
-internal enum CompletionSeenario
+internal enum CompletionScenario
 {
     Completion = 0,
 
