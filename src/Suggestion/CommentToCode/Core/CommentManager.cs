@@ -46,7 +46,7 @@ namespace WelriFen.Extension.Suggestion.CommentToCode.Core
         /// View property holding the last line of the comment under the hint. -1 means no hint is
         /// shown.
         /// </summary>
-        const string CommentToCodePropertieKey = "CodelensForComments_EndLine";
+        const string CommentToCodePropertyKey = "CodelensForComments_EndLine";
 
         [ImportingConstructor]
         internal CommentManager(ITextViewManager textViewManager, [ImportMany] IEnumerable<ICommentParser> commentParsers)
@@ -59,15 +59,15 @@ namespace WelriFen.Extension.Suggestion.CommentToCode.Core
             CommentParsers = commentParserList;
         }
 
-        internal void OnViewCreated(ITextView textView, InlineCompletionsListener InlineCompletionsListener)
+        internal void OnViewCreated(ITextView textView, InlineCompletionsListener inlineCompletionsListener)
         {
-            m_inlineCompletions = InlineCompletionsListener;
+            m_inlineCompletions = inlineCompletionsListener;
 
             // Text edits and caret moves go through the same debounced handler.
             textView.Caret.PositionChanged += OnPositionChanged;
             textView.TextBuffer.Changed += OnPositionChanged;
             textView.Closed += OnViewClosed; // 添加textView关闭时的清理
-            CopilotOptions.Instance.PropertyChanged += OptionsPropertieChanged;
+            CopilotOptions.Instance.PropertyChanged += OptionsPropertyChanged;
         }
 
         private void OnViewClosed(object sender, EventArgs e)
@@ -80,10 +80,10 @@ namespace WelriFen.Extension.Suggestion.CommentToCode.Core
             }
             // The options handler is subscribed once per opened view, and each closed view removes
             // one subscription.
-            CopilotOptions.Instance.PropertyChanged -= OptionsPropertieChanged;
+            CopilotOptions.Instance.PropertyChanged -= OptionsPropertyChanged;
         }
 
-        void OptionsPropertieChanged(object sender, PropertyChangedEventArgs e)
+        void OptionsPropertyChanged(object sender, PropertyChangedEventArgs e)
         {
             // Only the comment-hint switch matters here. Turning it off clears the hint in the
             // active view.
@@ -94,7 +94,7 @@ namespace WelriFen.Extension.Suggestion.CommentToCode.Core
 
             if (!IsEnabled)
             {
-                HiddenTags(m_inlineCompletions.TextViewManager.GetActiveTextView());
+                HideTags(m_inlineCompletions.TextViewManager.GetActiveTextView());
             }
         }
 
@@ -119,7 +119,7 @@ namespace WelriFen.Extension.Suggestion.CommentToCode.Core
             CreateTags(textView, m_debounceTimer.Token);
         }
 
-        private void HiddenTags(ITextView textView)
+        private void HideTags(ITextView textView)
         {
             if (textView == null)
             {
@@ -127,7 +127,7 @@ namespace WelriFen.Extension.Suggestion.CommentToCode.Core
             }
 
             // Reset the stored line so OnCodeGeneration does nothing until a new hint is shown.
-            textView.Properties[CommentToCodePropertieKey] = -1;
+            textView.Properties[CommentToCodePropertyKey] = -1;
             // Empty tag lists remove the hint adornment.
             AdornmentTagger.Get(textView).UpdateTags(new List<Microsoft.VisualStudio.Text.Tagging.TagSpan<IntraTextAdornmentTag>>(), 
                 new List<Microsoft.VisualStudio.Text.Tagging.TagSpan<InterLineAdornmentTag>>(), null);
@@ -142,7 +142,7 @@ namespace WelriFen.Extension.Suggestion.CommentToCode.Core
 
             // Requires a hint to be showing. The value is the comment's last line, stored by
             // CreateTags.
-            if (textView.Properties.TryGetProperty(CommentToCodePropertieKey, out int line) && line > -1)
+            if (textView.Properties.TryGetProperty(CommentToCodePropertyKey, out int line) && line > -1)
             {
                 var nextLine = line + 1;
                 // Insert a line break after the comment unless the line below already exists and
@@ -167,7 +167,7 @@ namespace WelriFen.Extension.Suggestion.CommentToCode.Core
                 invokeExplicitly.Invoke(CompletionScenario.CommentToCode);
             }
             
-            HiddenTags(textView);
+            HideTags(textView);
         }
 
         private bool IsEnabled
@@ -195,12 +195,12 @@ namespace WelriFen.Extension.Suggestion.CommentToCode.Core
                     await Task.Delay(DEBOUNCE_DELAY_MS, token);
                     await ThreadHelper.JoinableTaskFactory.SwitchToMainThreadAsync(token);
 
-                    var codeRange = await commentParser.GetCommentRangeAsync(textView);
+                    var commentRange = await commentParser.GetCommentRangeAsync(textView);
                     // The hint is placed on the comment's first line, while its last line is
                     // stored for OnCodeGeneration.
-                    var tagsInfo = CreateAdornmentTags(textView, codeRange.start);
+                    var tagsInfo = CreateAdornmentTags(textView, commentRange.start);
                     AdornmentTagger.Get(textView).UpdateTags(tagsInfo.intras, tagsInfo.lines, null);
-                    textView.Properties[CommentToCodePropertieKey] = codeRange.end;
+                    textView.Properties[CommentToCodePropertyKey] = commentRange.end;
                 }
                 catch (OperationCanceledException)
                 {
@@ -232,11 +232,11 @@ namespace WelriFen.Extension.Suggestion.CommentToCode.Core
         {
             ThreadHelper.ThrowIfNotOnUIThread();
 
-            string empty = textView.TextSnapshot.GetText(span);//当前行文本内容
+            string lineText = textView.TextSnapshot.GetText(span);//当前行文本内容
             // Count the leading whitespace so the hint starts above the comment text, not at
-            // column 0. For "    // x", v is 4.
-            int v = empty.Length - empty.TrimStart().Length; //当前行空格数
-            SnapshotSpan snapshotSpan = new SnapshotSpan(span.Start + v, span.End);
+            // column 0. For "    // x", indent is 4.
+            int indent = lineText.Length - lineText.TrimStart().Length; //当前行空格数
+            SnapshotSpan snapshotSpan = new SnapshotSpan(span.Start + indent, span.End);
 
             var factory = new InterLineAdornmentFactory((tag, view, position) => CreateElement(textView));
             // Drawn above the line in its own row, one line high, and placed relative to the text.
