@@ -82,7 +82,7 @@ namespace WelriFen.Extension.Suggestion.CommentToCode.Parsers
       return result;
     }
 
-    abstract protected bool IsBracketTail(SyntaxToken trivia);
+    abstract protected bool IsBracketTail(SyntaxToken token);
 
     abstract protected bool IsMultiLineComment(SyntaxTrivia trivia);
 

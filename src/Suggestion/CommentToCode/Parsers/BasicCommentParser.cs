@@ -22,7 +22,7 @@ namespace WelriFen.Extension.Suggestion.CommentToCode.Parsers
         /// Kinds that GetMultiCommentTextSpan and IsMultiLineComment test trivia against; a trivia
         /// of one of these kinds is returned unchanged, without gathering comments above it.
         /// </summary>
-        private readonly IEnumerable<VB.SyntaxKind> MulticastKinds = new List<VB.SyntaxKind>
+        private readonly IEnumerable<VB.SyntaxKind> MultiLineCommentKinds = new List<VB.SyntaxKind>
         {
             VB.SyntaxKind.DelegateFunctionStatement,
             VB.SyntaxKind.FunctionStatement,
@@ -60,7 +60,7 @@ namespace WelriFen.Extension.Suggestion.CommentToCode.Parsers
 
         private bool HasMultiLineComment(SyntaxTrivia trivia)
         {
-            return MulticastKinds.Where(kind => trivia.IsKind(kind)).Any();
+            return MultiLineCommentKinds.Where(kind => trivia.IsKind(kind)).Any();
         }
 
         /// <summary>
@@ -83,7 +83,7 @@ namespace WelriFen.Extension.Suggestion.CommentToCode.Parsers
         /// </summary>
         protected override TextSpan GetMultiCommentTextSpan(SyntaxTrivia trivia, IEnumerable<SyntaxTrivia> trivias, TextLineCollection textLines)
         {
-            var s = trivia;
+            var firstComment = trivia;
             if (!HasMultiLineComment(trivia))
             {
                 var commentTrivias = trivias.Where(t => IsSingleLineComment(t) && t.FullSpan.End <= trivia.FullSpan.Start).ToList();
@@ -100,11 +100,11 @@ namespace WelriFen.Extension.Suggestion.CommentToCode.Parsers
                         {
                             break;
                         }
-                        s = item;
+                        firstComment = item;
                     }
                 }
             }
-            return TextSpan.FromBounds(s.FullSpan.Start, trivia.FullSpan.End);
+            return TextSpan.FromBounds(firstComment.FullSpan.Start, trivia.FullSpan.End);
         }
     }
 }

@@ -69,9 +69,9 @@ namespace WelriFen.Extension.Suggestion.CommentToCode.Parsers
 
             for (int i = 0; i < lines.Length; i++)
             {
-                var result = lines[i];
+                var lineText = lines[i];
                 var pattern = isPound ? "^\\s*#.*$" : "^\\s*\\/\\/.*$";
-                Match match = Regex.Match(result, pattern);
+                Match match = Regex.Match(lineText, pattern);
                 if (match.Success)
                 {
                     string comment = match.Value;
@@ -86,7 +86,7 @@ namespace WelriFen.Extension.Suggestion.CommentToCode.Parsers
 
                 if (multiline)
                 {
-                    Match multiLineCommentMatch = Regex.Match(result, @"^\s*\/\*.*$");
+                    Match multiLineCommentMatch = Regex.Match(lineText, @"^\s*\/\*.*$");
                     if (multiLineCommentMatch.Success)
                     {
                         string multiLineComment = multiLineCommentMatch.Value;
@@ -127,7 +127,7 @@ namespace WelriFen.Extension.Suggestion.CommentToCode.Parsers
 
                 // A non-blank, non-comment line drops the chain of comment ranges ending just
                 // above it. Only comments followed by a blank line or the end of the text stay.
-                if (result.Trim().Length > 0)
+                if (lineText.Trim().Length > 0)
                 {
                     int preLineNumber = i;
                     for (int j = commentRanges.Count - 1; j >= 0; j--)
@@ -147,20 +147,20 @@ namespace WelriFen.Extension.Suggestion.CommentToCode.Parsers
 
         private List<Range> MergeCommentRanges(List<Range> commentRanges)
         {
-            var merger = new List<Range>();
+            var merged = new List<Range>();
             foreach (var range in commentRanges)
             {
-                var lastRange = merger.Count > 0 ? merger[merger.Count - 1] : null;
+                var lastRange = merged.Count > 0 ? merged[merged.Count - 1] : null;
                 if (lastRange != null && lastRange.End.Line + 1 == range.Start.Line)
                 {
                     lastRange.End = range.End;
                 }
                 else
                 {
-                    merger.Add(range);
+                    merged.Add(range);
                 }
             }
-            return merger;
+            return merged;
         }
     }
 }
