@@ -69,7 +69,7 @@ namespace WelriFen.Extension.Suggestion.Prediction
 
     public void RefreshButtonAppearance(double height, double top, LineVisibilityState visibilityState)
     {
-      Button.Content = GeContentForVisibilityState(visibilityState);
+      Button.Content = GetContentForVisibilityState(visibilityState);
       Button.Height = height;
       Button.Width = height;
       Button.Margin = new Thickness(0, top, 0, 0);
@@ -86,7 +86,7 @@ namespace WelriFen.Extension.Suggestion.Prediction
     /// <summary>
     /// The arrow points toward where the edit lies relative to the viewport.
     /// </summary>
-    private string GeContentForVisibilityState(LineVisibilityState visibilityState)
+    private string GetContentForVisibilityState(LineVisibilityState visibilityState)
     {
       switch (visibilityState)
       {
