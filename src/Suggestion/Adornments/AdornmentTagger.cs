@@ -110,13 +110,13 @@ namespace WelriFen.Extension.Suggestion.Adornments
         }
         internal void RaiseChangedTags<T>(
             object sender,
-            EventHandler<SnapshotSpanEventArgs> handle,
+            EventHandler<SnapshotSpanEventArgs> handler,
             ITextSnapshot snapshot,
-            IReadOnlyList<ITagSpan<T>> list1,
-            IReadOnlyList<ITagSpan<T>> list2) where T : ITag
+            IReadOnlyList<ITagSpan<T>> oldTags,
+            IReadOnlyList<ITagSpan<T>> newTags) where T : ITag
         {
             //是否正在侦听事件？ 如果没有，请不要费心继续。
-            if (handle == null || (list1.Count <= 0 && list2.Count <= 0))
+            if (handler == null || (oldTags.Count <= 0 && newTags.Count <= 0))
             {
                 return;
             }
@@ -124,15 +124,15 @@ namespace WelriFen.Extension.Suggestion.Adornments
             // each region is raised once. For example, old [10,20) and new [15,30) give a single
             // event for [10,30).
             var combinedSpans = new NormalizedSnapshotSpanCollection(
-                list1.Select(t => t.Span.TranslateTo(snapshot, SpanTrackingMode.EdgeInclusive))
-                .Concat(list2.Select(t => t.Span.TranslateTo(snapshot, SpanTrackingMode.EdgeInclusive)))
+                oldTags.Select(t => t.Span.TranslateTo(snapshot, SpanTrackingMode.EdgeInclusive))
+                .Concat(newTags.Select(t => t.Span.TranslateTo(snapshot, SpanTrackingMode.EdgeInclusive)))
                 );
 
             Debug.Assert(combinedSpans.Count != 0);
 
             foreach (var span in combinedSpans)
             {
-                handle(sender, new SnapshotSpanEventArgs(span));
+                handler(sender, new SnapshotSpanEventArgs(span));
             }
         }
 
