@@ -105,11 +105,11 @@ internal class ProposalSource : ProposalSourceBase
             // buffer; virtual spaces travel separately in the editor context. For example, a caret
             // 4 characters into line 10 gives line 10, character 4.
             var position = View.Caret.Position.BufferPosition;
-            var span1 = new SnapshotSpan(position, 0);
-            ITextSnapshotLine line = span1.Start.GetContainingLine();
+            var caretSpan = new SnapshotSpan(position, 0);
+            ITextSnapshotLine line = caretSpan.Start.GetContainingLine();
             var languageServerPosition =
                 Languages.Contracts.Position.Create((uint)line.LineNumber,
-                    (uint)(span1.Start.Position - line.Start.Position));
+                    (uint)(caretSpan.Start.Position - line.Start.Position));
 
             var result = await Factory.ClientManager.StreamCompletionsAsync(Document, languageServerPosition,
                 scenario, context, span?.Context.TraceId.ToString() ?? CommonUtilities.GenerateUuid(),
@@ -135,7 +135,7 @@ internal class ProposalSource : ProposalSourceBase
                 ProposedEdit[] proposedEdits =
                 {
                     new ProposedEdit(
-                        new SnapshotSpan(span1.End, 0),
+                        new SnapshotSpan(caretSpan.End, 0),
                         TrimStartIfInVirtualSpaces(virtualCaret, item.InsertText))
                 };
 

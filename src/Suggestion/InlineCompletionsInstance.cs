@@ -61,12 +61,12 @@ namespace WelriFen.Extension.Suggestion
             // that arrive before then are dropped.
             view.Properties.GetOrCreateSingletonProperty(s_explicitInvocationPropertyKey, () =>
             {
-                return new Action<CompletionScenario>((seenario) =>
+                return new Action<CompletionScenario>((scenario) =>
                 {
                     if (self.m_suggestionManager != null)
                     {
                         CaretPosition caret = self.View.Caret.Position;
-                        self.EnqueueProposal(caret.VirtualBufferPosition, self.m_suggestionManager.CompletionState, seenario);
+                        self.EnqueueProposal(caret.VirtualBufferPosition, self.m_suggestionManager.CompletionState, scenario);
                     }
                 });
             });
@@ -112,7 +112,7 @@ namespace WelriFen.Extension.Suggestion
         /// Repeated calls for the same view return the first instance. The constructor runs only
         /// once per view.
         /// </summary>
-        public static InlineCompletionsInstance Create(IWpfTextView view, ITextDocument document, InlineCompletionsListener provider) => view.Properties.GetOrCreateSingletonProperty(typeof(InlineCompletionsInstance), () => new InlineCompletionsInstance(view, document, provider));
+        public static InlineCompletionsInstance Create(IWpfTextView view, ITextDocument document, InlineCompletionsListener factory) => view.Properties.GetOrCreateSingletonProperty(typeof(InlineCompletionsInstance), () => new InlineCompletionsInstance(view, document, factory));
 
 
         internal void ExecuteTypeCharCommand(TypeCharCommandArgs args)

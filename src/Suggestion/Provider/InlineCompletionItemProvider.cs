@@ -136,17 +136,17 @@ internal class InlineCompletionItemProvider : IInlineCompletionItemProvider
             var caretPosition = View.Caret.Position;
             var virtualPoint = caretPosition.VirtualBufferPosition;
             var position = caretPosition.BufferPosition;
-            var insertPosition = new SnapshotSpan(position, 0);
-            var point = insertPosition.Start;
-            var containLine = point.GetContainingLine();
+            var insertSpan = new SnapshotSpan(position, 0);
+            var point = insertSpan.Start;
+            var caretLine = point.GetContainingLine();
             // Offset within the line, excluding virtual spaces, which are passed separately in
             // EditorContext. For example, a line starting at 100 with the caret at 104 gives
             // character 4.
-            var characterIndex = (uint)(insertPosition.Start.Position - containLine.Start.Position);
-            var cursorPosition = Position.Create((uint)containLine.LineNumber, characterIndex);
+            var characterIndex = (uint)(insertSpan.Start.Position - caretLine.Start.Position);
+            var cursorPosition = Position.Create((uint)caretLine.LineNumber, characterIndex);
             // NewCode is chosen only right after a completed proposal and only with next-edit
             // suggestions enabled.
-            var range = scenario == CompletionScenario.CompletedProposal &&
+            var triggerSceneType = scenario == CompletionScenario.CompletedProposal &&
                         CopilotOptions.Instance.NextEditSuggestions
                 ? TriggerSceneType.NewCode
                 : TriggerSceneType.Code;
@@ -155,7 +155,7 @@ internal class InlineCompletionItemProvider : IInlineCompletionItemProvider
                 TriggerCommentToCode = scenario == CompletionScenario.CommentToCode,
                 LastPredictionReject = !CopilotOptions.Instance.NextEditSuggestions || m_lastPredictionReject,
                 NextEditSuggestionEnable = CopilotOptions.Instance.NextEditSuggestions,
-                TriggerScene = CompletionExtOptions.GetTriggerScene(range),
+                TriggerScene = CompletionExtOptions.GetTriggerScene(triggerSceneType),
                 VisualRange = GetVisibleArea()
             };
 
@@ -186,7 +186,7 @@ internal class InlineCompletionItemProvider : IInlineCompletionItemProvider
                 return null;
             }
 
-            var list = new List<InlineCompletionItem>(response.Completions.Count);
+            var items = new List<InlineCompletionItem>(response.Completions.Count);
             foreach (var completionItem in response.Completions)
             {
                 if (string.IsNullOrEmpty(completionItem.InsertText)) continue;
@@ -205,7 +205,7 @@ internal class InlineCompletionItemProvider : IInlineCompletionItemProvider
                 else
                 {
                     var insertText = TrimStartIfInVirtualSpaces(insertPoint, completionItem.InsertText);
-                    edits.Add(new ProposedEdit(insertPosition, insertText));
+                    edits.Add(new ProposedEdit(insertSpan, insertText));
                 }
 
                 // Filter invalid proposal
@@ -221,11 +221,11 @@ internal class InlineCompletionItemProvider : IInlineCompletionItemProvider
                     flags, completionState, completionItem.PredictionRange != null, displayStyle,
                     (TipStyle)2);
 
-                list.Add(inlineCompletionItem);
+                items.Add(inlineCompletionItem);
             }
 
             TelemetryHelper.Instance?.EndSpan(span, TraceSpanStatus.OK);
-            return list;
+            return items;
         }
         catch (Exception e)
         {
