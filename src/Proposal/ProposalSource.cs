@@ -74,9 +74,9 @@ internal class ProposalSource : ProposalSourceBase
         m_requestProposalToken?.Cancel();
         m_requestProposalToken = CancellationTokenSource.CreateLinkedTokenSource(cancel);
 
-        // When not activated, only scenario value 6 may still go ahead; every other scenario
+        // When not activated, only ExplicitInvocation may still go ahead; every other scenario
         // returns no proposals.
-        if (!StatusManager.IsActivated() && scenario != (ProposalScenario)6)
+        if (!StatusManager.IsActivated() && scenario != ProposalScenario.ExplicitInvocation)
         {
             return null;
         }
@@ -148,7 +148,7 @@ internal class ProposalSource : ProposalSourceBase
                 }
 
                 var proposal = new Microsoft.VisualStudio.Language.Proposals.Proposal(null, proposedEdits, virtualCaret,
-                    completionState, (ProposalFlags)12, null, "gf-copilot:" + item.Id, null, null, null, null);
+                    completionState, ProposalFlags.ShowCommitHighlight | ProposalFlags.SimulateBraceCompletion, null, "gf-copilot:" + item.Id, null, null, null, null);
                 proposals.Add(proposal);
             }
 

@@ -212,14 +212,14 @@ internal class InlineCompletionItemProvider : IInlineCompletionItemProvider
                 if (!Microsoft.VisualStudio.Language.Proposals.Proposal.ValidateEdits(edits, insertPoint, completionState)) continue;
 
                 // The extra flag is added only when next-edit suggestions are on.
-                var flags = (ProposalFlags)45
-                            | (CopilotOptions.Instance.NextEditSuggestions ? (ProposalFlags)2 : 0);
+                var flags = ProposalFlags.SingleTabToAccept | ProposalFlags.ShowCommitHighlight | ProposalFlags.SimulateBraceCompletion | ProposalFlags.DisableInIntelliSense
+                            | (CopilotOptions.Instance.NextEditSuggestions ? ProposalFlags.QueueProposalRequestOnCommit : 0);
                 var displayStyle = completionItem.PredictionRange != null
-                    ? (EditDisplayStyle)1
-                    : (EditDisplayStyle)0;
+                    ? EditDisplayStyle.DiffView
+                    : EditDisplayStyle.GrayText;
                 var inlineCompletionItem = new InlineCompletionItem(completionItem.Id, insertPoint, edits,
                     flags, completionState, completionItem.PredictionRange != null, displayStyle,
-                    (TipStyle)2);
+                    TipStyle.ShowTipOnHover);
 
                 items.Add(inlineCompletionItem);
             }
