@@ -293,8 +293,7 @@ namespace WelriFen.Extension.Suggestion
                     return false;
                 }
             }
-            bool flag = (oldState == null || newState == null) ? true : oldState.SelectedItem == newState.SelectedItem;
-            return flag;
+            return (oldState == null || newState == null) ? true : oldState.SelectedItem == newState.SelectedItem;
         }
 
         /// <summary>
