@@ -51,7 +51,6 @@ namespace WelriFen.Extension.Suggestion
 
         private InlineCompletionsInstance(IWpfTextView view, ITextDocument document, InlineCompletionsListener factory)
         {
-            var self = this;
             m_document = document;
             View = view;
             Factory = factory;
@@ -63,10 +62,10 @@ namespace WelriFen.Extension.Suggestion
             {
                 return new Action<CompletionScenario>((scenario) =>
                 {
-                    if (self.m_suggestionManager != null)
+                    if (this.m_suggestionManager != null)
                     {
-                        CaretPosition caret = self.View.Caret.Position;
-                        self.EnqueueProposal(caret.VirtualBufferPosition, self.m_suggestionManager.CompletionState, scenario);
+                        CaretPosition caret = this.View.Caret.Position;
+                        this.EnqueueProposal(caret.VirtualBufferPosition, this.m_suggestionManager.CompletionState, scenario);
                     }
                 });
             });
@@ -83,7 +82,7 @@ namespace WelriFen.Extension.Suggestion
 
                 // below is a slow operation because it blocks briefly until the VS Completion APIs are ready
                 var suggestionManager = await factory.SuggestionService.TryRegisterProviderAsync(this, view, ProviderName, VsShellUtilities.ShutdownToken);
-                self.m_suggestionManager = suggestionManager;
+                this.m_suggestionManager = suggestionManager;
 
                 _ = Package.GetGlobalService(typeof(SComponentModel));
             });
@@ -162,8 +161,6 @@ namespace WelriFen.Extension.Suggestion
 
         private async Task<bool> GenerateAndDisplayProposalAsync(VirtualSnapshotPoint caret, CompletionState completionState, CompletionScenario scenario, char triggerCharacter = '\0', ReasonForDismiss? dismissReason = null)
         {
-            var self = this;
-
             // Linked to the shutdown token, so closing the shell also cancels generation.
             var tokenSource = CancellationTokenSource.CreateLinkedTokenSource(VsShellUtilities.ShutdownToken);
             var cancellationToken = tokenSource.Token;
@@ -185,13 +182,13 @@ namespace WelriFen.Extension.Suggestion
                 {
                     // The first item's tip and edit styles apply to the whole suggestion. All
                     // items are kept so the user can cycle through them.
-                    var suggestion = new InlineCompletionSuggestion(self, generateResult, generateResult[0].TipStyle, generateResult[0].EditStyle);
-                    var newSession = await self.m_suggestionManager.TryDisplaySuggestionAsync(suggestion, cancellationToken);
+                    var suggestion = new InlineCompletionSuggestion(this, generateResult, generateResult[0].TipStyle, generateResult[0].EditStyle);
+                    var newSession = await this.m_suggestionManager.TryDisplaySuggestionAsync(suggestion, cancellationToken);
                     // Stores the result even when it is null, which marks a refused display. A
                     // proposal is shown only when a session exists.
-                    if ((self.m_session = newSession) != null)
+                    if ((this.m_session = newSession) != null)
                     {
-                        await self.DisplayProposalAsync(generateResult[0], cancellationToken);
+                        await this.DisplayProposalAsync(generateResult[0], cancellationToken);
                         return true;
                     }
                 }
