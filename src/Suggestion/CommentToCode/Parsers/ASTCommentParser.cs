@@ -56,9 +56,6 @@ namespace WelriFen.Extension.Suggestion.CommentToCode.Parsers
 
       if (!triviaInCaretLine.Any()) return result;
 
-      SyntaxTrivia firstCommentTrivia = triviaInCaretLine.ElementAt(0);
-      firstCommentTrivia.Token.ToString();
-
       var lines = sourceText.Lines;
       // Accepted only when the line after the first comment's end is past the end of the file,
       // blank, or ends in a bracket-tail token.
