@@ -102,7 +102,7 @@ namespace WelriFen.Extension.Suggestion
             catch (OperationCanceledException)
             {
             }
-            catch (global::System.AggregateException ex)
+            catch (AggregateException ex)
             {
                 // Handle rethrows a new AggregateException if any inner exception is not a
                 // cancellation.
