@@ -55,7 +55,7 @@ namespace WelriFen.Extension.Suggestion.CommentToCode.Core
             
             var commentParserList = commentParsers.ToList();
             //按照优先级排序
-            commentParserList.Sort((p, p1) => (int)p1.Priority - (int)p.Priority);
+            commentParserList.Sort((first, second) => (int)second.Priority - (int)first.Priority);
             CommentParsers = commentParserList;
         }
 

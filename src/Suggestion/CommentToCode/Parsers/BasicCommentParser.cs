@@ -91,7 +91,7 @@ namespace WelriFen.Extension.Suggestion.CommentToCode.Parsers
                 {
                     // Sort by end offset, largest first, so the walk starts with the comment
                     // nearest the trivia.
-                    commentTrivias.Sort((p, p1) => p1.FullSpan.End - p.FullSpan.End);
+                    commentTrivias.Sort((first, second) => second.FullSpan.End - first.FullSpan.End);
 
                     int line = GetLinePosition(trivia.FullSpan.Start, textLines).Line;
                     foreach (var item in commentTrivias)
