@@ -17,7 +17,7 @@ namespace WelriFen.Extension.Options
             new SettingsGroup("Copilot 补全", new System.Collections.Generic.List<WelriFen.Extension.Options.Models.Setting>()
             {
                 new WelriFen.Extension.Options.Models.BoolSetting("AutoCodeCompletion", defaultValue: true, "启用 Copilot 补全", "是否自动触发代码补全。开启后，回车，停顿等操作均会触发代码补全；\n若关闭选项，可通过\"ALT + C\"手动触发补全"),
-                new WelriFen.Extension.Options.Models.BoolSetting("CodelensForComments", defaultValue: true, "Enable Codelens For Comments", "启用代码注释上方关于 DeepSeek-V3 的操作提示", (config) => ((bool?)config?.EnableCodelensForComments) ?? true),
+                new WelriFen.Extension.Options.Models.BoolSetting("CodelensForComments", defaultValue: true, "Enable Codelens For Comments", "启用代码注释上方关于 DeepSeek-V3 的操作提示", (config) => config?.EnableCodelensForComments ?? true),
                 new WelriFen.Extension.Options.Models.BoolSetting("NextEditSuggestions", defaultValue: false, "Copilot Next Edit Suggestion", "启用下一个代码编辑预测 (NES)", (config) => config.LocalDiffHistoryEnabled),
             })
         };

@@ -51,7 +51,7 @@ class CheckBoxControl : SettingControl
                         Cursor = Cursors.Hand,
                         Margin = new Thickness(5.0, 0.0, 0.0, 0.0),
                         VerticalAlignment = VerticalAlignment.Center,
-                        ToolTip = (object)setting.Description
+                        ToolTip = setting.Description
                     }
                 }
             }

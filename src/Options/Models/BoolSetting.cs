@@ -15,9 +15,9 @@ class BoolSetting : Models.Setting<bool>
     {
     }
 
-    private static readonly object Boxed0 = (object)0;
-    private static readonly object Boxed1 = (object)1;
-    private static readonly object Boxed2 = (object)2;
+    private static readonly object Boxed0 = 0;
+    private static readonly object Boxed1 = 1;
+    private static readonly object Boxed2 = 2;
 
     public override object SettingsStoreValue
     {

@@ -37,7 +37,7 @@ namespace WelriFen.Extension.Views.Auth
         {
             this.InitializeComponent();
             this.DataBinder = dataBinder;
-            this.DataContext = (object)dataBinder;
+            this.DataContext = dataBinder;
             this.AuthenticationManager = manager;
             this.ParentWindow = hostDialog;
             this.OutputWindow = outputWindow;
