@@ -157,15 +157,14 @@ abstract class CopilotOptionsBase : INotifyPropertyChanged
         {
             JoinableTaskFactory.RunAsync(async () =>
             {
-                CopilotOptionsBase copilotOptionsBase = this;
                 var changedSettings = new HashSet<Setting>();
-                await copilotOptionsBase.RefreshSettingsManagerAsync(changedSettings, VsShellUtilities.ShutdownToken);
+                await this.RefreshSettingsManagerAsync(changedSettings, VsShellUtilities.ShutdownToken);
                 if (changedSettings.Count > 0)
                 {
-                    await copilotOptionsBase.JoinableTaskFactory.SwitchToMainThreadAsync(VsShellUtilities.ShutdownToken);
+                    await this.JoinableTaskFactory.SwitchToMainThreadAsync(VsShellUtilities.ShutdownToken);
                     foreach (Setting item in changedSettings)
                     {
-                        copilotOptionsBase.PropertyChanged?.Invoke(copilotOptionsBase, new PropertyChangedEventArgs(item.Name));
+                        this.PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(item.Name));
                     }
                 }
             });

@@ -59,7 +59,7 @@ namespace WelriFen.Extension.Utilities
                 processStartInfo.FileName = tempFilePath;
                 processStartInfo.Arguments = newVersion.DistUrl;
                 processStartInfo.UseShellExecute = true; // 使用操作系统默认程序打开文件
-                Process process = Process.Start(processStartInfo);
+                Process.Start(processStartInfo);
                 return true;
 
             }
