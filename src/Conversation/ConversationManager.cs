@@ -799,11 +799,10 @@ internal class ConversationManager
         FetchChatCompletionMessage.CodeActionChatRequestRange? finalRange = null;
         if (rangeFromMessageRef != null)
         {
-            var frm = rangeFromMessageRef;
-            if (frm.Count == 2)
+            if (rangeFromMessageRef.Count == 2)
             {
-                var start = frm[0];
-                var end = frm[1];
+                var start = rangeFromMessageRef[0];
+                var end = rangeFromMessageRef[1];
                 finalRange = new FetchChatCompletionMessage.CodeActionChatRequestRange()
                 {
                     Start = new()

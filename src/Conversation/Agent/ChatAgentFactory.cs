@@ -20,7 +20,6 @@ namespace WelriFen.Extension.Conversation.Agent
         {
             // IsDefault is nullable in configuration, and null becomes false.
             var isDefault = agentConfig.IsDefault;
-            var isVirtual = agentConfig.IsVirtual;
             var slashCommands = this.CreateSlashCommands(agentConfig, productConfigManager);
             var name = agentConfig.Name;
             var fullName = CopilotResource.ProductName;

@@ -115,7 +115,7 @@ namespace WelriFen.Extension.Conversation.Request.RequestProcessor
             {
                 var item = queue.Dequeue();
 
-                foreach (var name in item.fileNames)
+                foreach (var targetPath in item.fileNames)
                 {
                     // The cap is checked before each entry, so the result never exceeds maxCount.
                     if (paths.Count >= maxCount)
@@ -123,7 +123,6 @@ namespace WelriFen.Extension.Conversation.Request.RequestProcessor
                         return paths;
                     }
 
-                    var targetPath = name;
                     if (File.Exists(targetPath))
                     {
                         paths.Add(targetPath);
