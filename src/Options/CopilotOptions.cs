@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using Microsoft.VisualStudio;
 using Microsoft.VisualStudio.Shell;
 using Microsoft.VisualStudio.Shell.Interop;
@@ -12,13 +13,13 @@ namespace WelriFen.Extension.Options
         /// A new list is built on every read. The keys here must match the strings the properties
         /// below pass to GetValue.
         /// </summary>
-        internal override System.Collections.Generic.IReadOnlyList<SettingsGroup> Groups => new System.Collections.Generic.List<SettingsGroup>
+        internal override IReadOnlyList<SettingsGroup> Groups => new List<SettingsGroup>
         {
-            new SettingsGroup("Copilot 补全", new System.Collections.Generic.List<WelriFen.Extension.Options.Models.Setting>()
+            new SettingsGroup("Copilot 补全", new List<Setting>()
             {
-                new WelriFen.Extension.Options.Models.BoolSetting("AutoCodeCompletion", defaultValue: true, "启用 Copilot 补全", "是否自动触发代码补全。开启后，回车，停顿等操作均会触发代码补全；\n若关闭选项，可通过\"ALT + C\"手动触发补全"),
-                new WelriFen.Extension.Options.Models.BoolSetting("CodelensForComments", defaultValue: true, "Enable Codelens For Comments", "启用代码注释上方关于 DeepSeek-V3 的操作提示", (config) => config?.EnableCodelensForComments ?? true),
-                new WelriFen.Extension.Options.Models.BoolSetting("NextEditSuggestions", defaultValue: false, "Copilot Next Edit Suggestion", "启用下一个代码编辑预测 (NES)", (config) => config.LocalDiffHistoryEnabled),
+                new BoolSetting("AutoCodeCompletion", defaultValue: true, "启用 Copilot 补全", "是否自动触发代码补全。开启后，回车，停顿等操作均会触发代码补全；\n若关闭选项，可通过\"ALT + C\"手动触发补全"),
+                new BoolSetting("CodelensForComments", defaultValue: true, "Enable Codelens For Comments", "启用代码注释上方关于 DeepSeek-V3 的操作提示", (config) => config?.EnableCodelensForComments ?? true),
+                new BoolSetting("NextEditSuggestions", defaultValue: false, "Copilot Next Edit Suggestion", "启用下一个代码编辑预测 (NES)", (config) => config.LocalDiffHistoryEnabled),
             })
         };
 
